@@ -46,6 +46,11 @@ namespace SelvaRen
 		Inch,
 
 		/// <summary>
+		/// Dots per inch: resolutions are expressed per inch.
+		/// </summary>
+		DotsPerInch = Inch,
+
+		/// <summary>
 		/// Kilometres.
 		/// </summary>
 		Kilometre,
@@ -360,6 +365,14 @@ namespace SelvaRen
 		creationTime = 0x00000003
 	}
 
+	/// <summary>
+	/// Flags of an ellipse redaction; none are defined, so it is always 0.
+	/// </summary>
+	[Flags()]
+	internal enum EllipseRedactionFlags: int
+	{
+	}
+
 
 	/// <summary>
 	/// Flags to control scanning of one or more pages
@@ -649,6 +662,11 @@ namespace SelvaRen
 	/// </summary>
 	public enum DocumentTypeCapabilities : int
 	{
+		/// <summary>
+		/// Every bit set: what Trapeze returns when it fails to get the capabilities.
+		/// </summary>
+		AllBits = -1,
+
 		/// <summary>
 		/// Can be opened by Trapeze
 		/// </summary>

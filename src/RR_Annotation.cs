@@ -278,7 +278,7 @@ namespace SelvaRen {
                 throw new InvalidOperationException("Cannot read annotation's properties without setting annotation No.");
             }
 
-            string[] groups = trapezePlugin.GetAnnotationGroups(annotationNum.Value);
+            List<string> groups = trapezePlugin.GetAnnotationGroups(annotationNum.Value);
             foreach (string group in groups) {
                 ParseGroup(group);
             }

@@ -17,6 +17,13 @@ namespace SelvaRen
 
     public partial class TrapezePlugin : UserControl
     {
+        /// <summary>
+        /// Creates the control; <see cref="Initialise(string, string, string, string, string, string)"/> then creates its viewer.
+        /// </summary>
+        public TrapezePlugin()
+        {
+            InitializeComponent();
+        }
 
         #region ============= Open and close =============
 
