@@ -1096,6 +1096,7 @@ namespace SelvaRen
                 Windows.LogHResult(Trapeze.GetLastTrapezeErrorCode(),
                     $@"Failed to destroy Trapeze Window {_hPluginWindow}");
             }
+            _hPluginWindow = IntPtr.Zero;
         }
 
         /// <summary>
