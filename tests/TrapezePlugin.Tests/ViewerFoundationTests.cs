@@ -15,6 +15,9 @@ namespace SelvaRen.Tests
 			{
 				Assert.True(host.Plugin.IsInitialised);
 				Assert.NotEqual(IntPtr.Zero, host.Plugin.HWnd);
+				host.Plugin.DisableLogging();
+				Assert.False(MIVITIX_Logging.Log.Enabled);
+				MIVITIX_Logging.Log.Enabled = true;
 				host.Plugin.ShutDown();
 				Assert.False(host.Plugin.IsInitialised);
 				Assert.Throws<InvalidOperationException>(() => host.Plugin.ToolbarVisible);
