@@ -337,7 +337,7 @@ namespace SelvaRen
                 { throw new ArgumentException(@"Please provide a document ID or a path to the file to be opened.", nameof(documentId)); }
             var fileInfo = new FileOpenInfo(documentId, readOnly, pageNum);
             int result = SendMessage(TrapezeMessage.OpenFile, 0, ref fileInfo);
-            if (result != 0)
+            if (result != MessageSucceeded)
             {
                 if (result == ErrorCancelled)
                 {
