@@ -69,10 +69,132 @@ std::vector<std::string> TakeGroups(const SetAnnotationGroupsInfo *info) {
     return names;
 }
 
+
+struct FileOpenInfo { int16_t size; const char *filePath; BOOL32 readOnly; uint32_t pageNum; };
+struct ResolutionScale { int32_t denominator; int32_t numerator; int16_t unit; };
+struct AppendDocumentInfo { int16_t size; int16_t flags; const char *filePath; };
+struct AppendDibInfo { int16_t size; uint16_t flags; void *dib; void *ocrText; int32_t ocrTextSize; };
+
+const int16_t UnitCentimetre = 0, UnitInch = 1;
+
+Page &CurrentPage(Viewer &viewer) { return viewer.document->pages[viewer.document->currentPage - 1]; }
+
+int32_t SetDocumentProperty(Viewer &viewer, int code, int32_t value) {
+    Document &document = *viewer.document;
+    switch (code) {
+    case TPZ_PROP_CODE_CurrentPageNum:
+        if (value < 1 || value > (int32_t)document.pages.size()) return TPZ_ERROR_INVALID_PARAMETER;
+        document.currentPage = value;
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_PROP_CODE_DocumentSaveType: document.saveType = (int16_t)value; return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_PROP_CODE_DocumentChanged: document.changed = value != 0; return TPZ_MESSAGE_SUCCEEDED;
+    default: return TPZ_ERROR_INVALID_PARAMETER;
+    }
+}
+
+int32_t GetDocumentProperty(Viewer &viewer, int code, uintptr_t lParam) {
+    Document &document = *viewer.document;
+    Page &page = CurrentPage(viewer);
+    int32_t *value = (int32_t *)lParam;
+    switch (code) {
+    case TPZ_PROP_CODE_PageCount: *value = (int32_t)document.pages.size(); break;
+    case TPZ_PROP_CODE_CurrentPageNum: *value = document.currentPage; break;
+    case TPZ_PROP_CODE_PageWidth: *value = page.width; break;
+    case TPZ_PROP_CODE_PageHeight: *value = page.height; break;
+    case TPZ_PROP_CODE_Rotation: *value = page.rotation; break;
+    case TPZ_PROP_CODE_DocumentTypeOfOpenFile: *value = document.type; break;
+    case TPZ_PROP_CODE_DocumentSaveType: *value = document.saveType; break;
+    case TPZ_PROP_CODE_DocumentChanged: *value = document.changed; break;
+    case TPZ_PROP_CODE_DibSize: *(TPZ_WinPoint *)lParam = {page.width, page.height}; break;
+    case TPZ_PROP_CODE_XResolution:
+    case TPZ_PROP_CODE_YResolution: {
+        ResolutionScale *scale = (ResolutionScale *)lParam;
+        int32_t dpi = code == TPZ_PROP_CODE_XResolution ? page.xResolution : page.yResolution;
+        scale->numerator = scale->unit == UnitCentimetre ? dpi * 100 : dpi;
+        scale->denominator = scale->unit == UnitCentimetre ? 254 : 1;
+        if (scale->unit != UnitCentimetre) scale->unit = UnitInch;
+        break;
+    }
+    case TPZ_PROP_CODE_CurrentPageAnnotationCount:
+    case TPZ_PROP_CODE_AnnotationGroupCount: *value = 0; break;
+    case TPZ_PROP_CODE_LastAddedAnnotationNum: *value = -1; break;
+    default: return TPZ_ERROR_INVALID_PARAMETER;
+    }
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+int32_t Open(Viewer &viewer, const FileOpenInfo *info) {
+    if (!info || !info->filePath || !*info->filePath) return TPZ_ERROR_INVALID_PARAMETER;
+    std::unique_ptr<Document> document(new Document());
+    int error = ReadDocument(info->filePath, *document);
+    if (error) return error;
+    document->readOnly = info->readOnly != 0;
+    if (info->pageNum >= 1 && info->pageNum <= document->pages.size()) document->currentPage = (int32_t)info->pageNum;
+    viewer.document = std::move(document);
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+int32_t Append(Viewer &viewer, const char *path) {
+    if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (!path) return TPZ_ERROR_INVALID_PARAMETER;
+    Document appended;
+    int error = ReadDocument(path, appended);
+    if (error) return error;
+    for (Page &page : appended.pages) viewer.document->pages.push_back(std::move(page));
+    viewer.document->changed = true;
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+int32_t Write(Viewer &viewer, const char *path, int16_t type) {
+    if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (!path || !*path) return TPZ_ERROR_INVALID_PARAMETER;
+    int error = WriteDocument(path, type, viewer.document->pages);
+    return error ? error : TPZ_MESSAGE_SUCCEEDED;
+}
+
+int32_t SaveAs(Viewer &viewer, const char *path) {
+    if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    int16_t type = path ? DocumentTypeOfExtension(path) : -1;
+    int32_t result = Write(viewer, path, type < 0 ? viewer.document->saveType : type);
+    if (result != TPZ_MESSAGE_SUCCEEDED) return result;
+    viewer.document->path = path;
+    viewer.document->type = type < 0 ? viewer.document->saveType : type;
+    viewer.document->changed = false;
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+int32_t DeletePages(Viewer &viewer, int32_t first, int32_t last) {
+    if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    std::vector<Page> &pages = viewer.document->pages;
+    if (first < 1 || last < first || last > (int32_t)pages.size() || last - first + 1 == (int32_t)pages.size())
+        return TPZ_ERROR_INVALID_PARAMETER;
+    pages.erase(pages.begin() + (first - 1), pages.begin() + last);
+    int32_t &current = viewer.document->currentPage;
+    if (current > last) current -= last - first + 1;
+    else if (current >= first) current = first <= (int32_t)pages.size() ? first : (int32_t)pages.size();
+    viewer.document->changed = true;
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+int32_t AppendDib(Viewer &viewer, const AppendDibInfo *info) {
+    if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (!info || !info->dib) return TPZ_ERROR_INVALID_PARAMETER;
+    const uint8_t *dib = (const uint8_t *)StubGlobalLock(info->dib);
+    if (!dib) return TPZ_ERROR_INVALID_HANDLE;
+    Page page;
+    bool ok = DibToPage(dib, page);
+    StubGlobalUnlock(info->dib);
+    if (!ok) return 0x2000005; /* unsupported image type */
+    viewer.document->pages.push_back(std::move(page));
+    viewer.document->changed = true;
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
 int32_t SetProperty(Viewer &viewer, int code, uintptr_t lParam) {
     auto found = Properties().find(code);
     if (found == Properties().end()) return TPZ_ERROR_INVALID_PARAMETER;
-    if (found->second.describesDocument && !viewer.hasDocument) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (found->second.describesDocument && !viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (found->second.describesDocument) return SetDocumentProperty(viewer, code, (int32_t)lParam);
     switch (found->second.kind) {
     case TPZ_KIND_BOOL: viewer.values[code] = (int32_t)lParam != 0; break;
     case TPZ_KIND_INT:
@@ -94,7 +216,8 @@ int32_t SetProperty(Viewer &viewer, int code, uintptr_t lParam) {
 int32_t GetProperty(Viewer &viewer, int code, uintptr_t lParam) {
     auto found = Properties().find(code);
     if (found == Properties().end()) return TPZ_ERROR_INVALID_PARAMETER;
-    if (found->second.describesDocument && !viewer.hasDocument) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (found->second.describesDocument && !viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (found->second.describesDocument) return GetDocumentProperty(viewer, code, lParam);
     switch (found->second.kind) {
     case TPZ_KIND_BOOL:
     case TPZ_KIND_INT: *(int32_t *)lParam = viewer.values[code]; break;
@@ -129,6 +252,33 @@ int32_t ExecuteCommand(Viewer &viewer, int code) {
     CommandState *command = Command(viewer, code);
     if (!command) return TPZ_ERROR_INVALID_PARAMETER;
     if (command->removed || !command->enabled) return TPZ_ERROR_COMMAND_DISABLED;
+    Document *document = viewer.document.get();
+    switch (code) {
+    case TPZ_COMMAND_ZOOM_OUT: viewer.values[TPZ_PROP_CODE_ZoomFactor] = viewer.values[TPZ_PROP_CODE_ZoomFactor] * 4 / 5; break;
+    case TPZ_COMMAND_ZOOM_IN: viewer.values[TPZ_PROP_CODE_ZoomFactor] = viewer.values[TPZ_PROP_CODE_ZoomFactor] * 5 / 4; break;
+    case TPZ_COMMAND_SAVE:
+        if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        if (document->readOnly) return 5; /* ERROR_ACCESS_DENIED */
+        return SaveAs(viewer, std::string(document->path).c_str());
+    case TPZ_COMMAND_PREVIOUS_PAGE:
+    case TPZ_COMMAND_NEXT_PAGE: {
+        if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        int32_t page = document->currentPage + (code == TPZ_COMMAND_NEXT_PAGE ? 1 : -1);
+        if (page < 1 || page > (int32_t)document->pages.size()) return TPZ_ERROR_INVALID_PARAMETER;
+        document->currentPage = page;
+        break;
+    }
+    case TPZ_COMMAND_ROTATE_PAGE_LEFT:
+    case TPZ_COMMAND_ROTATE_PAGE_INVERT:
+    case TPZ_COMMAND_ROTATE_PAGE_RIGHT: {
+        if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        int16_t &rotation = CurrentPage(viewer).rotation;
+        rotation = (int16_t)((rotation + (code == TPZ_COMMAND_ROTATE_PAGE_LEFT ? 270 : code == TPZ_COMMAND_ROTATE_PAGE_RIGHT ? 90 : 180)) % 360);
+        document->changed = true;
+        break;
+    }
+    default: break;
+    }
     return TPZ_MESSAGE_SUCCEEDED;
 }
 
@@ -162,6 +312,33 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
     case TPZ_MSG_SetCheckState:
         if (!(command = Command(viewer, (int32_t)wParam))) return TPZ_ERROR_INVALID_PARAMETER;
         command->checked = (int32_t)lParam != 0;
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_OpenFile: return Open(viewer, (const FileOpenInfo *)lParam);
+    case TPZ_MSG_CloseFile:
+        if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        viewer.document.reset();
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_CreateTiff:
+        viewer.document.reset(new Document());
+        viewer.document->type = viewer.document->saveType = 6; /* TIFF */
+        viewer.document->pages.resize(1);
+        viewer.document->pages[0] = Page{1700, 2200, 200, 200, 0, std::vector<uint8_t>((size_t)1700 * 2200 * 3, 0xFF)};
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_SaveAs: return SaveAs(viewer, (const char *)lParam);
+    case TPZ_MSG_WriteFile:
+        return viewer.document ? Write(viewer, (const char *)lParam, viewer.document->saveType) : TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    case TPZ_MSG_WriteFileAsType: return Write(viewer, (const char *)lParam, (int16_t)wParam);
+    case TPZ_MSG_AppendDocument: return Append(viewer, (const char *)lParam);
+    case TPZ_MSG_AppendDocumentEx: return lParam ? Append(viewer, ((const AppendDocumentInfo *)lParam)->filePath) : TPZ_ERROR_INVALID_PARAMETER;
+    case TPZ_MSG_DeletePages: return DeletePages(viewer, (int32_t)wParam, (int32_t)lParam);
+    case TPZ_MSG_GetDIB:
+        if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        *(void **)lParam = PageToDib(CurrentPage(viewer));
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_AppendDIB: return AppendDib(viewer, (const AppendDibInfo *)lParam);
+    case TPZ_MSG_IsPageRedacted:
+        if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        *(int32_t *)lParam = 0; /* no redactions until the viewer holds annotations */
         return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_SetMessageBarText:
         viewer.messageBarDisabled = ((int32_t)wParam & 1) != 0;

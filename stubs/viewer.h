@@ -3,8 +3,9 @@
  * handle, and what the viewer holds (properties, commands, preferences) is kept here.
  */
 #pragma once
-#include "stub.h"
+#include "document.h"
 #include <map>
+#include <memory>
 
 struct CommandState {
     bool enabled = true;
@@ -35,7 +36,7 @@ struct Viewer {
     bool messageBarDisabled = false;
     std::map<std::string, std::pair<int16_t, int16_t>> toolPopups; /* name -> location, adjustment */
     std::map<std::string, TPZ_Variant> preferences;
-    bool hasDocument = false;
+    std::unique_ptr<Document> document;        /* null while no document is open */
 };
 
 /* The viewer behind a window handle, or null. */

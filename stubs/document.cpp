@@ -1,0 +1,251 @@
+/*
+ * Stand-in for the native Trapeze engine: reading and writing document files for real with libtiff and mupdf.
+ * Part of the plain stand-in in stubs/, not the real engine.
+ */
+#include "document.h"
+#include "trapeze_codes.h"
+#include <fstream>
+#include <mupdf/fitz.h>
+#include <mupdf/pdf.h>
+#include <tiffio.h>
+
+namespace {
+
+const int16_t TypeBmp = 0, TypeGif = 1, TypeJpeg = 2, TypePng = 5, TypeTiff = 6, TypePdf = 9;
+const int PdfDotsPerInch = 150;
+
+bool ReadTiff(const std::string &path, Document &document) {
+    TIFFSetWarningHandler(nullptr);
+    TIFF *tiff = TIFFOpen(path.c_str(), "r");
+    if (!tiff) return false;
+    bool ok = true;
+    do {
+        Page page;
+        uint32_t width = 0, height = 0;
+        float xres = 0, yres = 0;
+        uint16_t unit = RESUNIT_INCH;
+        TIFFGetField(tiff, TIFFTAG_IMAGEWIDTH, &width);
+        TIFFGetField(tiff, TIFFTAG_IMAGELENGTH, &height);
+        TIFFGetField(tiff, TIFFTAG_XRESOLUTION, &xres);
+        TIFFGetField(tiff, TIFFTAG_YRESOLUTION, &yres);
+        TIFFGetFieldDefaulted(tiff, TIFFTAG_RESOLUTIONUNIT, &unit);
+        double toInch = unit == RESUNIT_CENTIMETER ? 2.54 : 1.0;
+        page.width = (int32_t)width;
+        page.height = (int32_t)height;
+        page.xResolution = xres > 0 ? (int32_t)(xres * toInch + 0.5) : 200;
+        page.yResolution = yres > 0 ? (int32_t)(yres * toInch + 0.5) : page.xResolution;
+        std::vector<uint32_t> raster((size_t)width * height);
+        if (!TIFFReadRGBAImageOriented(tiff, width, height, raster.data(), ORIENTATION_TOPLEFT, 0)) { ok = false; break; }
+        page.rgb.resize((size_t)width * height * 3);
+        for (size_t i = 0; i < raster.size(); i++) {
+            page.rgb[i * 3] = TIFFGetR(raster[i]);
+            page.rgb[i * 3 + 1] = TIFFGetG(raster[i]);
+            page.rgb[i * 3 + 2] = TIFFGetB(raster[i]);
+        }
+        document.pages.push_back(std::move(page));
+    } while (TIFFReadDirectory(tiff));
+    TIFFClose(tiff);
+    return ok && !document.pages.empty();
+}
+
+bool ReadWithMupdf(const std::string &path, Document &document) {
+    fz_context *context = fz_new_context(nullptr, nullptr, FZ_STORE_DEFAULT);
+    if (!context) return false;
+    bool ok = true;
+    fz_document *file = nullptr;
+    fz_try(context) {
+        fz_register_document_handlers(context);
+        file = fz_open_document(context, path.c_str());
+        int count = fz_count_pages(context, file);
+        bool isPdf = document.type == TypePdf;
+        for (int i = 0; i < count; i++) {
+            fz_page *source = fz_load_page(context, file, i);
+            /* PDF pages are rendered at 150 dpi; an image's page is sized at the image's own resolution. */
+            float scale = isPdf ? PdfDotsPerInch / 72.0f : 1.0f;
+            fz_pixmap *pixmap = fz_new_pixmap_from_page(context, source, fz_scale(scale, scale), fz_device_rgb(context), 0);
+            Page page;
+            page.width = pixmap->w;
+            page.height = pixmap->h;
+            page.xResolution = isPdf ? PdfDotsPerInch : (pixmap->xres > 0 ? pixmap->xres : 96);
+            page.yResolution = isPdf ? PdfDotsPerInch : (pixmap->yres > 0 ? pixmap->yres : 96);
+            page.rgb.resize((size_t)pixmap->w * pixmap->h * 3);
+            for (int y = 0; y < pixmap->h; y++)
+                memcpy(&page.rgb[(size_t)y * pixmap->w * 3], pixmap->samples + (size_t)y * pixmap->stride, (size_t)pixmap->w * 3);
+            fz_drop_pixmap(context, pixmap);
+            fz_drop_page(context, source);
+            document.pages.push_back(std::move(page));
+        }
+    }
+    fz_always(context) { fz_drop_document(context, file); }
+    fz_catch(context) { ok = false; }
+    fz_drop_context(context);
+    return ok && !document.pages.empty();
+}
+
+bool WriteTiff(const std::string &path, const std::vector<Page> &pages) {
+    TIFF *tiff = TIFFOpen(path.c_str(), "w");
+    if (!tiff) return false;
+    for (const Page &page : pages) {
+        TIFFSetField(tiff, TIFFTAG_IMAGEWIDTH, (uint32_t)page.width);
+        TIFFSetField(tiff, TIFFTAG_IMAGELENGTH, (uint32_t)page.height);
+        TIFFSetField(tiff, TIFFTAG_SAMPLESPERPIXEL, 3);
+        TIFFSetField(tiff, TIFFTAG_BITSPERSAMPLE, 8);
+        TIFFSetField(tiff, TIFFTAG_PHOTOMETRIC, PHOTOMETRIC_RGB);
+        TIFFSetField(tiff, TIFFTAG_PLANARCONFIG, PLANARCONFIG_CONTIG);
+        TIFFSetField(tiff, TIFFTAG_COMPRESSION, COMPRESSION_LZW);
+        TIFFSetField(tiff, TIFFTAG_ROWSPERSTRIP, 16);
+        TIFFSetField(tiff, TIFFTAG_XRESOLUTION, (float)page.xResolution);
+        TIFFSetField(tiff, TIFFTAG_YRESOLUTION, (float)page.yResolution);
+        TIFFSetField(tiff, TIFFTAG_RESOLUTIONUNIT, RESUNIT_INCH);
+        TIFFSetField(tiff, TIFFTAG_ORIENTATION, ORIENTATION_TOPLEFT);
+        for (int32_t y = 0; y < page.height; y++) {
+            if (TIFFWriteScanline(tiff, (void *)&page.rgb[(size_t)y * page.width * 3], y, 0) < 0) { TIFFClose(tiff); return false; }
+        }
+        TIFFWriteDirectory(tiff);
+    }
+    TIFFClose(tiff);
+    return true;
+}
+
+/* Writes PDF pages (each page image at its resolution) or a single PNG page with mupdf. */
+bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Page> &pages) {
+    fz_context *context = fz_new_context(nullptr, nullptr, FZ_STORE_DEFAULT);
+    if (!context) return false;
+    bool ok = true;
+    pdf_document *pdf = nullptr;
+    fz_try(context) {
+        if (type == TypePdf) pdf = pdf_create_document(context);
+        for (const Page &page : pages) {
+            fz_pixmap *pixmap = fz_new_pixmap(context, fz_device_rgb(context), page.width, page.height, nullptr, 0);
+            for (int32_t y = 0; y < page.height; y++)
+                memcpy(pixmap->samples + (size_t)y * pixmap->stride, &page.rgb[(size_t)y * page.width * 3], (size_t)page.width * 3);
+            pixmap->xres = page.xResolution;
+            pixmap->yres = page.yResolution;
+            if (type == TypePng) {
+                fz_save_pixmap_as_png(context, pixmap, path.c_str());
+            } else {
+                float width = page.width * 72.0f / page.xResolution, height = page.height * 72.0f / page.yResolution;
+                fz_image *image = fz_new_image_from_pixmap(context, pixmap, nullptr);
+                pdf_obj *resources = pdf_new_dict(context, pdf, 1);
+                pdf_obj *xobjects = pdf_dict_put_dict(context, resources, PDF_NAME(XObject), 1);
+                pdf_dict_puts_drop(context, xobjects, "Im0", pdf_add_image(context, pdf, image));
+                char content[128];
+                snprintf(content, sizeof content, "q %g 0 0 %g 0 0 cm /Im0 Do Q", width, height);
+                fz_buffer *contents = fz_new_buffer_from_copied_data(context, (const unsigned char *)content, strlen(content));
+                pdf_obj *object = pdf_add_page(context, pdf, fz_make_rect(0, 0, width, height), page.rotation, resources, contents);
+                pdf_insert_page(context, pdf, -1, object);
+                pdf_drop_obj(context, object);
+                fz_drop_buffer(context, contents);
+                pdf_drop_obj(context, resources);
+                fz_drop_image(context, image);
+            }
+            fz_drop_pixmap(context, pixmap);
+        }
+        if (pdf) pdf_save_document(context, pdf, path.c_str(), nullptr);
+    }
+    fz_always(context) { pdf_drop_document(context, pdf); }
+    fz_catch(context) { ok = false; }
+    fz_drop_context(context);
+    return ok;
+}
+
+std::string Lower(std::string text) {
+    for (char &c : text) c = (char)tolower((unsigned char)c);
+    return text;
+}
+
+} // namespace
+
+int16_t DocumentTypeOfFile(const std::string &path) {
+    std::ifstream file(path, std::ios::binary);
+    unsigned char head[8] = {0};
+    if (!file.read((char *)head, sizeof head) && file.gcount() < 4) return -1;
+    if ((head[0] == 'I' && head[1] == 'I' && head[2] == 42) || (head[0] == 'M' && head[1] == 'M' && head[3] == 42)) return TypeTiff;
+    if (!memcmp(head, "%PDF", 4)) return TypePdf;
+    if (!memcmp(head, "\x89PNG", 4)) return TypePng;
+    if (head[0] == 0xFF && head[1] == 0xD8) return TypeJpeg;
+    if (!memcmp(head, "GIF8", 4)) return TypeGif;
+    if (head[0] == 'B' && head[1] == 'M') return TypeBmp;
+    return -1;
+}
+
+int16_t DocumentTypeOfExtension(const std::string &path) {
+    std::string extension = Lower(path.substr(path.find_last_of('.') == std::string::npos ? path.size() : path.find_last_of('.')));
+    if (extension == ".tif" || extension == ".tiff") return TypeTiff;
+    if (extension == ".pdf") return TypePdf;
+    if (extension == ".png") return TypePng;
+    if (extension == ".jpg" || extension == ".jpeg") return TypeJpeg;
+    if (extension == ".gif") return TypeGif;
+    if (extension == ".bmp") return TypeBmp;
+    return -1;
+}
+
+int ReadDocument(const std::string &path, Document &document) {
+    std::ifstream exists(path);
+    if (!exists) return TPZ_ERROR_FILE_NOT_FOUND;
+    document.type = DocumentTypeOfFile(path);
+    if (document.type < 0) return TPZ_ERROR_UNRECOGNISED_FILE_FORMAT;
+    bool ok = document.type == TypeTiff ? ReadTiff(path, document) : ReadWithMupdf(path, document);
+    if (!ok) return 0x2000004; /* bad file data */
+    document.path = path;
+    document.saveType = document.type;
+    return 0;
+}
+
+int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &pages) {
+    if (pages.empty()) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (type != TypeTiff && type != TypePdf && pages.size() > 1) return TPZ_ERROR_CANNOT_SAVE_MULTI_PAGE_DOCUMENT;
+    bool ok;
+    if (type == TypeTiff) ok = WriteTiff(path, pages);
+    else if (type == TypePdf || type == TypePng) ok = WriteWithMupdf(path, type, pages);
+    else return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
+    return ok ? 0 : 5; /* ERROR_ACCESS_DENIED */
+}
+
+void *PageToDib(const Page &page) {
+    size_t stride = ((size_t)page.width * 3 + 3) & ~(size_t)3;
+    std::vector<uint8_t> dib(40 + stride * page.height);
+    int32_t header[10] = {40, page.width, page.height, 1 | (24 << 16), 0, (int32_t)(stride * page.height),
+                          (int32_t)(page.xResolution / 0.0254 + 0.5), (int32_t)(page.yResolution / 0.0254 + 0.5), 0, 0};
+    memcpy(dib.data(), header, sizeof header);
+    for (int32_t y = 0; y < page.height; y++) {
+        uint8_t *row = &dib[40 + stride * (page.height - 1 - y)];
+        const uint8_t *source = &page.rgb[(size_t)y * page.width * 3];
+        for (int32_t x = 0; x < page.width; x++) {
+            row[x * 3] = source[x * 3 + 2];
+            row[x * 3 + 1] = source[x * 3 + 1];
+            row[x * 3 + 2] = source[x * 3];
+        }
+    }
+    return StubGlobalFromBytes(dib.data(), dib.size());
+}
+
+bool DibToPage(const uint8_t *dib, Page &page) {
+    int32_t header[10];
+    memcpy(header, dib, sizeof header);
+    int bitCount = header[3] >> 16, compression = header[4];
+    if (compression != 0 || (bitCount != 24 && bitCount != 32 && bitCount != 8 && bitCount != 1)) return false;
+    int32_t width = header[1], height = header[2] < 0 ? -header[2] : header[2];
+    bool bottomUp = header[2] > 0;
+    int colours = bitCount <= 8 ? (header[8] ? header[8] : 1 << bitCount) : 0;
+    const uint8_t *palette = dib + header[0];
+    const uint8_t *bits = palette + colours * 4;
+    size_t stride = (((size_t)width * bitCount + 31) / 32) * 4;
+    page.width = width;
+    page.height = height;
+    page.xResolution = header[6] > 0 ? (int32_t)(header[6] * 0.0254 + 0.5) : 96;
+    page.yResolution = header[7] > 0 ? (int32_t)(header[7] * 0.0254 + 0.5) : page.xResolution;
+    page.rgb.assign((size_t)width * height * 3, 0);
+    for (int32_t y = 0; y < height; y++) {
+        const uint8_t *row = bits + stride * (bottomUp ? height - 1 - y : y);
+        for (int32_t x = 0; x < width; x++) {
+            const uint8_t *bgr;
+            if (bitCount >= 24) bgr = row + x * (bitCount / 8);
+            else if (bitCount == 8) bgr = palette + row[x] * 4;
+            else bgr = palette + ((row[x / 8] >> (7 - x % 8)) & 1) * 4;
+            uint8_t *target = &page.rgb[((size_t)y * width + x) * 3];
+            target[0] = bgr[2]; target[1] = bgr[1]; target[2] = bgr[0];
+        }
+    }
+    return true;
+}

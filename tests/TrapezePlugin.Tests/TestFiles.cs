@@ -1,0 +1,74 @@
+namespace SelvaRen.Tests
+{
+	using System;
+	using System.Collections.Generic;
+	using System.IO;
+	using System.Text;
+
+	/// <summary>
+	/// Makes small document files for the tests: grey TIFFs with one image per page, and PDFs with empty pages.
+	/// </summary>
+	internal static class TestFiles
+	{
+		internal static string NewPath(string extension)
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "TrapezePluginTests");
+			Directory.CreateDirectory(folder);
+			return Path.Combine(folder, Guid.NewGuid().ToString("N") + extension);
+		}
+
+		/// <summary>
+		/// A little-endian TIFF of uncompressed 8-bit grey pages of the given sizes, at 200 dpi.
+		/// </summary>
+		internal static string Tiff(params (int width, int height)[] pages)
+		{
+			var data = new List<byte>();
+			void U16(int value) { data.Add((byte)value); data.Add((byte)(value >> 8)); }
+			void U32(long value) { for (int i = 0; i < 4; i++) data.Add((byte)(value >> (8 * i))); }
+			void Patch(int at, long value) { for (int i = 0; i < 4; i++) data[at + i] = (byte)(value >> (8 * i)); }
+			data.AddRange(new byte[] { (byte)'I', (byte)'I', 42, 0 });
+			int nextOffsetAt = data.Count;
+			U32(0);
+			foreach (var (width, height) in pages)
+			{
+				int pixelsAt = data.Count;
+				for (int i = 0; i < width * height; i++) data.Add((byte)(i % 251));
+				if (data.Count % 2 == 1) data.Add(0);
+				int resolutionAt = data.Count;
+				U32(200); U32(1);
+				Patch(nextOffsetAt, data.Count);
+				var entries = new (int tag, int type, long value)[]
+				{
+					(256, 4, width), (257, 4, height), (258, 3, 8), (259, 3, 1), (262, 3, 1), (273, 4, pixelsAt),
+					(277, 3, 1), (278, 4, height), (279, 4, width * height), (282, 5, resolutionAt), (283, 5, resolutionAt),
+					(296, 3, 2)
+				};
+				U16(entries.Length);
+				foreach (var (tag, type, value) in entries) { U16(tag); U16(type); U32(1); U32(value); }
+				nextOffsetAt = data.Count;
+				U32(0);
+			}
+			string path = NewPath(".tif");
+			File.WriteAllBytes(path, data.ToArray());
+			return path;
+		}
+
+		/// <summary>
+		/// A PDF with the given number of empty US Letter pages.
+		/// </summary>
+		internal static string Pdf(int pageCount)
+		{
+			var kids = new StringBuilder();
+			var pages = new StringBuilder();
+			for (int i = 0; i < pageCount; i++)
+			{
+				kids.Append($"{3 + i} 0 R ");
+				pages.Append($"{3 + i} 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]>>endobj\n");
+			}
+			string text = $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[{kids}]/Count {pageCount}>>endobj\n{pages}trailer<</Root 1 0 R>>\n%%EOF\n";
+			string path = NewPath(".pdf");
+			File.WriteAllText(path, text);
+			return path;
+		}
+	}
+}

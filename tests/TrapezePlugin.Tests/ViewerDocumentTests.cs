@@ -1,0 +1,115 @@
+namespace SelvaRen.Tests
+{
+	using System;
+	using System.IO;
+	using Xunit;
+
+	/// <summary>
+	/// Jobs 2, 3 and 4: documents in the viewer.
+	/// </summary>
+	public class ViewerDocumentTests
+	{
+		[Fact]
+		public void ATiffAndAPdfOpenWithTheirPagesTypesAndSizes()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30), (50, 60), (20, 10)), true, 2);
+				Assert.Equal(DocumentTypes.TIFF, plugin.TypeOfCurrentDocument);
+				Assert.Equal(3, plugin.PageCount);
+				Assert.Equal(2, plugin.CurrentPageNum);
+				Assert.Equal(50, plugin.PageWidth);
+				Assert.Equal(60, plugin.PageHeight);
+				Assert.Equal(200, plugin.XResolution.numerator / plugin.XResolution.denominator);
+
+				Assert.True(plugin.OpenOk(TestFiles.Pdf(2), true, 1));
+				Assert.Equal(DocumentTypes.PDF, plugin.TypeOfCurrentDocument);
+				Assert.Equal(2, plugin.PageCount);
+				Assert.Equal(8 * 150 + 150 / 2, plugin.PageWidth);
+			}
+		}
+
+		[Fact]
+		public void PagesAreMovedThroughByNumberAndByCommand()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30), (50, 60), (20, 10)), true, 1);
+				plugin.CurrentPageNum = 3;
+				Assert.Equal(20, plugin.PageWidth);
+				Assert.True(plugin.Execute(Command.GetCommand(39), false));
+				Assert.Equal(2, plugin.CurrentPageNum);
+				Assert.Throws<TrapezeException>(() => plugin.CurrentPageNum = 4);
+			}
+		}
+
+		[Fact]
+		public void ARemovedPageIsGoneFromTheSavedFile()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30), (50, 60), (20, 10)), false, 1);
+				plugin.RemovePages(2, 2);
+				Assert.True(plugin.DocumentChanged);
+				string saved = TestFiles.NewPath(".tif");
+				Assert.True(plugin.SaveAs(saved));
+				plugin.CloseDocument(false);
+				plugin.Open(saved, true, 1);
+				Assert.Equal(2, plugin.PageCount);
+				plugin.CurrentPageNum = 2;
+				Assert.Equal(20, plugin.PageWidth);
+			}
+		}
+
+		[Fact]
+		public void ACopyIsWrittenAsAnotherTypeButAMultiPageOneNotAsASinglePageType()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30), (50, 60)), true, 1);
+				string pdf = TestFiles.NewPath(".pdf");
+				Assert.True(plugin.WriteFile(pdf, DocumentTypes.PDF));
+				Assert.Throws<InvalidOperationException>(() => plugin.WriteFile(TestFiles.NewPath(".png"), DocumentTypes.PNG));
+				plugin.Open(pdf, true, 1);
+				Assert.Equal(2, plugin.PageCount);
+			}
+		}
+
+		[Fact]
+		public void ADocumentIsAppendedAndAPageComesOutAsADibAndGoesBackIn()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30)), false, 1);
+				plugin.AppendDocument(TestFiles.Tiff((50, 60), (20, 10)), false);
+				Assert.Equal(3, plugin.PageCount);
+				using (WinHandle dib = plugin.GetDib())
+				{
+					Assert.Equal(40, TiffDocument.GetDibWidth(dib));
+					Assert.Equal(30, TiffDocument.GetDibHeight(dib));
+					plugin.AppendDib(dib);
+				}
+				Assert.Equal(4, plugin.PageCount);
+				plugin.CurrentPageNum = 4;
+				Assert.Equal(new WinPoint(40, 30), plugin.GetDibSize());
+			}
+		}
+
+		[Fact]
+		public void OpeningNothingOrAMissingFileFails()
+		{
+			using (var host = new HostedPlugin())
+			{
+				Assert.Throws<ArgumentException>(() => host.Plugin.Open("", true, 1));
+				Assert.Throws<TrapezeException>(() => host.Plugin.Open(TestFiles.NewPath(".tif"), true, 1));
+				Assert.True(host.Plugin.CloseDocument(false));
+				Assert.Throws<TrapezeException>(() => host.Plugin.GetDib());
+			}
+		}
+	}
+}
