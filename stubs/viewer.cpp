@@ -5,6 +5,7 @@
 #include "viewer.h"
 #include "trapeze_codes.h"
 #include <cstdlib>
+#include <fstream>
 #include <mutex>
 #include <set>
 
@@ -76,6 +77,28 @@ struct AppendDocumentInfo { int16_t size; int16_t flags; const char *filePath; }
 struct AppendDibInfo { int16_t size; uint16_t flags; void *dib; void *ocrText; int32_t ocrTextSize; };
 
 const int16_t UnitCentimetre = 0, UnitInch = 1;
+
+const int16_t TypeTiff = 6, TypeRxf = 15;
+
+/* The engine's dialogs answer as a user who accepts them unchanged, or Cancel when TRAPEZE_STUB_DIALOGS=cancel. */
+bool DialogCancelled() {
+    const char *answer = getenv("TRAPEZE_STUB_DIALOGS");
+    return answer && !strcmp(answer, "cancel");
+}
+
+/* A folder that a setting names, or "" when the device or store is absent. */
+std::string Folder(const char *setting) {
+    const char *folder = getenv(setting);
+    return folder && *folder ? std::string(folder) : std::string();
+}
+
+std::string Extension(int16_t type) {
+    switch (type) {
+    case 9: return ".pdf";
+    case 5: return ".png";
+    default: return ".tif";
+    }
+}
 
 Page &CurrentPage(Viewer &viewer) { return viewer.document->pages[viewer.document->currentPage - 1]; }
 
@@ -161,6 +184,26 @@ int32_t SaveAs(Viewer &viewer, const char *path) {
     viewer.document->type = type < 0 ? viewer.document->saveType : type;
     viewer.document->changed = false;
     return TPZ_MESSAGE_SUCCEEDED;
+}
+
+/* Saves the document under its own path; a new one takes its title in the working folder once the Save As
+   dialog is accepted. */
+int32_t Save(Viewer &viewer) {
+    Document &document = *viewer.document;
+    if (document.readOnly) return 5; /* ERROR_ACCESS_DENIED */
+    if (document.path.empty()) {
+        if (DialogCancelled()) return TPZ_ERROR_CANCELLED;
+        return SaveAs(viewer, (viewer.title + Extension(document.saveType)).c_str());
+    }
+    return SaveAs(viewer, std::string(document.path).c_str());
+}
+
+/* Writes a copy of the document into a folder, under a name that is not yet taken there. */
+int32_t WriteInto(Viewer &viewer, const std::string &folder, const std::string &name) {
+    std::string base = folder + "/" + (name.empty() ? "document" : name), extension = Extension(viewer.document->saveType);
+    std::string path = base + extension;
+    for (int n = 2; std::ifstream(path); n++) path = base + " (" + std::to_string(n) + ")" + extension;
+    return Write(viewer, path.c_str(), viewer.document->saveType);
 }
 
 int32_t DeletePages(Viewer &viewer, int32_t first, int32_t last) {
@@ -258,8 +301,14 @@ int32_t ExecuteCommand(Viewer &viewer, int code) {
     case TPZ_COMMAND_ZOOM_IN: viewer.values[TPZ_PROP_CODE_ZoomFactor] = viewer.values[TPZ_PROP_CODE_ZoomFactor] * 5 / 4; break;
     case TPZ_COMMAND_SAVE:
         if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-        if (document->readOnly) return 5; /* ERROR_ACCESS_DENIED */
-        return SaveAs(viewer, std::string(document->path).c_str());
+        return Save(viewer);
+    case TPZ_COMMAND_SEND_DOCUMENT: {
+        /* E-mail is a folder stand-in: the outbox of TRAPEZE_STUB_OUTBOX; with none, sending is unavailable. */
+        std::string outbox = Folder("TRAPEZE_STUB_OUTBOX");
+        if (outbox.empty()) return TPZ_ERROR_COMMAND_DISABLED;
+        if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        return WriteInto(viewer, outbox, viewer.strings[TPZ_PROP_CODE_EmailFileName]);
+    }
     case TPZ_COMMAND_PREVIOUS_PAGE:
     case TPZ_COMMAND_NEXT_PAGE: {
         if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
@@ -316,9 +365,34 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
     case TPZ_MSG_OpenFile: return Open(viewer, (const FileOpenInfo *)lParam);
     case TPZ_MSG_CloseFile:
         if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        if ((int32_t)wParam != 0 && viewer.document->changed) {
+            /* "Save changes?" */
+            if (DialogCancelled()) return TPZ_ERROR_CANCELLED;
+            int32_t saved = Save(viewer);
+            if (saved != TPZ_MESSAGE_SUCCEEDED) return saved;
+        }
         viewer.document.reset();
         return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_ToggleRxfTiff:
+        if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        if (viewer.document->type != TypeTiff && viewer.document->type != TypeRxf) return 0x2000005; /* unsupported */
+        viewer.document->type = viewer.document->type == TypeTiff ? TypeRxf : TypeTiff;
+        viewer.document->saveType = viewer.document->type;
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_IsTrimConfigured:
+        *(int32_t *)lParam = !Folder("TRAPEZE_STUB_RECORDS").empty();
+        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_SaveAsTrim: {
+        /* The records store is a folder stand-in: TRAPEZE_STUB_RECORDS; a new record is a copy in it. */
+        std::string records = Folder("TRAPEZE_STUB_RECORDS");
+        if (records.empty()) return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
+        if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        if (DialogCancelled()) return TPZ_ERROR_CANCELLED;
+        int32_t result = WriteInto(viewer, records, "record");
+        return result == TPZ_MESSAGE_SUCCEEDED ? 0 : result;
+    }
     case TPZ_MSG_CreateTiff:
+        viewer.title = lParam ? (const char *)lParam : "";
         viewer.document.reset(new Document());
         viewer.document->type = viewer.document->saveType = 6; /* TIFF */
         viewer.document->pages.resize(1);

@@ -36,6 +36,7 @@ struct Viewer {
     bool messageBarDisabled = false;
     std::map<std::string, std::pair<int16_t, int16_t>> toolPopups; /* name -> location, adjustment */
     std::map<std::string, TPZ_Variant> preferences;
+    std::string title;                          /* of a created document */
     std::unique_ptr<Document> document;        /* null while no document is open */
 };
 

@@ -111,5 +111,73 @@ namespace SelvaRen.Tests
 				Assert.Throws<TrapezeException>(() => host.Plugin.GetDib());
 			}
 		}
+
+		[Fact]
+		public void ADocumentIsSentByEmailIntoTheOutboxAndSavedToTheRecordsStore()
+		{
+			string outbox = Path.GetDirectoryName(TestFiles.NewPath("")) + "/outbox-" + Guid.NewGuid().ToString("N");
+			string records = outbox.Replace("outbox-", "records-");
+			Directory.CreateDirectory(outbox);
+			Directory.CreateDirectory(records);
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30)), true, 1);
+				Assert.False(plugin.SendByEmail("Report"));
+				Assert.False(plugin.TrimIsConfigured);
+				Assert.Throws<TrapezeException>(() => plugin.SaveToTrimOk());
+				try
+				{
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_OUTBOX", outbox);
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_RECORDS", records);
+					Assert.True(plugin.SendByEmail("Report"));
+					Assert.True(File.Exists(Path.Combine(outbox, "Report.tif")));
+					Assert.True(plugin.TrimIsConfigured);
+					Assert.True(plugin.SaveToTrimOk());
+					Assert.Single(Directory.GetFiles(records));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_OUTBOX", null);
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_RECORDS", null);
+				}
+			}
+		}
+
+		[Fact]
+		public void ACancelledCloseKeepsTheChangedDocument()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30), (50, 60)), false, 1);
+				plugin.RemoveCurrentPage();
+				try
+				{
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_DIALOGS", "cancel");
+					Assert.False(plugin.CloseDocument(true));
+					Assert.Equal(1, plugin.PageCount);
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_DIALOGS", null);
+				}
+				Assert.True(plugin.CloseDocument(false));
+			}
+		}
+
+		[Fact]
+		public void OnlyATiffSwitchesToRxf()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.Open(TestFiles.Tiff((40, 30)), true, 1);
+				plugin.ToggleRapidRedactFileFlag();
+				Assert.Equal(DocumentTypes.RXF, plugin.DocumentSaveType);
+				plugin.Open(TestFiles.Pdf(1), true, 1);
+				Assert.Throws<TrapezeException>(() => plugin.ToggleRapidRedactFileFlag());
+			}
+		}
 	}
 }
