@@ -2,7 +2,7 @@
  * Stand-in for the native Trapeze engine: the licence, the viewer window and the messages that drive it
  * (properties, commands, preferences, the message bar). It is not the real engine and paints nothing.
  */
-#include "viewer.h"
+#include "notify.h"
 #include "trapeze_codes.h"
 #include <cstdlib>
 #include <fstream>
@@ -102,13 +102,29 @@ std::string Extension(int16_t type) {
 
 Page &CurrentPage(Viewer &viewer) { return viewer.document->pages[viewer.document->currentPage - 1]; }
 
+/* Moves to another page, telling the host first (it may cancel) and afterwards. */
+int32_t ChangePage(Viewer &viewer, int32_t page) {
+    Document &document = *viewer.document;
+    if (page < 1 || page > (int32_t)document.pages.size()) return TPZ_ERROR_INVALID_PARAMETER;
+    PageNumbersNotification notification = {{}, document.currentPage, page};
+    if (viewer.values[TPZ_PROP_CODE_ExtPageNotificationsEnabled] &&
+        Notify(viewer, viewer.window, &notification.header, TPN_PAGE_CHANGING, sizeof notification) == 1)
+        return TPZ_ERROR_CANCELLED;
+    document.currentPage = page;
+    notification = {{}, notification.oldPageNum, page};
+    Notify(viewer, viewer.window, &notification.header, TPN_PAGE_CHANGED, sizeof notification);
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+void NotifyPages(Viewer &viewer, int32_t code, int32_t first, int32_t count) {
+    PageRangeNotification notification = {{}, first, count};
+    Notify(viewer, viewer.window, &notification.header, code, sizeof notification);
+}
+
 int32_t SetDocumentProperty(Viewer &viewer, int code, int32_t value) {
     Document &document = *viewer.document;
     switch (code) {
-    case TPZ_PROP_CODE_CurrentPageNum:
-        if (value < 1 || value > (int32_t)document.pages.size()) return TPZ_ERROR_INVALID_PARAMETER;
-        document.currentPage = value;
-        return TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_PROP_CODE_CurrentPageNum: return ChangePage(viewer, value);
     case TPZ_PROP_CODE_DocumentSaveType: document.saveType = (int16_t)value; return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_PROP_CODE_DocumentChanged: document.changed = value != 0; return TPZ_MESSAGE_SUCCEEDED;
     default: return TPZ_ERROR_INVALID_PARAMETER;
@@ -163,8 +179,10 @@ int32_t Append(Viewer &viewer, const char *path) {
     Document appended;
     int error = ReadDocument(path, appended);
     if (error) return error;
+    int32_t first = (int32_t)viewer.document->pages.size() + 1;
     for (Page &page : appended.pages) viewer.document->pages.push_back(std::move(page));
     viewer.document->changed = true;
+    NotifyPages(viewer, TPN_PAGES_INSERTED, first, (int32_t)appended.pages.size());
     return TPZ_MESSAGE_SUCCEEDED;
 }
 
@@ -216,6 +234,7 @@ int32_t DeletePages(Viewer &viewer, int32_t first, int32_t last) {
     if (current > last) current -= last - first + 1;
     else if (current >= first) current = first <= (int32_t)pages.size() ? first : (int32_t)pages.size();
     viewer.document->changed = true;
+    NotifyPages(viewer, TPN_PAGES_DELETED, first, last - first + 1);
     return TPZ_MESSAGE_SUCCEEDED;
 }
 
@@ -230,6 +249,7 @@ int32_t AppendDib(Viewer &viewer, const AppendDibInfo *info) {
     if (!ok) return 0x2000005; /* unsupported image type */
     viewer.document->pages.push_back(std::move(page));
     viewer.document->changed = true;
+    NotifyPages(viewer, TPN_PAGES_INSERTED, (int32_t)viewer.document->pages.size(), 1);
     return TPZ_MESSAGE_SUCCEEDED;
 }
 
@@ -299,9 +319,14 @@ int32_t ExecuteCommand(Viewer &viewer, int code) {
     switch (code) {
     case TPZ_COMMAND_ZOOM_OUT: viewer.values[TPZ_PROP_CODE_ZoomFactor] = viewer.values[TPZ_PROP_CODE_ZoomFactor] * 4 / 5; break;
     case TPZ_COMMAND_ZOOM_IN: viewer.values[TPZ_PROP_CODE_ZoomFactor] = viewer.values[TPZ_PROP_CODE_ZoomFactor] * 5 / 4; break;
-    case TPZ_COMMAND_SAVE:
+    case TPZ_COMMAND_SAVE: {
         if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-        return Save(viewer);
+        int32_t result = Save(viewer);
+        SaveCompletedNotification notification = {{}, result == TPZ_MESSAGE_SUCCEEDED};
+        Notify(viewer, viewer.window, &notification.header, TPN_SAVE_COMPLETED, sizeof notification);
+        /* The command ran; whether the file was saved is told by the notification. */
+        return result == TPZ_ERROR_CANCELLED ? result : TPZ_MESSAGE_SUCCEEDED;
+    }
     case TPZ_COMMAND_SEND_DOCUMENT: {
         /* E-mail is a folder stand-in: the outbox of TRAPEZE_STUB_OUTBOX; with none, sending is unavailable. */
         std::string outbox = Folder("TRAPEZE_STUB_OUTBOX");
@@ -312,10 +337,7 @@ int32_t ExecuteCommand(Viewer &viewer, int code) {
     case TPZ_COMMAND_PREVIOUS_PAGE:
     case TPZ_COMMAND_NEXT_PAGE: {
         if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-        int32_t page = document->currentPage + (code == TPZ_COMMAND_NEXT_PAGE ? 1 : -1);
-        if (page < 1 || page > (int32_t)document->pages.size()) return TPZ_ERROR_INVALID_PARAMETER;
-        document->currentPage = page;
-        break;
+        return ChangePage(viewer, document->currentPage + (code == TPZ_COMMAND_NEXT_PAGE ? 1 : -1));
     }
     case TPZ_COMMAND_ROTATE_PAGE_LEFT:
     case TPZ_COMMAND_ROTATE_PAGE_INVERT:
@@ -372,6 +394,10 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
             if (saved != TPZ_MESSAGE_SUCCEEDED) return saved;
         }
         viewer.document.reset();
+        {
+            NotificationHeader closed = {};
+            Notify(viewer, viewer.window, &closed, TPN_DOCUMENT_CLOSED, sizeof closed);
+        }
         return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_ToggleRxfTiff:
         if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
@@ -470,6 +496,7 @@ TPZ_EXPORT void *CreateTrapezeWindow(uint32_t, int32_t, int32_t, int32_t, int32_
     if (!parent) return Fail(1400, (void *)nullptr); /* ERROR_INVALID_WINDOW_HANDLE */
     void *window = malloc(1);
     Viewer *viewer = new Viewer();
+    viewer->window = window;
     viewer->parent = parent;
     viewer->values[TPZ_PROP_CODE_ZoomFactor] = 10000;
     viewers[window] = viewer;

@@ -22,6 +22,7 @@ struct TPZ_Variant {
 };
 
 struct Viewer {
+    void *window = nullptr;
     void *parent = nullptr;
     std::map<int, int32_t> values;              /* bool, int and colour properties */
     std::map<int, std::string> strings;

@@ -1,0 +1,60 @@
+/*
+ * Stand-in for the native Trapeze engine: sends the viewer's notifications (WM_NOTIFY) to its parent window.
+ * There is no user32 here, so they go through Mono's own message dispatch (XplatUI.SendMessage), found with the
+ * Mono embedding API in the running process. Part of the plain stand-in in stubs/.
+ */
+#include "notify.h"
+#include "trapeze_codes.h"
+#include <dlfcn.h>
+#include <mutex>
+
+namespace {
+
+typedef void *(*ImageLoaded)(const char *);
+typedef void *(*ClassFromName)(void *, const char *, const char *);
+typedef void *(*MethodFromName)(void *, const char *, int);
+typedef void *(*RuntimeInvoke)(void *, void *, void **, void **);
+
+const int32_t WmNotify = 0x4E;
+
+/* XplatUI.SendMessage(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam), or null outside Mono. */
+void *SendMessageMethod(RuntimeInvoke &invoke) {
+    static std::once_flag once;
+    static void *method = nullptr;
+    static RuntimeInvoke runtimeInvoke = nullptr;
+    std::call_once(once, [] {
+        auto imageLoaded = (ImageLoaded)dlsym(RTLD_DEFAULT, "mono_image_loaded");
+        auto classFromName = (ClassFromName)dlsym(RTLD_DEFAULT, "mono_class_from_name");
+        auto methodFromName = (MethodFromName)dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+        runtimeInvoke = (RuntimeInvoke)dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+        if (!imageLoaded || !classFromName || !methodFromName || !runtimeInvoke) return;
+        void *image = imageLoaded("System.Windows.Forms");
+        void *xplatUI = image ? classFromName(image, "System.Windows.Forms", "XplatUI") : nullptr;
+        method = xplatUI ? methodFromName(xplatUI, "SendMessage", 4) : nullptr;
+    });
+    invoke = runtimeInvoke;
+    return method;
+}
+
+} // namespace
+
+intptr_t SendToWindow(void *window, int32_t message, intptr_t wParam, intptr_t lParam) {
+    RuntimeInvoke invoke;
+    void *method = SendMessageMethod(invoke);
+    if (!method) return 0;
+    void *args[] = {&window, &message, &wParam, &lParam};
+    void *result = invoke(method, nullptr, args, nullptr);
+    /* A boxed IntPtr: the value follows the object header (vtable and sync pointers). */
+    return result ? *(intptr_t *)((char *)result + 2 * sizeof(void *)) : 0;
+}
+
+intptr_t Notify(Viewer &viewer, void *window, NotificationHeader *notification, int32_t code, size_t) {
+    if (!viewer.values[TPZ_PROP_CODE_NotificationsEnabled]) return 0;
+    notification->hwndFrom = window;
+    notification->idFrom = 0;
+    notification->code = code;
+    int saved = errno;
+    intptr_t result = SendToWindow(viewer.parent, WmNotify, 0, (intptr_t)notification);
+    errno = saved;
+    return result;
+}

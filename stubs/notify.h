@@ -1,0 +1,16 @@
+/*
+ * Stand-in for the native Trapeze engine: the notifications a viewer sends to its parent window, with the
+ * layouts of SelvaRen.Notifications (an NMHDR header, then the fields of each notification).
+ */
+#pragma once
+#include "viewer.h"
+
+struct NotificationHeader { void *hwndFrom; uintptr_t idFrom; int32_t code; };
+struct PageNumbersNotification { NotificationHeader header; int32_t oldPageNum, newPageNum; };
+struct PageRangeNotification { NotificationHeader header; int32_t firstPageNum, pageCount; };
+struct SaveCompletedNotification { NotificationHeader header; BOOL32 succeeded; };
+
+/* Sends a message to a Mono window through Mono's dispatch; 0 outside Mono. */
+intptr_t SendToWindow(void *window, int32_t message, intptr_t wParam, intptr_t lParam);
+/* Sends a notification from the viewer's window to its parent while notifications are on; the reply, or 0. */
+intptr_t Notify(Viewer &viewer, void *window, NotificationHeader *notification, int32_t code, size_t size);

@@ -1,0 +1,70 @@
+namespace SelvaRen.Tests
+{
+	using System;
+	using Xunit;
+
+	/// <summary>
+	/// Job 14: the viewer's notifications reach the host as events, and the host's reply acts on the viewer.
+	/// </summary>
+	public class NotificationTests
+	{
+		private static HostedPlugin HostWithNotifications(string document)
+		{
+			var host = new HostedPlugin();
+			host.Plugin.NotificationsEnabled = true;
+			host.Plugin.ExtPageNotificationsEnabled = true;
+			host.Plugin.Open(document, false, 1);
+			return host;
+		}
+
+		[Fact]
+		public void APageChangeIsToldBeforeAndAfterAndTheHostMayCancelIt()
+		{
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30), (50, 60), (20, 10))))
+			{
+				TrapezePlugin plugin = host.Plugin;
+				int pageDuringChange = 0, changedFrom = 0, changedTo = 0;
+				bool cancel = false;
+				plugin.PageChangingEvent += (sender, e) => { pageDuringChange = plugin.CurrentPageNum; e.Cancel = cancel; };
+				plugin.PageChangedEvent += (sender, e) => { changedFrom = e.oldPageNum; changedTo = e.newPageNum; };
+
+				plugin.CurrentPageNum = 3;
+				Assert.Equal(-1, pageDuringChange);
+				Assert.Equal((1, 3), (changedFrom, changedTo));
+				Assert.Equal(3, plugin.CurrentPageNum);
+
+				cancel = true;
+				Assert.False(plugin.Execute(Command.GetCommand(39), false));
+				Assert.Equal(-1, plugin.CurrentPageNum);
+				Assert.Equal((1, 3), (changedFrom, changedTo));
+			}
+		}
+
+		[Fact]
+		public void AFailedSaveMakesSaveReturnFalse()
+		{
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30))))
+			{
+				Assert.True(host.Plugin.Save());
+				host.Plugin.Open(TestFiles.Tiff((40, 30)), true, 1);
+				Assert.False(host.Plugin.Save());
+			}
+		}
+
+		[Fact]
+		public void DeletedPagesAndAClosedDocumentAreTold()
+		{
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30), (50, 60), (20, 10))))
+			{
+				int first = 0, count = 0;
+				bool closed = false;
+				host.Plugin.PagesDeletedEvent += (sender, e) => { first = e.FirstPageNum; count = e.PageCount; };
+				host.Plugin.DocumentClosedEvent += (sender, e) => closed = true;
+				host.Plugin.RemovePages(2, 3);
+				Assert.Equal((2, 2), (first, count));
+				Assert.True(host.Plugin.CloseDocument(false));
+				Assert.True(closed);
+			}
+		}
+	}
+}
