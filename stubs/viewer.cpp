@@ -348,7 +348,25 @@ int32_t ExecuteCommand(Viewer &viewer, int code) {
         document->changed = true;
         break;
     }
-    default: break;
+    case TPZ_COMMAND_DELETE_PAGES:
+        /* The page range dialog, accepted unchanged, names the current page. */
+        if (DialogCancelled()) return TPZ_ERROR_CANCELLED;
+        /* fall through */
+    case TPZ_COMMAND_DELETE_PAGE:
+        if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        return DeletePages(viewer, document->currentPage, document->currentPage);
+    default: {
+        static const std::map<int, int> panes = {{TPZ_COMMAND_VIEW_TOOLBAR, TPZ_PROP_CODE_ToolbarVisible},
+            {TPZ_COMMAND_VIEW_THUMBNAILS, TPZ_PROP_CODE_ThumbnailPaneVisible}, {TPZ_COMMAND_VIEW_STATUS_BAR, TPZ_PROP_CODE_StatusBarVisible}};
+        /* The annotation tool commands and the tools (ImageTool) they choose. */
+        static const std::map<int, int> tools = {{44, 3}, {82, 26}, {89, 7}, {90, 8}, {91, 9}, {92, 10}, {93, 11},
+            {97, 15}, {99, 25}, {100, 17}, {101, 18}};
+        auto pane = panes.find(code);
+        if (pane != panes.end()) viewer.values[pane->second] = !viewer.values[pane->second];
+        auto tool = tools.find(code);
+        if (tool != tools.end()) viewer.values[TPZ_PROP_CODE_CurrentTool] = tool->second;
+        break;
+    }
     }
     return TPZ_MESSAGE_SUCCEEDED;
 }

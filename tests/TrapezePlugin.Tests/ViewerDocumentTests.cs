@@ -42,6 +42,12 @@ namespace SelvaRen.Tests
 				Assert.True(plugin.Execute(Command.GetCommand(39), false));
 				Assert.Equal(2, plugin.CurrentPageNum);
 				Assert.Throws<TrapezeException>(() => plugin.CurrentPageNum = 4);
+				Assert.True(plugin.Execute(Command.DeletePage, false));
+				Assert.Equal(2, plugin.PageCount);
+				Assert.True(plugin.Execute(Command.ShowToolbar, false));
+				Assert.True(plugin.ToolbarVisible);
+				Assert.True(plugin.Execute(Command.GetCommand(82), false));
+				Assert.Equal(TrapezePlugin.ImageTool.RectangleRedaction, plugin.CurrentTool);
 			}
 		}
 
