@@ -8,6 +8,9 @@
 struct NotificationHeader { void *hwndFrom; uintptr_t idFrom; int32_t code; };
 struct PageNumbersNotification { NotificationHeader header; int32_t oldPageNum, newPageNum; };
 struct PageRangeNotification { NotificationHeader header; int32_t firstPageNum, pageCount; };
+struct CommandNotification { NotificationHeader header; int32_t commandCode; };
+struct CommandCompleteNotification { NotificationHeader header; int32_t commandCode; BOOL32 succeeded; };
+struct StatusTextNotification { NotificationHeader header; int32_t code; int32_t commandCode; char *text; int32_t textSize; };
 struct SaveCompletedNotification { NotificationHeader header; BOOL32 succeeded; };
 
 /* Sends a message to a Mono window through Mono's dispatch; 0 outside Mono. */

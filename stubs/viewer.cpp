@@ -311,10 +311,31 @@ CommandState *Command(Viewer &viewer, int code) {
     return &viewer.commands[code];
 }
 
+/* The commands that a plug-in viewer leaves to its host: the about box, help topics, the toolbar menu and the
+   custom commands. */
+bool IsHostCommand(int code) {
+    return code == TPZ_COMMAND_ABOUT_BOX || code == TPZ_COMMAND_HELP_TOPICS || code == TPZ_COMMAND_TOOLBAR_MENU ||
+           (code >= 132 && code <= 135) || (code >= 163 && code <= 166);
+}
+
+int32_t RunCommand(Viewer &viewer, int code);
+
 int32_t ExecuteCommand(Viewer &viewer, int code) {
     CommandState *command = Command(viewer, code);
     if (!command) return TPZ_ERROR_INVALID_PARAMETER;
     if (command->removed || !command->enabled) return TPZ_ERROR_COMMAND_DISABLED;
+    if (command->notifyOnly || IsHostCommand(code)) {
+        CommandNotification notification = {{}, code};
+        Notify(viewer, viewer.window, &notification.header, TPN_COMMAND, sizeof notification);
+        return TPZ_MESSAGE_SUCCEEDED;
+    }
+    int32_t result = RunCommand(viewer, code);
+    CommandCompleteNotification complete = {{}, code, result == TPZ_MESSAGE_SUCCEEDED};
+    Notify(viewer, viewer.window, &complete.header, TPN_COMMAND_COMPLETE, sizeof complete);
+    return result;
+}
+
+int32_t RunCommand(Viewer &viewer, int code) {
     Document *document = viewer.document.get();
     switch (code) {
     case TPZ_COMMAND_ZOOM_OUT: viewer.values[TPZ_PROP_CODE_ZoomFactor] = viewer.values[TPZ_PROP_CODE_ZoomFactor] * 4 / 5; break;
@@ -402,7 +423,12 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         if (!(command = Command(viewer, (int32_t)wParam))) return TPZ_ERROR_INVALID_PARAMETER;
         command->checked = (int32_t)lParam != 0;
         return TPZ_MESSAGE_SUCCEEDED;
-    case TPZ_MSG_OpenFile: return Open(viewer, (const FileOpenInfo *)lParam);
+    case TPZ_MSG_OpenFile: {
+        int32_t result = Open(viewer, (const FileOpenInfo *)lParam);
+        NotificationHeader opened = {};
+        if (result == TPZ_MESSAGE_SUCCEEDED) Notify(viewer, viewer.window, &opened, TPN_DOCUMENT_OPENED, sizeof opened);
+        return result;
+    }
     case TPZ_MSG_CloseFile:
         if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
         if ((int32_t)wParam != 0 && viewer.document->changed) {
@@ -458,11 +484,17 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
         *(int32_t *)lParam = 0; /* no redactions until the viewer holds annotations */
         return TPZ_MESSAGE_SUCCEEDED;
-    case TPZ_MSG_SetMessageBarText:
+    case TPZ_MSG_SetMessageBarText: {
         viewer.messageBarDisabled = ((int32_t)wParam & 1) != 0;
         viewer.messageBarShown = lParam != 0 && !viewer.messageBarDisabled;
-        viewer.messageBarText = lParam ? (const char *)lParam : "";
+        /* The host is told of the new status text and may replace it in the buffer. */
+        char text[256] = {0};
+        strncpy(text, lParam ? (const char *)lParam : "", sizeof text - 1);
+        StatusTextNotification notification = {{}, 0, 0, text, (int32_t)sizeof text};
+        if (viewer.messageBarShown) Notify(viewer, viewer.window, &notification.header, TPN_STATUS_TEXT_ANSI, sizeof notification);
+        viewer.messageBarText = text;
         return TPZ_MESSAGE_SUCCEEDED;
+    }
     case TPZ_MSG_SetToolPopupLocation: {
         const ToolPopupLocation *location = (const ToolPopupLocation *)lParam;
         if (!location || !location->name) return TPZ_ERROR_INVALID_PARAMETER;

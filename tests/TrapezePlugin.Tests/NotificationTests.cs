@@ -66,5 +66,36 @@ namespace SelvaRen.Tests
 				Assert.True(closed);
 			}
 		}
+
+		[Fact]
+		public void HostCommandsAndFinishedCommandsAreTold()
+		{
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30), (50, 60))))
+			{
+				TrapezePlugin plugin = host.Plugin;
+				int customCommands = 0;
+				plugin.CustomCommand1Event += (sender, e) => customCommands++;
+				Assert.True(plugin.Execute(Command.CustomCommand1, false));
+				Assert.Equal(1, customCommands);
+
+				Assert.True(plugin.Execute(Command.GetCommand(40), false));
+				Assert.Equal(40, plugin.LastCommandResult.CommandCode);
+				Assert.True(plugin.LastCommandResult.CommandSucceeded);
+				Assert.Throws<TrapezeException>(() => plugin.Execute(Command.GetCommand(40), false));
+				Assert.False(plugin.LastCommandResult.CommandSucceeded);
+			}
+		}
+
+		[Fact]
+		public void TheStatusTextIsToldAndTheHandlerMayReplaceIt()
+		{
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30))))
+			{
+				string told = null;
+				host.Plugin.StatusTextChangingEvent += (sender, e) => { told = e.Text; e.Text = "Replaced"; };
+				host.Plugin.ShowMessageBar("Scanning");
+				Assert.Equal("Scanning", told);
+			}
+		}
 	}
 }
