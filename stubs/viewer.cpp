@@ -264,7 +264,12 @@ int32_t SetProperty(Viewer &viewer, int code, uintptr_t lParam) {
     case TPZ_KIND_COLOUR: viewer.values[code] = (int32_t)lParam; break;
     case TPZ_KIND_STRING: viewer.strings[code] = lParam ? (const char *)lParam : ""; break;
     case TPZ_KIND_GROUPS: viewer.groups[code] = TakeGroups((const SetAnnotationGroupsInfo *)lParam); break;
-    case TPZ_KIND_RECT: viewer.rects[code] = *(const TPZ_WinRect *)lParam; break;
+    case TPZ_KIND_RECT: {
+        viewer.rects[code] = *(const TPZ_WinRect *)lParam;
+        NotificationHeader changed = {};
+        if (code == TPZ_PROP_CODE_SelectedRectangle) Notify(viewer, viewer.window, &changed, TPN_IMAGE_SELECTION_CHANGED, sizeof changed);
+        break;
+    }
     case TPZ_KIND_ECACTION: {
         const ExemptionCodeActionInfo *info = (const ExemptionCodeActionInfo *)lParam;
         viewer.exemptionCodeAction = info->action;
@@ -367,6 +372,20 @@ int32_t RunCommand(Viewer &viewer, int code) {
         int16_t &rotation = CurrentPage(viewer).rotation;
         rotation = (int16_t)((rotation + (code == TPZ_COMMAND_ROTATE_PAGE_LEFT ? 270 : code == TPZ_COMMAND_ROTATE_PAGE_RIGHT ? 90 : 180)) % 360);
         document->changed = true;
+        break;
+    }
+    case TPZ_COMMAND_MOVE_PAGES: {
+        /* The move dialog, accepted unchanged, moves the current page to the end. */
+        if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+        if (DialogCancelled()) return TPZ_ERROR_CANCELLED;
+        std::vector<Page> &pages = document->pages;
+        Page moved = std::move(pages[document->currentPage - 1]);
+        pages.erase(pages.begin() + (document->currentPage - 1));
+        pages.push_back(std::move(moved));
+        document->currentPage = (int32_t)pages.size();
+        document->changed = true;
+        PagesMovedNotification notification = {{}, 1};
+        Notify(viewer, viewer.window, &notification.header, TPN_PAGES_MOVED, sizeof notification);
         break;
     }
     case TPZ_COMMAND_DELETE_PAGES:

@@ -52,7 +52,7 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
-		public void DeletedPagesAndAClosedDocumentAreTold()
+		public void PageEditsSelectionAndAClosedDocumentAreTold()
 		{
 			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30), (50, 60), (20, 10))))
 			{
@@ -62,6 +62,14 @@ namespace SelvaRen.Tests
 				host.Plugin.DocumentClosedEvent += (sender, e) => closed = true;
 				host.Plugin.RemovePages(2, 3);
 				Assert.Equal((2, 2), (first, count));
+				int moved = 0;
+				host.Plugin.PagesMovedEvent += (sender, e) => moved = e.PageCount;
+				Assert.True(host.Plugin.Execute(Command.ThumbMovePages, false));
+				Assert.Equal(1, moved);
+				bool selectionChanged = false;
+				host.Plugin.ImageSelectionChangedEvent += (sender, e) => selectionChanged = true;
+				host.Plugin.SelectedRectangle = new WinRect(0, 0, 5, 5);
+				Assert.True(selectionChanged);
 				Assert.True(host.Plugin.CloseDocument(false));
 				Assert.True(closed);
 			}
