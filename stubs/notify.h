@@ -12,6 +12,9 @@ struct CommandNotification { NotificationHeader header; int32_t commandCode; };
 struct CommandCompleteNotification { NotificationHeader header; int32_t commandCode; BOOL32 succeeded; };
 struct StatusTextNotification { NotificationHeader header; int32_t code; int32_t commandCode; char *text; int32_t textSize; };
 struct PagesMovedNotification { NotificationHeader header; int32_t pageCount; };
+struct NonFileDocRetrievedNotification {
+    NotificationHeader header; const char *docOrigin; const char *filePath; BOOL32 isTempFile, cancel, deleteTempFile;
+};
 struct SaveCompletedNotification { NotificationHeader header; BOOL32 succeeded; };
 
 /* Sends a message to a Mono window through Mono's dispatch; 0 outside Mono. */

@@ -7,6 +7,7 @@
 #include <cstdlib>
 #include <fstream>
 #include <mutex>
+#include <unistd.h>
 #include <set>
 
 namespace {
@@ -162,10 +163,36 @@ int32_t GetDocumentProperty(Viewer &viewer, int code, uintptr_t lParam) {
     return TPZ_MESSAGE_SUCCEEDED;
 }
 
+/* Retrieves a document id that is not a file from the records store into a temporary file, telling the host,
+   which may cancel the opening; "" when there is no such record. */
+std::string Retrieve(Viewer &viewer, const std::string &id, bool &cancelled, bool &deleteTempFile) {
+    std::string records = Folder("TRAPEZE_STUB_RECORDS");
+    if (records.empty() || id.find('/') != std::string::npos) return "";
+    std::ifstream record(records + "/" + id, std::ios::binary);
+    if (!record) return "";
+    char path[] = "/tmp/trapeze-record-XXXXXX";
+    int file = mkstemp(path);
+    if (file < 0) return "";
+    close(file);
+    std::ofstream(path, std::ios::binary) << record.rdbuf();
+    NonFileDocRetrievedNotification notification = {{}, id.c_str(), path, 1, 0, 1};
+    Notify(viewer, viewer.window, &notification.header, TPN_NON_FILE_DOC_RETRIEVED, sizeof notification);
+    cancelled = notification.cancel != 0;
+    deleteTempFile = notification.deleteTempFile != 0;
+    return path;
+}
+
 int32_t Open(Viewer &viewer, const FileOpenInfo *info) {
     if (!info || !info->filePath || !*info->filePath) return TPZ_ERROR_INVALID_PARAMETER;
     std::unique_ptr<Document> document(new Document());
-    int error = ReadDocument(info->filePath, *document);
+    std::string path = info->filePath;
+    bool cancelled = false, deleteTempFile = false;
+    if (!std::ifstream(path)) {
+        std::string retrieved = Retrieve(viewer, path, cancelled, deleteTempFile);
+        if (!retrieved.empty()) path = retrieved;
+    }
+    int error = cancelled ? TPZ_ERROR_CANCELLED : ReadDocument(path, *document);
+    if (cancelled && deleteTempFile) remove(path.c_str());
     if (error) return error;
     document->readOnly = info->readOnly != 0;
     if (info->pageNum >= 1 && info->pageNum <= document->pages.size()) document->currentPage = (int32_t)info->pageNum;

@@ -1,6 +1,7 @@
 namespace SelvaRen.Tests
 {
 	using System;
+	using System.IO;
 	using Xunit;
 
 	/// <summary>
@@ -103,6 +104,36 @@ namespace SelvaRen.Tests
 				host.Plugin.StatusTextChangingEvent += (sender, e) => { told = e.Text; e.Text = "Replaced"; };
 				host.Plugin.ShowMessageBar("Scanning");
 				Assert.Equal("Scanning", told);
+			}
+		}
+
+		[Fact]
+		public void ADocumentIdIsRetrievedFromTheRecordsStoreAndTheHostMayCancelOpeningIt()
+		{
+			string records = Path.GetDirectoryName(TestFiles.NewPath("")) + "/records-" + Guid.NewGuid().ToString("N");
+			Directory.CreateDirectory(records);
+			File.Copy(TestFiles.Tiff((40, 30), (50, 60)), Path.Combine(records, "4711"));
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30))))
+			{
+				NonFileDocRetrievedEventArgs retrieved = null;
+				bool cancel = false;
+				host.Plugin.NonFileDocRetrievedEvent += (sender, e) => { retrieved = e; if (cancel) e.CancelOpen(true); };
+				try
+				{
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_RECORDS", records);
+					Assert.True(host.Plugin.OpenOk("4711", true, 1));
+					Assert.Equal("4711", retrieved.DocOrigin);
+					Assert.True(retrieved.IsTempFile);
+					Assert.Equal(2, host.Plugin.PageCount);
+
+					cancel = true;
+					Assert.False(host.Plugin.OpenOk("4711", true, 1));
+					Assert.False(File.Exists(retrieved.FilePath));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("TRAPEZE_STUB_RECORDS", null);
+				}
 			}
 		}
 	}
