@@ -15,6 +15,7 @@ struct PagesMovedNotification { NotificationHeader header; int32_t pageCount; };
 struct NonFileDocRetrievedNotification {
     NotificationHeader header; const char *docOrigin; const char *filePath; BOOL32 isTempFile, cancel, deleteTempFile;
 };
+struct ProgressNotification { NotificationHeader header; int16_t percentComplete; BOOL32 cancel; };
 struct SaveCompletedNotification { NotificationHeader header; BOOL32 succeeded; };
 
 /* Sends a message to a Mono window through Mono's dispatch; 0 outside Mono. */

@@ -206,6 +206,15 @@ int32_t Append(Viewer &viewer, const char *path) {
     Document appended;
     int error = ReadDocument(path, appended);
     if (error) return error;
+    /* Appending is a long operation: its progress is told page by page while progress notifications are on,
+       and the host may cancel it. */
+    if (viewer.values[TPZ_PROP_CODE_ProgressNotifications]) {
+        for (size_t i = 1; i <= appended.pages.size(); i++) {
+            ProgressNotification progress = {{}, (int16_t)(100 * i / appended.pages.size()), 0};
+            if (Notify(viewer, viewer.window, &progress.header, TPN_PROGRESS, sizeof progress) == 1 || progress.cancel)
+                return TPZ_ERROR_CANCELLED;
+        }
+    }
     int32_t first = (int32_t)viewer.document->pages.size() + 1;
     for (Page &page : appended.pages) viewer.document->pages.push_back(std::move(page));
     viewer.document->changed = true;

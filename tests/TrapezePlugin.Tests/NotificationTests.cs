@@ -136,5 +136,24 @@ namespace SelvaRen.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void ProgressIsToldAndTheHostMayCancelTheOperation()
+		{
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30))))
+			{
+				host.Plugin.ProgressNotifications = true;
+				var told = new System.Collections.Generic.List<int>();
+				bool cancel = false;
+				host.Plugin.ProgressEvent += (sender, e) => { told.Add(e.PercentComplete); if (cancel) e.CancelOperation(); };
+				host.Plugin.AppendDocument(TestFiles.Tiff((50, 60), (20, 10)), false);
+				Assert.Equal(new[] { 50, 100 }, told);
+				Assert.Equal(3, host.Plugin.PageCount);
+
+				cancel = true;
+				Assert.Throws<TrapezeException>(() => host.Plugin.AppendDocument(TestFiles.Tiff((50, 60)), false));
+				Assert.Equal(3, host.Plugin.PageCount);
+			}
+		}
 	}
 }
