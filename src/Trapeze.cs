@@ -27,9 +27,6 @@ namespace SelvaRen
 		[DllImport("Trapeze.dll", SetLastError = true)]
 		private static extern bool SetTrapezeLicense(string customer, string location, string key);
 
-		[DllImport("kernel32.dll", SetLastError = true)]
-		private static extern void SetLastError(int errorCode);
-
 		[DllImport("Trapeze.dll", SetLastError = true)]
 		private static extern bool FindTrapezeBarcodes(IntPtr pDibData, IntPtr pDib, ref BarcodeFindInfo info);
 
@@ -175,12 +172,12 @@ namespace SelvaRen
 		/// </summary>
 		internal static int GetLastTrapezeErrorCode()
 		{
-			return Marshal.GetLastWin32Error();
+			return TrapezeException.LastTrapezeErrorCode;
 		}
 
 		internal static void SetLastTrapezeError(int errorCode)
 		{
-			SetLastError(errorCode);
+			TrapezeException.LastTrapezeErrorCode = errorCode;
 		}
 
 		#endregion

@@ -149,11 +149,6 @@ bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Pag
     return ok;
 }
 
-std::string Lower(std::string text) {
-    for (char &c : text) c = (char)tolower((unsigned char)c);
-    return text;
-}
-
 } // namespace
 
 int16_t DocumentTypeOfFile(const std::string &path) {

@@ -48,9 +48,9 @@ intptr_t SendToWindow(void *window, int32_t message, intptr_t wParam, intptr_t l
     return result ? *(intptr_t *)((char *)result + 2 * sizeof(void *)) : 0;
 }
 
-intptr_t Notify(Viewer &viewer, void *window, NotificationHeader *notification, int32_t code, size_t) {
+intptr_t Notify(Viewer &viewer, NotificationHeader *notification, int32_t code) {
     if (!viewer.values[TPZ_PROP_CODE_NotificationsEnabled]) return 0;
-    notification->hwndFrom = window;
+    notification->hwndFrom = viewer.window;
     notification->idFrom = 0;
     notification->code = code;
     int saved = errno;

@@ -18,6 +18,12 @@ typedef int32_t BOOL32;
 template <typename T> inline T Fail(int error, T result) { errno = error; return result; }
 template <typename T> inline T Succeed(T result) { errno = 0; return result; }
 
+/* The text in lower case (ASCII), for the case-insensitive names of Windows. */
+inline std::string Lower(std::string text) {
+    for (char &c : text) c = (char)((c >= 'A' && c <= 'Z') ? c - 'A' + 'a' : c);
+    return text;
+}
+
 /* The Win32 RECT and POINT layouts. */
 struct TPZ_WinRect { int32_t left, top, right, bottom; };
 struct TPZ_WinPoint { int32_t x, y; };

@@ -109,17 +109,17 @@ int32_t ChangePage(Viewer &viewer, int32_t page) {
     if (page < 1 || page > (int32_t)document.pages.size()) return TPZ_ERROR_INVALID_PARAMETER;
     PageNumbersNotification notification = {{}, document.currentPage, page};
     if (viewer.values[TPZ_PROP_CODE_ExtPageNotificationsEnabled] &&
-        Notify(viewer, viewer.window, &notification.header, TPN_PAGE_CHANGING, sizeof notification) == 1)
+        Notify(viewer, &notification.header, TPN_PAGE_CHANGING) == 1)
         return TPZ_ERROR_CANCELLED;
     document.currentPage = page;
     notification = {{}, notification.oldPageNum, page};
-    Notify(viewer, viewer.window, &notification.header, TPN_PAGE_CHANGED, sizeof notification);
+    Notify(viewer, &notification.header, TPN_PAGE_CHANGED);
     return TPZ_MESSAGE_SUCCEEDED;
 }
 
 void NotifyPages(Viewer &viewer, int32_t code, int32_t first, int32_t count) {
     PageRangeNotification notification = {{}, first, count};
-    Notify(viewer, viewer.window, &notification.header, code, sizeof notification);
+    Notify(viewer, &notification.header, code);
 }
 
 int32_t SetDocumentProperty(Viewer &viewer, int code, int32_t value) {
@@ -176,7 +176,7 @@ std::string Retrieve(Viewer &viewer, const std::string &id, bool &cancelled, boo
     close(file);
     std::ofstream(path, std::ios::binary) << record.rdbuf();
     NonFileDocRetrievedNotification notification = {{}, id.c_str(), path, 1, 0, 1};
-    Notify(viewer, viewer.window, &notification.header, TPN_NON_FILE_DOC_RETRIEVED, sizeof notification);
+    Notify(viewer, &notification.header, TPN_NON_FILE_DOC_RETRIEVED);
     cancelled = notification.cancel != 0;
     deleteTempFile = notification.deleteTempFile != 0;
     return path;
@@ -211,7 +211,7 @@ int32_t Append(Viewer &viewer, const char *path) {
     if (viewer.values[TPZ_PROP_CODE_ProgressNotifications]) {
         for (size_t i = 1; i <= appended.pages.size(); i++) {
             ProgressNotification progress = {{}, (int16_t)(100 * i / appended.pages.size()), 0};
-            if (Notify(viewer, viewer.window, &progress.header, TPN_PROGRESS, sizeof progress) == 1 || progress.cancel)
+            if (Notify(viewer, &progress.header, TPN_PROGRESS) == 1 || progress.cancel)
                 return TPZ_ERROR_CANCELLED;
         }
     }
@@ -303,7 +303,7 @@ int32_t SetProperty(Viewer &viewer, int code, uintptr_t lParam) {
     case TPZ_KIND_RECT: {
         viewer.rects[code] = *(const TPZ_WinRect *)lParam;
         NotificationHeader changed = {};
-        if (code == TPZ_PROP_CODE_SelectedRectangle) Notify(viewer, viewer.window, &changed, TPN_IMAGE_SELECTION_CHANGED, sizeof changed);
+        if (code == TPZ_PROP_CODE_SelectedRectangle) Notify(viewer, &changed, TPN_IMAGE_SELECTION_CHANGED);
         break;
     }
     case TPZ_KIND_ECACTION: {
@@ -367,12 +367,12 @@ int32_t ExecuteCommand(Viewer &viewer, int code) {
     if (command->removed || !command->enabled) return TPZ_ERROR_COMMAND_DISABLED;
     if (command->notifyOnly || IsHostCommand(code)) {
         CommandNotification notification = {{}, code};
-        Notify(viewer, viewer.window, &notification.header, TPN_COMMAND, sizeof notification);
+        Notify(viewer, &notification.header, TPN_COMMAND);
         return TPZ_MESSAGE_SUCCEEDED;
     }
     int32_t result = RunCommand(viewer, code);
     CommandCompleteNotification complete = {{}, code, result == TPZ_MESSAGE_SUCCEEDED};
-    Notify(viewer, viewer.window, &complete.header, TPN_COMMAND_COMPLETE, sizeof complete);
+    Notify(viewer, &complete.header, TPN_COMMAND_COMPLETE);
     return result;
 }
 
@@ -385,7 +385,7 @@ int32_t RunCommand(Viewer &viewer, int code) {
         if (!document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
         int32_t result = Save(viewer);
         SaveCompletedNotification notification = {{}, result == TPZ_MESSAGE_SUCCEEDED};
-        Notify(viewer, viewer.window, &notification.header, TPN_SAVE_COMPLETED, sizeof notification);
+        Notify(viewer, &notification.header, TPN_SAVE_COMPLETED);
         /* The command ran; whether the file was saved is told by the notification. */
         return result == TPZ_ERROR_CANCELLED ? result : TPZ_MESSAGE_SUCCEEDED;
     }
@@ -421,7 +421,7 @@ int32_t RunCommand(Viewer &viewer, int code) {
         document->currentPage = (int32_t)pages.size();
         document->changed = true;
         PagesMovedNotification notification = {{}, 1};
-        Notify(viewer, viewer.window, &notification.header, TPN_PAGES_MOVED, sizeof notification);
+        Notify(viewer, &notification.header, TPN_PAGES_MOVED);
         break;
     }
     case TPZ_COMMAND_DELETE_PAGES:
@@ -481,7 +481,7 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
     case TPZ_MSG_OpenFile: {
         int32_t result = Open(viewer, (const FileOpenInfo *)lParam);
         NotificationHeader opened = {};
-        if (result == TPZ_MESSAGE_SUCCEEDED) Notify(viewer, viewer.window, &opened, TPN_DOCUMENT_OPENED, sizeof opened);
+        if (result == TPZ_MESSAGE_SUCCEEDED) Notify(viewer, &opened, TPN_DOCUMENT_OPENED);
         return result;
     }
     case TPZ_MSG_CloseFile:
@@ -495,7 +495,7 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         viewer.document.reset();
         {
             NotificationHeader closed = {};
-            Notify(viewer, viewer.window, &closed, TPN_DOCUMENT_CLOSED, sizeof closed);
+            Notify(viewer, &closed, TPN_DOCUMENT_CLOSED);
         }
         return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_ToggleRxfTiff:
@@ -546,7 +546,7 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         char text[256] = {0};
         strncpy(text, lParam ? (const char *)lParam : "", sizeof text - 1);
         StatusTextNotification notification = {{}, 0, 0, text, (int32_t)sizeof text};
-        if (viewer.messageBarShown) Notify(viewer, viewer.window, &notification.header, TPN_STATUS_TEXT_ANSI, sizeof notification);
+        if (viewer.messageBarShown) Notify(viewer, &notification.header, TPN_STATUS_TEXT_ANSI);
         viewer.messageBarText = text;
         return TPZ_MESSAGE_SUCCEEDED;
     }

@@ -152,11 +152,6 @@ std::u16string Widen(const std::string &text) {
     return result;
 }
 
-std::string Lower(std::string text) {
-    for (char &c : text) c = (char)tolower((unsigned char)c);
-    return text;
-}
-
 std::string Trim(const std::string &text) {
     size_t first = text.find_first_not_of(" \t\r\n");
     if (first == std::string::npos) return "";
