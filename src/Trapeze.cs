@@ -40,7 +40,7 @@ namespace SelvaRen
 		private static extern int GetTrapezeAnnotationGroups(TrapezeAnnotations annotations, int size, int annotationNum, [Out] byte[] buffer, int bufferSize);
 
 		[DllImport("Trapeze.dll", SetLastError = true)]
-		private static extern bool SetTrapezeAnnotationGroups(ref TrapezeAnnotations annotations, ref int size, int annotationNum, int groupCount, string groupNames);
+		private static extern bool SetTrapezeAnnotationGroups(ref TrapezeAnnotations annotations, ref int size, int annotationNum, int groupCount, byte[] groupNames);
 
 		[DllImport("Trapeze.dll", SetLastError = true)]
 		private static extern int InsertTrapezeAnnotation(ref TrapezeAnnotations annotations, ref int size, int typeCode, ref RectangleAnnotationInfo info);
@@ -323,7 +323,7 @@ namespace SelvaRen
 		internal static void SetAnnotationGroups(PageAnnotations annotations, int annotationNum, List<string> groups, int libCallDepth)
 		{
 			libCallDepth++;
-			string groupNames = string.Join("\0", groups);
+			byte[] groupNames = Encoding.UTF8.GetBytes(string.Join("\0", groups) + "\0");
 			if (!SetTrapezeAnnotationGroups(ref annotations.trapezeAnnotations, ref annotations.size, annotationNum, groups.Count, groupNames))
 				{ throw new TrapezeException($@"Failed to set groups of annotation {annotationNum}"); }
 			Log.Verbose($@"PageAnnotations: Set {groups.Count} groups of annotation {annotationNum}", libCallDepth);

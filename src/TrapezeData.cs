@@ -553,12 +553,13 @@ namespace SelvaRen
     /// so a count of the strings must be passed also (see <see cref="groupCount"/>).
     /// </para>
     /// </remarks>
-    internal struct SetAnnotationGroupsInfo
+    internal struct SetAnnotationGroupsInfo : System.IDisposable
     {
         /// <summary>The number of annotation groups.</summary>
         internal readonly int groupCount;
-        /// <summary>The list of group names.</summary>
-        internal readonly string groupNames;
+        /// <summary>The list of group names, in unmanaged memory that Dispose frees: a marshalled string
+        /// field would end at the first null under Mono.</summary>
+        private System.IntPtr groupNames;
 
         internal SetAnnotationGroupsInfo(System.Collections.Generic.List<string> groupNames)
         {
@@ -574,7 +575,15 @@ namespace SelvaRen
                 }
                 names.Append(groupName);
             }
-            this.groupNames = names.ToString();
+            byte[] bytes = System.Text.Encoding.Default.GetBytes(names.Append('\0').ToString());
+            this.groupNames = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, this.groupNames, bytes.Length);
+        }
+
+        public void Dispose()
+        {
+            Marshal.FreeHGlobal(this.groupNames);
+            this.groupNames = System.IntPtr.Zero;
         }
     }
 

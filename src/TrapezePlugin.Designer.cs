@@ -1206,8 +1206,15 @@ namespace SelvaRen
         public void SetAnnotationGroups(int annotationNum, List<string> groups)
         {
             var info = new SetAnnotationGroupsInfo(groups);
-            if (SendMessage(TrapezeMessage.SetGroups, annotationNum, ref info) != MessageSucceeded)
-                { throw new TrapezeException($@"Failed to set annotation groups for annotation {annotationNum} property to {info.groupNames}"); }
+            try
+            {
+                if (SendMessage(TrapezeMessage.SetGroups, annotationNum, ref info) != MessageSucceeded)
+                    { throw new TrapezeException($@"Failed to set annotation groups for annotation {annotationNum} property to {string.Join(", ", groups)}"); }
+            }
+            finally
+            {
+                info.Dispose();
+            }
         }
 
         public void SetAnnotationWatermarkProperties(int annotationNum)

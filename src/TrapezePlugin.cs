@@ -269,8 +269,15 @@ namespace SelvaRen
             ++libCallDepth;
             Log.Verbose($@"Trapeze: Setting property {property}", libCallDepth);
             var info = new SetAnnotationGroupsInfo(value);
-            if (SendMessage(TrapezeMessage.SetProperty, property.Code, ref info) != MessageSucceeded)
-                { throw new TrapezeException($@"Failed to set annotation groups property to {info.groupNames}"); }
+            try
+            {
+                if (SendMessage(TrapezeMessage.SetProperty, property.Code, ref info) != MessageSucceeded)
+                    { throw new TrapezeException($@"Failed to set annotation groups property to {string.Join(", ", value)}"); }
+            }
+            finally
+            {
+                info.Dispose();
+            }
             Log.Info($@"Trapeze: Set property {property} to {value.Count} names", libCallDepth);
         }
 

@@ -237,9 +237,13 @@ namespace SelvaRen
 			if (length == 0)
 				return dest;
 
-			// StringToHGlobalAnsi encodes with the system ANSI code page. A character that encodes
-			// to more than one byte would change the byte count, but only length bytes are copied.
-			IntPtr buffer = Marshal.StringToHGlobalAnsi(source);
+			// Encoding.Default is the system ANSI code page, as for StringToHGlobalAnsi, which under
+			// Mono ends the text at its first NUL and so loses the rest of a multi-string. A character
+			// that encodes to more than one byte would change the byte count, but only length bytes
+			// are copied.
+			byte[] bytes = System.Text.Encoding.Default.GetBytes(source + "\0");
+			IntPtr buffer = Marshal.AllocHGlobal(bytes.Length);
+			Marshal.Copy(bytes, 0, buffer, bytes.Length);
 			try
 			{
 				// Lock is evaluated before CopyMemory runs. If it throws, the temporary ANSI

@@ -184,6 +184,8 @@ int ReadDocument(const std::string &path, Document &document) {
     if (!ok) return 0x2000004; /* bad file data */
     document.path = path;
     document.saveType = document.type;
+    for (auto &page : LoadAnnotationStore(path))
+        if (page.first >= 1 && page.first <= (int32_t)document.pages.size()) document.pages[page.first - 1].annotations = page.second;
     return 0;
 }
 
@@ -194,7 +196,11 @@ int WriteDocument(const std::string &path, int16_t type, const std::vector<Page>
     if (type == TypeTiff) ok = WriteTiff(path, pages);
     else if (type == TypePdf || type == TypePng) ok = WriteWithMupdf(path, type, pages);
     else return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
-    return ok ? 0 : 5; /* ERROR_ACCESS_DENIED */
+    if (!ok) return 5; /* ERROR_ACCESS_DENIED */
+    std::map<int32_t, Annotations> store;
+    for (size_t i = 0; i < pages.size(); i++) store[(int32_t)i + 1] = pages[i].annotations;
+    SaveAnnotationStore(path, store);
+    return 0;
 }
 
 void *PageToDib(const Page &page) {

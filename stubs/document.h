@@ -3,13 +3,14 @@
  * libtiff (TIFF) and mupdf (PDF and other images); pages are kept as 24-bit pixels.
  */
 #pragma once
-#include "stub.h"
+#include "annotations.h"
 
 struct Page {
     int32_t width = 0, height = 0;      /* pixels */
     int32_t xResolution = 0, yResolution = 0; /* dots per inch */
     int16_t rotation = 0;               /* 0, 90, 180, 270 */
     std::vector<uint8_t> rgb;           /* width * height * 3, top row first */
+    Annotations annotations;
 };
 
 struct Document {

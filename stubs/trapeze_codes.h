@@ -215,6 +215,7 @@ enum {
     TPZ_MSG_SetFontMissingNotification = 1024 + 171,
     TPZ_MSG_SelectAnnotation = 1024 + 172,
     TPZ_MSG_SetMessageBarText = 1024 + 173,
+    TPZ_MSG_WmCommand = 0x111,
 };
 
 /* The command codes of src/commands_and_msgs.cs. */

@@ -9,6 +9,7 @@
 #include <mutex>
 #include <unistd.h>
 #include <set>
+#include <algorithm>
 
 namespace {
 
@@ -16,6 +17,15 @@ std::recursive_mutex viewersLock;
 std::map<void *, Viewer *> viewers;
 std::string iniFilePath;
 std::string preferencesRoot;
+
+extern "C" int32_t GetPrivateProfileString(const char16_t *, const char16_t *, const char16_t *, char16_t *, int32_t,
+                                           const char16_t *);
+extern "C" int32_t WritePrivateProfileString(const char16_t *, const char16_t *, const char16_t *, const char16_t *);
+
+/* ASCII text as the UTF-16 the INI functions take. */
+std::u16string Wide(const std::string &text) { return std::u16string(text.begin(), text.end()); }
+
+std::string PreferencesSection() { return preferencesRoot.empty() ? "Preferences" : preferencesRoot; }
 
 struct PropertyInfo { int kind; bool describesDocument; };
 
@@ -35,42 +45,8 @@ const std::set<int> &CommandCodes() {
 
 int32_t Reply(int32_t result) { return result == TPZ_MESSAGE_SUCCEEDED ? Succeed(result) : Fail(result, result); }
 
-struct GetStringPropertyInfo { char *buffer; int32_t sizeInChars; };
-struct GetAnnotationGroupsInfo { int32_t groupCount; int32_t sizeInChars; char *groupsBuffer; };
-struct SetAnnotationGroupsInfo { int32_t groupCount; const char *groupNames; };
 struct ExemptionCodeActionInfo { uint8_t action; int32_t size; char *pairs; };
 struct ToolPopupLocation { int16_t size; int16_t flags; const char *name; int16_t location; int16_t adjustment; };
-
-/* Answers the two-pass string protocol: first the size with its null, then the text. */
-int32_t GiveString(const std::string &value, GetStringPropertyInfo *info) {
-    if (!info) return TPZ_ERROR_INVALID_PARAMETER;
-    if (!info->buffer) { info->sizeInChars = (int32_t)value.size() + 1; return TPZ_MESSAGE_SUCCEEDED; }
-    if (info->sizeInChars <= 0) return TPZ_ERROR_INSUFFICIENT_BUFFER;
-    size_t count = value.size() < (size_t)info->sizeInChars - 1 ? value.size() : (size_t)info->sizeInChars - 1;
-    memcpy(info->buffer, value.data(), count);
-    info->buffer[count] = 0;
-    return TPZ_MESSAGE_SUCCEEDED;
-}
-
-/* Answers the two-pass groups protocol: first the count and size, then the names, each ended by a null. */
-int32_t GiveGroups(const std::vector<std::string> &names, GetAnnotationGroupsInfo *info) {
-    if (!info) return TPZ_ERROR_INVALID_PARAMETER;
-    std::string packed;
-    for (const std::string &name : names) { packed += name; packed += '\0'; }
-    info->groupCount = (int32_t)names.size();
-    if (!info->groupsBuffer) { info->sizeInChars = (int32_t)packed.size() + 1; return TPZ_MESSAGE_SUCCEEDED; }
-    if ((size_t)info->sizeInChars < packed.size()) return TPZ_ERROR_INSUFFICIENT_BUFFER;
-    memcpy(info->groupsBuffer, packed.data(), packed.size());
-    return TPZ_MESSAGE_SUCCEEDED;
-}
-
-std::vector<std::string> TakeGroups(const SetAnnotationGroupsInfo *info) {
-    std::vector<std::string> names;
-    const char *name = info->groupNames;
-    for (int32_t i = 0; name && i < info->groupCount; i++) { names.push_back(name); name += strlen(name) + 1; }
-    return names;
-}
-
 
 struct FileOpenInfo { int16_t size; const char *filePath; BOOL32 readOnly; uint32_t pageNum; };
 struct ResolutionScale { int32_t denominator; int32_t numerator; int16_t unit; };
@@ -80,12 +56,6 @@ struct AppendDibInfo { int16_t size; uint16_t flags; void *dib; void *ocrText; i
 const int16_t UnitCentimetre = 0, UnitInch = 1;
 
 const int16_t TypeTiff = 6, TypeRxf = 15;
-
-/* The engine's dialogs answer as a user who accepts them unchanged, or Cancel when TRAPEZE_STUB_DIALOGS=cancel. */
-bool DialogCancelled() {
-    const char *answer = getenv("TRAPEZE_STUB_DIALOGS");
-    return answer && !strcmp(answer, "cancel");
-}
 
 /* A folder that a setting names, or "" when the device or store is absent. */
 std::string Folder(const char *setting) {
@@ -155,10 +125,7 @@ int32_t GetDocumentProperty(Viewer &viewer, int code, uintptr_t lParam) {
         if (scale->unit != UnitCentimetre) scale->unit = UnitInch;
         break;
     }
-    case TPZ_PROP_CODE_CurrentPageAnnotationCount:
-    case TPZ_PROP_CODE_AnnotationGroupCount: *value = 0; break;
-    case TPZ_PROP_CODE_LastAddedAnnotationNum: *value = -1; break;
-    default: return TPZ_ERROR_INVALID_PARAMETER;
+    default: return GetAnnotationProperty(viewer, code, lParam) ? TPZ_MESSAGE_SUCCEEDED : TPZ_ERROR_INVALID_PARAMETER;
     }
     return TPZ_MESSAGE_SUCCEEDED;
 }
@@ -298,7 +265,13 @@ int32_t SetProperty(Viewer &viewer, int code, uintptr_t lParam) {
     case TPZ_KIND_BOOL: viewer.values[code] = (int32_t)lParam != 0; break;
     case TPZ_KIND_INT:
     case TPZ_KIND_COLOUR: viewer.values[code] = (int32_t)lParam; break;
-    case TPZ_KIND_STRING: viewer.strings[code] = lParam ? (const char *)lParam : ""; break;
+    case TPZ_KIND_STRING:
+        /* A stamp is chosen by a name the viewer offers. */
+        if (code == TPZ_PROP_CODE_CurrentStamp && (!lParam ||
+            std::find(viewer.stamps.begin(), viewer.stamps.end(), (const char *)lParam) == viewer.stamps.end()))
+            return TPZ_ERROR_INVALID_PARAMETER;
+        viewer.strings[code] = lParam ? (const char *)lParam : "";
+        break;
     case TPZ_KIND_GROUPS: viewer.groups[code] = TakeGroups((const SetAnnotationGroupsInfo *)lParam); break;
     case TPZ_KIND_RECT: {
         viewer.rects[code] = *(const TPZ_WinRect *)lParam;
@@ -339,8 +312,8 @@ int32_t GetProperty(Viewer &viewer, int code, uintptr_t lParam) {
         info->size = (int32_t)viewer.exemptionCodePairs.size();
         break;
     }
-    case TPZ_KIND_MENU: *(void **)lParam = StubCreateMenu({}); break;
-    case TPZ_KIND_ECODES: break; /* no exemption codes used yet: the caller's empty set stands */
+    case TPZ_KIND_MENU:
+    case TPZ_KIND_ECODES: return GetAnnotationProperty(viewer, code, lParam) ? TPZ_MESSAGE_SUCCEEDED : TPZ_ERROR_INVALID_PARAMETER;
     default: return TPZ_ERROR_INVALID_PARAMETER;
     }
     return TPZ_MESSAGE_SUCCEEDED;
@@ -535,10 +508,6 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         *(void **)lParam = PageToDib(CurrentPage(viewer));
         return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_AppendDIB: return AppendDib(viewer, (const AppendDibInfo *)lParam);
-    case TPZ_MSG_IsPageRedacted:
-        if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-        *(int32_t *)lParam = 0; /* no redactions until the viewer holds annotations */
-        return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_SetMessageBarText: {
         viewer.messageBarDisabled = ((int32_t)wParam & 1) != 0;
         viewer.messageBarShown = lParam != 0 && !viewer.messageBarDisabled;
@@ -563,15 +532,70 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
     case TPZ_MSG_GetPreference: {
         if (!wParam || !lParam) return TPZ_ERROR_INVALID_PARAMETER;
         auto found = viewer.preferences.find((const char *)wParam);
-        if (found == viewer.preferences.end()) return TPZ_ERROR_FILE_NOT_FOUND;
-        *(TPZ_Variant *)lParam = found->second;
+        if (found != viewer.preferences.end()) { *(TPZ_Variant *)lParam = found->second; return TPZ_MESSAGE_SUCCEEDED; }
+        /* One written earlier is read back from the INI file. */
+        char16_t text[64];
+        if (iniFilePath.empty() || !GetPrivateProfileString(Wide(PreferencesSection()).c_str(), Wide((const char *)wParam).c_str(),
+                                                           u"", text, 64, Wide(iniFilePath).c_str()))
+            return TPZ_ERROR_FILE_NOT_FOUND;
+        TPZ_Variant *value = (TPZ_Variant *)lParam;
+        std::string written(text, text + std::char_traits<char16_t>::length(text));
+        value->vt = (uint16_t)atoi(written.c_str());
+        value->value = atoll(written.substr(written.find(',') + 1).c_str());
         return TPZ_MESSAGE_SUCCEEDED;
     }
-    default: return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
+    case TPZ_MSG_WritePrefs:
+        /* The preferences are written to the INI file, in the section of the preferences root: "type,value". */
+        if (iniFilePath.empty()) return TPZ_MESSAGE_SUCCEEDED;
+        for (const auto &preference : viewer.preferences) {
+            std::string value = std::to_string(preference.second.vt) + "," + std::to_string(preference.second.value);
+            if (!WritePrivateProfileString(Wide(PreferencesSection()).c_str(), Wide(preference.first).c_str(),
+                                           Wide(value).c_str(), Wide(iniFilePath).c_str()))
+                return errno;
+        }
+        return TPZ_MESSAGE_SUCCEEDED;
+    default: return HandleAnnotationMessage(viewer, message, wParam, lParam);
     }
 }
 
 } // namespace
+
+/* Answers the two-pass string protocol: first the size with its null, then the text. */
+int32_t GiveString(const std::string &value, GetStringPropertyInfo *info) {
+    if (!info) return TPZ_ERROR_INVALID_PARAMETER;
+    if (!info->buffer) { info->sizeInChars = (int32_t)value.size() + 1; return TPZ_MESSAGE_SUCCEEDED; }
+    if (info->sizeInChars <= 0) return TPZ_ERROR_INSUFFICIENT_BUFFER;
+    size_t count = value.size() < (size_t)info->sizeInChars - 1 ? value.size() : (size_t)info->sizeInChars - 1;
+    memcpy(info->buffer, value.data(), count);
+    info->buffer[count] = 0;
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+/* Answers the two-pass groups protocol: first the count and size, then the names, each ended by a null. */
+int32_t GiveGroups(const std::vector<std::string> &names, GetAnnotationGroupsInfo *info) {
+    if (!info) return TPZ_ERROR_INVALID_PARAMETER;
+    std::string packed;
+    for (const std::string &name : names) { packed += name; packed += '\0'; }
+    info->groupCount = (int32_t)names.size();
+    if (!info->groupsBuffer) { info->sizeInChars = (int32_t)packed.size() + 1; return TPZ_MESSAGE_SUCCEEDED; }
+    if ((size_t)info->sizeInChars < packed.size()) return TPZ_ERROR_INSUFFICIENT_BUFFER;
+    memcpy(info->groupsBuffer, packed.data(), packed.size());
+    return TPZ_MESSAGE_SUCCEEDED;
+}
+
+std::vector<std::string> TakeGroups(const SetAnnotationGroupsInfo *info) {
+    std::vector<std::string> names;
+    const char *name = info->groupNames;
+    for (int32_t i = 0; name && i < info->groupCount; i++) { names.push_back(name); name += strlen(name) + 1; }
+    return names;
+}
+
+/* The engine's dialogs answer as a user who accepts them unchanged, or Cancel when TRAPEZE_STUB_DIALOGS=cancel. */
+bool DialogCancelled() {
+    const char *answer = getenv("TRAPEZE_STUB_DIALOGS");
+    return answer && !strcmp(answer, "cancel");
+}
+
 
 Viewer *FindViewer(void *window) {
     std::lock_guard<std::recursive_mutex> guard(viewersLock);
@@ -604,6 +628,7 @@ TPZ_EXPORT void *CreateTrapezeWindow(uint32_t, int32_t, int32_t, int32_t, int32_
     viewer->window = window;
     viewer->parent = parent;
     viewer->values[TPZ_PROP_CODE_ZoomFactor] = 10000;
+    LoadStamps(*viewer, nullptr);
     viewers[window] = viewer;
     return Succeed(window);
 }

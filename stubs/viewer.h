@@ -21,6 +21,10 @@ struct TPZ_Variant {
     int64_t value;
 };
 
+struct GetStringPropertyInfo { char *buffer; int32_t sizeInChars; };
+struct GetAnnotationGroupsInfo { int32_t groupCount; int32_t sizeInChars; char *groupsBuffer; };
+struct SetAnnotationGroupsInfo { int32_t groupCount; const char *groupNames; };
+
 struct Viewer {
     void *window = nullptr;
     void *parent = nullptr;
@@ -37,9 +41,27 @@ struct Viewer {
     bool messageBarDisabled = false;
     std::map<std::string, std::pair<int16_t, int16_t>> toolPopups; /* name -> location, adjustment */
     std::map<std::string, TPZ_Variant> preferences;
+    int32_t lastAddedAnnotation = -1;
+    std::string mostRecentCodes;                /* code\0description\0... of the codes set last */
+    std::vector<std::string> stamps;
     std::string title;                          /* of a created document */
     std::unique_ptr<Document> document;        /* null while no document is open */
 };
 
 /* The viewer behind a window handle, or null. */
 Viewer *FindViewer(void *window);
+
+/* Answers the two-pass string protocol: first the size with its null, then the text. */
+int32_t GiveString(const std::string &value, GetStringPropertyInfo *info);
+/* Answers the two-pass groups protocol: first the count and size, then the names, each ended by a null. */
+int32_t GiveGroups(const std::vector<std::string> &names, GetAnnotationGroupsInfo *info);
+std::vector<std::string> TakeGroups(const SetAnnotationGroupsInfo *info);
+/* The engine's dialogs answer as a user who accepts them unchanged, or Cancel when TRAPEZE_STUB_DIALOGS=cancel. */
+bool DialogCancelled();
+
+/* The messages about annotations, exemption codes, stamps and preferences (viewer_annotations.cpp). */
+int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr_t lParam);
+/* The annotation properties of the current page; false for another property. */
+bool GetAnnotationProperty(Viewer &viewer, int code, uintptr_t lParam);
+/* Loads the stamps the viewer offers: those of the file beside the stand-in, then those of a shared file. */
+int32_t LoadStamps(Viewer &viewer, const char *sharedFile);
