@@ -61,19 +61,9 @@ bool ReadWithMupdf(const std::string &path, Document &document) {
         for (int i = 0; i < count; i++) {
             fz_page *source = fz_load_page(context, file, i);
             /* PDF pages are rendered at 150 dpi; an image's page is sized at the image's own resolution. */
-            float scale = isPdf ? PdfDotsPerInch / 72.0f : 1.0f;
-            fz_pixmap *pixmap = fz_new_pixmap_from_page(context, source, fz_scale(scale, scale), fz_device_rgb(context), 0);
-            Page page;
-            page.width = pixmap->w;
-            page.height = pixmap->h;
-            page.xResolution = isPdf ? PdfDotsPerInch : (pixmap->xres > 0 ? pixmap->xres : 96);
-            page.yResolution = isPdf ? PdfDotsPerInch : (pixmap->yres > 0 ? pixmap->yres : 96);
-            page.rgb.resize((size_t)pixmap->w * pixmap->h * 3);
-            for (int y = 0; y < pixmap->h; y++)
-                memcpy(&page.rgb[(size_t)y * pixmap->w * 3], pixmap->samples + (size_t)y * pixmap->stride, (size_t)pixmap->w * 3);
-            fz_drop_pixmap(context, pixmap);
-            fz_drop_page(context, source);
-            document.pages.push_back(std::move(page));
+            fz_try(context) { document.pages.push_back(RenderFzPage(context, source, isPdf ? PdfDotsPerInch : 0)); }
+            fz_always(context) { fz_drop_page(context, source); }
+            fz_catch(context) { fz_rethrow(context); }
         }
     }
     fz_always(context) { fz_drop_document(context, file); }
@@ -107,6 +97,53 @@ bool WriteTiff(const std::string &path, const std::vector<Page> &pages) {
     return true;
 }
 
+} // namespace
+
+Page RenderFzPage(fz_context *context, fz_page *source, int dotsPerInch) {
+    float scale = dotsPerInch ? dotsPerInch / 72.0f : 1.0f;
+    fz_pixmap *pixmap = fz_new_pixmap_from_page(context, source, fz_scale(scale, scale), fz_device_rgb(context), 0);
+    Page page;
+    page.width = pixmap->w;
+    page.height = pixmap->h;
+    page.xResolution = dotsPerInch ? dotsPerInch : (pixmap->xres > 0 ? pixmap->xres : 96);
+    page.yResolution = dotsPerInch ? dotsPerInch : (pixmap->yres > 0 ? pixmap->yres : 96);
+    page.rgb.resize((size_t)pixmap->w * pixmap->h * 3);
+    for (int y = 0; y < pixmap->h; y++)
+        memcpy(&page.rgb[(size_t)y * pixmap->w * 3], pixmap->samples + (size_t)y * pixmap->stride, (size_t)pixmap->w * 3);
+    fz_drop_pixmap(context, pixmap);
+    return page;
+}
+
+void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, float width, float height, int at) {
+    fz_pixmap *pixmap = fz_new_pixmap(context, fz_device_rgb(context), page.width, page.height, nullptr, 0);
+    fz_image *image = nullptr;
+    pdf_obj *resources = nullptr, *object = nullptr;
+    fz_buffer *contents = nullptr;
+    fz_try(context) {
+        for (int32_t y = 0; y < page.height; y++)
+            memcpy(pixmap->samples + (size_t)y * pixmap->stride, &page.rgb[(size_t)y * page.width * 3], (size_t)page.width * 3);
+        image = fz_new_image_from_pixmap(context, pixmap, nullptr);
+        resources = pdf_new_dict(context, pdf, 1);
+        pdf_obj *xobjects = pdf_dict_put_dict(context, resources, PDF_NAME(XObject), 1);
+        pdf_dict_puts_drop(context, xobjects, "Im0", pdf_add_image(context, pdf, image));
+        char content[128];
+        snprintf(content, sizeof content, "q %g 0 0 %g 0 0 cm /Im0 Do Q", width, height);
+        contents = fz_new_buffer_from_copied_data(context, (const unsigned char *)content, strlen(content));
+        object = pdf_add_page(context, pdf, fz_make_rect(0, 0, width, height), page.rotation, resources, contents);
+        pdf_insert_page(context, pdf, at, object);
+    }
+    fz_always(context) {
+        pdf_drop_obj(context, object);
+        fz_drop_buffer(context, contents);
+        pdf_drop_obj(context, resources);
+        fz_drop_image(context, image);
+        fz_drop_pixmap(context, pixmap);
+    }
+    fz_catch(context) { fz_rethrow(context); }
+}
+
+namespace {
+
 /* Writes PDF pages (each page image at its resolution) or a single PNG page with mupdf. */
 bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Page> &pages) {
     fz_context *context = fz_new_context(nullptr, nullptr, FZ_STORE_DEFAULT);
@@ -116,29 +153,16 @@ bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Pag
     fz_try(context) {
         if (type == TypePdf) pdf = pdf_create_document(context);
         for (const Page &page : pages) {
+            if (type == TypePdf) {
+                AddPdfImagePage(context, pdf, page, page.width * 72.0f / page.xResolution, page.height * 72.0f / page.yResolution, -1);
+                continue;
+            }
             fz_pixmap *pixmap = fz_new_pixmap(context, fz_device_rgb(context), page.width, page.height, nullptr, 0);
             for (int32_t y = 0; y < page.height; y++)
                 memcpy(pixmap->samples + (size_t)y * pixmap->stride, &page.rgb[(size_t)y * page.width * 3], (size_t)page.width * 3);
             pixmap->xres = page.xResolution;
             pixmap->yres = page.yResolution;
-            if (type == TypePng) {
-                fz_save_pixmap_as_png(context, pixmap, path.c_str());
-            } else {
-                float width = page.width * 72.0f / page.xResolution, height = page.height * 72.0f / page.yResolution;
-                fz_image *image = fz_new_image_from_pixmap(context, pixmap, nullptr);
-                pdf_obj *resources = pdf_new_dict(context, pdf, 1);
-                pdf_obj *xobjects = pdf_dict_put_dict(context, resources, PDF_NAME(XObject), 1);
-                pdf_dict_puts_drop(context, xobjects, "Im0", pdf_add_image(context, pdf, image));
-                char content[128];
-                snprintf(content, sizeof content, "q %g 0 0 %g 0 0 cm /Im0 Do Q", width, height);
-                fz_buffer *contents = fz_new_buffer_from_copied_data(context, (const unsigned char *)content, strlen(content));
-                pdf_obj *object = pdf_add_page(context, pdf, fz_make_rect(0, 0, width, height), page.rotation, resources, contents);
-                pdf_insert_page(context, pdf, -1, object);
-                pdf_drop_obj(context, object);
-                fz_drop_buffer(context, contents);
-                pdf_drop_obj(context, resources);
-                fz_drop_image(context, image);
-            }
+            fz_save_pixmap_as_png(context, pixmap, path.c_str());
             fz_drop_pixmap(context, pixmap);
         }
         if (pdf) pdf_save_document(context, pdf, path.c_str(), nullptr);
@@ -203,19 +227,27 @@ int WriteDocument(const std::string &path, int16_t type, const std::vector<Page>
     return 0;
 }
 
-void *PageToDib(const Page &page) {
-    size_t stride = ((size_t)page.width * 3 + 3) & ~(size_t)3;
-    std::vector<uint8_t> dib(40 + stride * page.height);
-    int32_t header[10] = {40, page.width, page.height, 1 | (24 << 16), 0, (int32_t)(stride * page.height),
-                          (int32_t)(page.xResolution / 0.0254 + 0.5), (int32_t)(page.yResolution / 0.0254 + 0.5), 0, 0};
+void *PageToDib(const Page &page, int bitCount) {
+    size_t stride = (((size_t)page.width * bitCount + 31) / 32) * 4;
+    int colours = bitCount <= 8 ? 1 << bitCount : 0;
+    size_t bitsAt = 40 + (size_t)colours * 4;
+    std::vector<uint8_t> dib(bitsAt + stride * page.height);
+    int32_t header[10] = {40, page.width, page.height, 1 | (bitCount << 16), 0, (int32_t)(stride * page.height),
+                          (int32_t)(page.xResolution / 0.0254 + 0.5), (int32_t)(page.yResolution / 0.0254 + 0.5), colours, 0};
     memcpy(dib.data(), header, sizeof header);
+    for (int i = 0; i < colours; i++) {
+        uint8_t grey = (uint8_t)(i * 255 / (colours - 1));
+        dib[40 + i * 4] = dib[40 + i * 4 + 1] = dib[40 + i * 4 + 2] = grey;
+    }
     for (int32_t y = 0; y < page.height; y++) {
-        uint8_t *row = &dib[40 + stride * (page.height - 1 - y)];
+        uint8_t *row = &dib[bitsAt + stride * (page.height - 1 - y)];
         const uint8_t *source = &page.rgb[(size_t)y * page.width * 3];
         for (int32_t x = 0; x < page.width; x++) {
-            row[x * 3] = source[x * 3 + 2];
-            row[x * 3 + 1] = source[x * 3 + 1];
-            row[x * 3 + 2] = source[x * 3];
+            const uint8_t *rgb = source + x * 3;
+            int grey = (rgb[0] * 299 + rgb[1] * 587 + rgb[2] * 114) / 1000;
+            if (bitCount == 24) { row[x * 3] = rgb[2]; row[x * 3 + 1] = rgb[1]; row[x * 3 + 2] = rgb[0]; }
+            else if (bitCount == 8) row[x] = (uint8_t)grey;
+            else if (grey >= 128) row[x / 8] |= (uint8_t)(0x80 >> (x % 8));
         }
     }
     return StubGlobalFromBytes(dib.data(), dib.size());

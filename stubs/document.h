@@ -23,6 +23,14 @@ struct Document {
     bool readOnly = false;
 };
 
+typedef struct fz_context fz_context;
+typedef struct pdf_document pdf_document;
+typedef struct fz_page fz_page;
+/* Renders a page at a resolution (0: an image at its own) into pixels; mupdf errors are thrown. */
+Page RenderFzPage(fz_context *context, fz_page *page, int dotsPerInch);
+/* Adds a page showing a page's pixels, of a size in points, to a PDF at a position (-1 at the end). */
+void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, float width, float height, int at);
+
 /* Reads a file into a document; 0 or the error code. */
 int ReadDocument(const std::string &path, Document &document);
 /* Writes pages to a file of a type; 0 or the error code. */
@@ -31,7 +39,7 @@ int WriteDocument(const std::string &path, int16_t type, const std::vector<Page>
 int16_t DocumentTypeOfFile(const std::string &path);
 /* The document type named by a file's extension, or -1. */
 int16_t DocumentTypeOfExtension(const std::string &path);
-/* A page as a packed 24-bit DIB in a moveable global handle. */
-void *PageToDib(const Page &page);
+/* A page as a packed DIB (24-bit colour, 8-bit grey or 1-bit black and white) in a moveable global handle. */
+void *PageToDib(const Page &page, int bitCount = 24);
 /* A packed DIB (locked pointer) as a page; false when its format is not read. */
 bool DibToPage(const uint8_t *dib, Page &page);

@@ -58,12 +58,24 @@ namespace SelvaRen.Tests
 		/// </summary>
 		internal static string Pdf(int pageCount)
 		{
+			return Pdf(new string[pageCount]);
+		}
+
+		/// <summary>
+		/// A PDF of US Letter pages, each showing its line of text (none for null) in 24-point Helvetica near its top.
+		/// </summary>
+		internal static string Pdf(params string[] pageTexts)
+		{
+			int pageCount = pageTexts.Length;
 			var kids = new StringBuilder();
 			var pages = new StringBuilder();
 			for (int i = 0; i < pageCount; i++)
 			{
 				kids.Append($"{3 + i} 0 R ");
-				pages.Append($"{3 + i} 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]>>endobj\n");
+				string content = pageTexts[i] == null ? "" : $"BT /F1 24 Tf 72 700 Td ({pageTexts[i]}) Tj ET";
+				pages.Append($"{3 + i} 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]/Contents {3 + pageCount + i} 0 R" +
+					"/Resources<</Font<</F1<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>>>>>>>endobj\n");
+				pages.Append($"{3 + pageCount + i} 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\n");
 			}
 			string text = $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[{kids}]/Count {pageCount}>>endobj\n{pages}trailer<</Root 1 0 R>>\n%%EOF\n";
 			string path = NewPath(".pdf");
