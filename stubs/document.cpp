@@ -8,10 +8,15 @@
 #include <mupdf/fitz.h>
 #include <mupdf/pdf.h>
 #include <tiffio.h>
+#include <cstdio>
+#include <jpeglib.h>
+#include <iterator>
 
 namespace {
 
-const int16_t TypeBmp = 0, TypeGif = 1, TypeJpeg = 2, TypePng = 5, TypeTiff = 6, TypePdf = 9;
+const int16_t TypeBmp = 0, TypeGif = 1, TypeJpeg = 2, TypePng = 5, TypeTiff = 6, TypePdf = 9, TypeRxf = 15, TypeRrpdf = 17;
+/* The marks that tell RXF from TIFF (the Software tag) and RRPDF from PDF (a key of the document information). */
+const char RxfMark[] = "Trapeze RXF", RrpdfMark[] = "/TrapezeRRPDF true";
 const int PdfDotsPerInch = 150;
 
 bool ReadTiff(const std::string &path, Document &document) {
@@ -72,10 +77,11 @@ bool ReadWithMupdf(const std::string &path, Document &document) {
     return ok && !document.pages.empty();
 }
 
-bool WriteTiff(const std::string &path, const std::vector<Page> &pages) {
+bool WriteTiff(const std::string &path, const std::vector<Page> &pages, bool rxf) {
     TIFF *tiff = TIFFOpen(path.c_str(), "w");
     if (!tiff) return false;
     for (const Page &page : pages) {
+        if (rxf) TIFFSetField(tiff, TIFFTAG_SOFTWARE, RxfMark);
         TIFFSetField(tiff, TIFFTAG_IMAGEWIDTH, (uint32_t)page.width);
         TIFFSetField(tiff, TIFFTAG_IMAGELENGTH, (uint32_t)page.height);
         TIFFSetField(tiff, TIFFTAG_SAMPLESPERPIXEL, 3);
@@ -126,9 +132,26 @@ void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, f
         resources = pdf_new_dict(context, pdf, 1);
         pdf_obj *xobjects = pdf_dict_put_dict(context, resources, PDF_NAME(XObject), 1);
         pdf_dict_puts_drop(context, xobjects, "Im0", pdf_add_image(context, pdf, image));
-        char content[128];
-        snprintf(content, sizeof content, "q %g 0 0 %g 0 0 cm /Im0 Do Q", width, height);
-        contents = fz_new_buffer_from_copied_data(context, (const unsigned char *)content, strlen(content));
+        char operators[160];
+        snprintf(operators, sizeof operators, "q %g 0 0 %g 0 0 cm /Im0 Do Q", width, height);
+        std::string content = operators;
+        if (!page.text.empty()) {
+            pdf_obj *fonts = pdf_dict_put_dict(context, resources, PDF_NAME(Font), 1);
+            pdf_obj *font = pdf_dict_puts_dict(context, fonts, "F1", 3);
+            pdf_dict_put(context, font, PDF_NAME(Type), PDF_NAME(Font));
+            pdf_dict_put(context, font, PDF_NAME(Subtype), PDF_NAME(Type1));
+            pdf_dict_put_name(context, font, PDF_NAME(BaseFont), "Helvetica");
+            double x = (double)width / page.width, y = (double)height / page.height;
+            for (const OcrBlock &block : page.text)
+                for (const OcrChar &c : block.chars) {
+                    if (!c.hasRect) continue;
+                    std::string glyph = c.c == '(' || c.c == ')' || c.c == '\\' ? std::string("\\") + c.c : std::string(1, c.c);
+                    snprintf(operators, sizeof operators, " BT 3 Tr /F1 %g Tf %g %g Td (", (c.rect.bottom - c.rect.top) * y,
+                             c.rect.left * x, height - c.rect.bottom * y);
+                    content += operators + glyph + ") Tj ET";
+                }
+        }
+        contents = fz_new_buffer_from_copied_data(context, (const unsigned char *)content.data(), content.size());
         object = pdf_add_page(context, pdf, fz_make_rect(0, 0, width, height), page.rotation, resources, contents);
         pdf_insert_page(context, pdf, at, object);
     }
@@ -151,9 +174,13 @@ bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Pag
     bool ok = true;
     pdf_document *pdf = nullptr;
     fz_try(context) {
-        if (type == TypePdf) pdf = pdf_create_document(context);
+        if (type != TypePng) pdf = pdf_create_document(context);
+        if (type == TypeRrpdf) {
+            pdf_obj *info = pdf_dict_put_dict(context, pdf_trailer(context, pdf), PDF_NAME(Info), 1);
+            pdf_dict_puts_drop(context, info, "TrapezeRRPDF", PDF_TRUE);
+        }
         for (const Page &page : pages) {
-            if (type == TypePdf) {
+            if (pdf) {
                 AddPdfImagePage(context, pdf, page, page.width * 72.0f / page.xResolution, page.height * 72.0f / page.yResolution, -1);
                 continue;
             }
@@ -173,14 +200,91 @@ bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Pag
     return ok;
 }
 
+bool WriteJpeg(const std::string &path, const Page &page) {
+    FILE *file = fopen(path.c_str(), "wb");
+    if (!file) return false;
+    jpeg_compress_struct compress;
+    jpeg_error_mgr errors;
+    compress.err = jpeg_std_error(&errors);
+    jpeg_create_compress(&compress);
+    jpeg_stdio_dest(&compress, file);
+    compress.image_width = page.width;
+    compress.image_height = page.height;
+    compress.input_components = 3;
+    compress.in_color_space = JCS_RGB;
+    jpeg_set_defaults(&compress);
+    compress.density_unit = 1;
+    compress.X_density = (UINT16)page.xResolution;
+    compress.Y_density = (UINT16)page.yResolution;
+    jpeg_start_compress(&compress, TRUE);
+    while (compress.next_scanline < compress.image_height) {
+        JSAMPROW row = (JSAMPROW)&page.rgb[(size_t)compress.next_scanline * page.width * 3];
+        jpeg_write_scanlines(&compress, &row, 1);
+    }
+    jpeg_finish_compress(&compress);
+    jpeg_destroy_compress(&compress);
+    return fclose(file) == 0;
+}
+
+/* A BMP file is a DIB behind a 14-byte file header. */
+bool WriteBmp(const std::string &path, const Page &page) {
+    void *dib = PageToDib(page);
+    size_t size = StubGlobalSize(dib);
+    uint32_t header[3] = {(uint32_t)(14 + size), 0, 14 + 40};
+    std::ofstream file(path, std::ios::binary);
+    file.write("BM", 2).write((const char *)header, sizeof header).write((const char *)StubGlobalLock(dib), size);
+    StubGlobalUnlock(dib);
+    StubGlobalFree(dib);
+    return (bool)file;
+}
+
+/* The OCR text of a document's pages is kept beside it in "<document>.ocr": "TOCS", then for each page with
+   text its number, its blob's size and the blob. */
+std::string OcrStorePath(const std::string &path) { return path + ".ocr"; }
+
+void LoadOcrStore(const std::string &path, std::vector<Page> &pages) {
+    std::ifstream file(OcrStorePath(path), std::ios::binary);
+    char magic[4];
+    if (!file.read(magic, 4) || memcmp(magic, "TOCS", 4)) return;
+    int32_t entry[2];
+    while (file.read((char *)entry, sizeof entry)) {
+        std::string blob(entry[1] > 0 ? entry[1] : 0, '\0');
+        if (!file.read(&blob[0], blob.size())) break;
+        if (entry[0] >= 1 && entry[0] <= (int32_t)pages.size()) ParseOcrBlob(blob.data(), blob.size(), pages[entry[0] - 1].text);
+    }
+}
+
+} // namespace
+
+void SaveOcrStore(const std::string &path, const std::vector<Page> &pages) {
+    std::string store = "TOCS";
+    for (size_t i = 0; i < pages.size(); i++) {
+        if (pages[i].text.empty()) continue;
+        std::string blob = OcrBlobBytes(pages[i].text);
+        int32_t entry[2] = {(int32_t)i + 1, (int32_t)blob.size()};
+        store.append((const char *)entry, sizeof entry).append(blob);
+    }
+    if (store.size() == 4) remove(OcrStorePath(path).c_str());
+    else std::ofstream(OcrStorePath(path), std::ios::binary) << store;
+}
+
+namespace {
+
+bool FileHas(const std::string &path, const char *mark) {
+    std::ifstream file(path, std::ios::binary);
+    std::string content((std::istreambuf_iterator<char>(file)), std::istreambuf_iterator<char>());
+    return content.find(mark) != std::string::npos;
+}
+
 } // namespace
 
 int16_t DocumentTypeOfFile(const std::string &path) {
     std::ifstream file(path, std::ios::binary);
     unsigned char head[8] = {0};
     if (!file.read((char *)head, sizeof head) && file.gcount() < 4) return -1;
-    if ((head[0] == 'I' && head[1] == 'I' && head[2] == 42) || (head[0] == 'M' && head[1] == 'M' && head[3] == 42)) return TypeTiff;
-    if (!memcmp(head, "%PDF", 4)) return TypePdf;
+    if ((head[0] == 'I' && head[1] == 'I' && head[2] == 42) || (head[0] == 'M' && head[1] == 'M' && head[3] == 42))
+        return FileHas(path, RxfMark) ? TypeRxf : TypeTiff;
+    if (!memcmp(head, "%PDF", 4)) return FileHas(path, RrpdfMark) ? TypeRrpdf : TypePdf;
     if (!memcmp(head, "\x89PNG", 4)) return TypePng;
     if (head[0] == 0xFF && head[1] == 0xD8) return TypeJpeg;
     if (!memcmp(head, "GIF8", 4)) return TypeGif;
@@ -196,6 +300,7 @@ int16_t DocumentTypeOfExtension(const std::string &path) {
     if (extension == ".jpg" || extension == ".jpeg") return TypeJpeg;
     if (extension == ".gif") return TypeGif;
     if (extension == ".bmp") return TypeBmp;
+    if (extension == ".rxf") return TypeRxf;
     return -1;
 }
 
@@ -204,26 +309,31 @@ int ReadDocument(const std::string &path, Document &document) {
     if (!exists) return TPZ_ERROR_FILE_NOT_FOUND;
     document.type = DocumentTypeOfFile(path);
     if (document.type < 0) return TPZ_ERROR_UNRECOGNISED_FILE_FORMAT;
-    bool ok = document.type == TypeTiff ? ReadTiff(path, document) : ReadWithMupdf(path, document);
+    bool ok = document.type == TypeTiff || document.type == TypeRxf ? ReadTiff(path, document) : ReadWithMupdf(path, document);
     if (!ok) return 0x2000004; /* bad file data */
     document.path = path;
     document.saveType = document.type;
     for (auto &page : LoadAnnotationStore(path))
         if (page.first >= 1 && page.first <= (int32_t)document.pages.size()) document.pages[page.first - 1].annotations = page.second;
+    LoadOcrStore(path, document.pages);
     return 0;
 }
 
 int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &pages) {
     if (pages.empty()) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-    if (type != TypeTiff && type != TypePdf && pages.size() > 1) return TPZ_ERROR_CANNOT_SAVE_MULTI_PAGE_DOCUMENT;
+    bool multiPage = type == TypeTiff || type == TypeRxf || type == TypePdf || type == TypeRrpdf;
+    if (!multiPage && pages.size() > 1) return TPZ_ERROR_CANNOT_SAVE_MULTI_PAGE_DOCUMENT;
     bool ok;
-    if (type == TypeTiff) ok = WriteTiff(path, pages);
-    else if (type == TypePdf || type == TypePng) ok = WriteWithMupdf(path, type, pages);
+    if (type == TypeTiff || type == TypeRxf) ok = WriteTiff(path, pages, type == TypeRxf);
+    else if (type == TypePdf || type == TypeRrpdf || type == TypePng) ok = WriteWithMupdf(path, type, pages);
+    else if (type == TypeJpeg) ok = WriteJpeg(path, pages[0]);
+    else if (type == TypeBmp) ok = WriteBmp(path, pages[0]);
     else return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
     if (!ok) return 5; /* ERROR_ACCESS_DENIED */
     std::map<int32_t, Annotations> store;
     for (size_t i = 0; i < pages.size(); i++) store[(int32_t)i + 1] = pages[i].annotations;
     SaveAnnotationStore(path, store);
+    SaveOcrStore(path, pages);
     return 0;
 }
 

@@ -5,12 +5,17 @@
 #pragma once
 #include "annotations.h"
 
+/* OCR text: lines of characters, each with its box in pixels or none (a space). */
+struct OcrChar { char c; bool hasRect; TPZ_WinRect rect; };
+struct OcrBlock { std::vector<OcrChar> chars; };
+
 struct Page {
     int32_t width = 0, height = 0;      /* pixels */
     int32_t xResolution = 0, yResolution = 0; /* dots per inch */
     int16_t rotation = 0;               /* 0, 90, 180, 270 */
     std::vector<uint8_t> rgb;           /* width * height * 3, top row first */
     Annotations annotations;
+    std::vector<OcrBlock> text;         /* recognised or set OCR text, kept beside the document file */
 };
 
 struct Document {
@@ -28,14 +33,22 @@ typedef struct pdf_document pdf_document;
 typedef struct fz_page fz_page;
 /* Renders a page at a resolution (0: an image at its own) into pixels; mupdf errors are thrown. */
 Page RenderFzPage(fz_context *context, fz_page *page, int dotsPerInch);
-/* Adds a page showing a page's pixels, of a size in points, to a PDF at a position (-1 at the end). */
+/* Adds a page showing a page's pixels, of a size in points, to a PDF at a position (-1 at the end), with the
+   page's OCR text drawn invisibly over it. */
 void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, float width, float height, int at);
+
+/* The OCR text blob's bytes, and the blocks of such bytes (false when they are not a blob). */
+std::string OcrBlobBytes(const std::vector<OcrBlock> &blocks);
+bool ParseOcrBlob(const char *data, size_t size, std::vector<OcrBlock> &blocks);
+
+/* Writes the OCR text of a document's pages beside it ("<document>.ocr"); ReadDocument reads it back. */
+void SaveOcrStore(const std::string &path, const std::vector<Page> &pages);
 
 /* Reads a file into a document; 0 or the error code. */
 int ReadDocument(const std::string &path, Document &document);
 /* Writes pages to a file of a type; 0 or the error code. */
 int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &pages);
-/* The document type of a file from its content, or -1. */
+/* The document type of a file from its content (RXF and RRPDF by the mark the stand-in writes), or -1. */
 int16_t DocumentTypeOfFile(const std::string &path);
 /* The document type named by a file's extension, or -1. */
 int16_t DocumentTypeOfExtension(const std::string &path);

@@ -7,12 +7,11 @@
 #pragma once
 #include "document.h"
 
-struct OcrChar { char c; bool hasRect; TPZ_WinRect rect; };
-struct OcrBlock { std::vector<OcrChar> chars; };
-
 /* A new blob in a moveable global block; its size in bytes is given back. */
 void *MakeOcrBlob(const std::vector<OcrBlock> &blocks, int32_t &size);
 /* Reads a blob; false when the handle holds none. */
 bool ReadOcrBlob(void *handle, std::vector<OcrBlock> &blocks);
+/* The text of a PDF page in lines, each character with its box in pixels at a resolution (pdf.cpp). */
+std::vector<OcrBlock> PdfPageText(fz_context *context, fz_page *page, int dotsPerInch);
 /* Recognises the text of a page's pixels, in pixel coordinates (tesseract). */
 std::vector<OcrBlock> RecognisePage(const Page &page);

@@ -4,6 +4,7 @@
  */
 #include "ocr.h"
 #include "trapeze_codes.h"
+#include <tesseract/capi.h>
 
 namespace {
 
@@ -13,7 +14,7 @@ void Put(std::string &blob, const void *data, size_t size) { blob.append((const 
 
 } // namespace
 
-void *MakeOcrBlob(const std::vector<OcrBlock> &blocks, int32_t &size) {
+std::string OcrBlobBytes(const std::vector<OcrBlock> &blocks) {
     std::string blob(Magic, sizeof Magic);
     int32_t count = (int32_t)blocks.size();
     Put(blob, &count, sizeof count);
@@ -27,14 +28,11 @@ void *MakeOcrBlob(const std::vector<OcrBlock> &blocks, int32_t &size) {
             Put(blob, &c.rect, sizeof c.rect);
         }
     }
-    size = (int32_t)blob.size();
-    return StubGlobalFromBytes(blob.data(), blob.size());
+    return blob;
 }
 
-bool ReadOcrBlob(void *handle, std::vector<OcrBlock> &blocks) {
-    const char *data = handle ? (const char *)StubGlobalLock(handle) : nullptr;
-    if (!data) return false;
-    size_t size = StubGlobalSize(handle), at = 8;
+bool ParseOcrBlob(const char *data, size_t size, std::vector<OcrBlock> &blocks) {
+    size_t at = 8;
     bool ok = size >= 8 && !memcmp(data, Magic, sizeof Magic);
     int32_t count = 0;
     if (ok) memcpy(&count, data + 4, 4);
@@ -57,6 +55,19 @@ bool ReadOcrBlob(void *handle, std::vector<OcrBlock> &blocks) {
         }
         blocks.push_back(std::move(block));
     }
+    return ok;
+}
+
+void *MakeOcrBlob(const std::vector<OcrBlock> &blocks, int32_t &size) {
+    std::string blob = OcrBlobBytes(blocks);
+    size = (int32_t)blob.size();
+    return StubGlobalFromBytes(blob.data(), blob.size());
+}
+
+bool ReadOcrBlob(void *handle, std::vector<OcrBlock> &blocks) {
+    const char *data = handle ? (const char *)StubGlobalLock(handle) : nullptr;
+    if (!data) return false;
+    bool ok = ParseOcrBlob(data, StubGlobalSize(handle), blocks);
     StubGlobalUnlock(handle);
     return ok;
 }
@@ -99,4 +110,41 @@ TPZ_EXPORT int32_t GetTrapezeOCRTextRects(void *handle, int32_t, int32_t blockNu
 TPZ_EXPORT BOOL32 DestroyTrapezeOCRText(void *handle) {
     if (!handle) return Succeed(1);
     return StubGlobalFree(handle) ? Fail(TPZ_ERROR_INVALID_HANDLE, 0) : Succeed(1);
+}
+
+std::vector<OcrBlock> RecognisePage(const Page &page) {
+    std::vector<OcrBlock> blocks;
+    TessBaseAPI *api = TessBaseAPICreate();
+    if (TessBaseAPIInit3(api, nullptr, "eng") != 0) { TessBaseAPIDelete(api); return blocks; }
+    TessBaseAPISetImage(api, page.rgb.data(), page.width, page.height, 3, page.width * 3);
+    TessBaseAPISetSourceResolution(api, page.xResolution > 0 ? page.xResolution : 200);
+    TessResultIterator *symbols = TessBaseAPIRecognize(api, nullptr) == 0 ? TessBaseAPIGetIterator(api) : nullptr;
+    const TessPageIterator *position = symbols ? TessResultIteratorGetPageIteratorConst(symbols) : nullptr;
+    bool any = position != nullptr;
+    while (any) {
+        char *text = TessResultIteratorGetUTF8Text(symbols, tesseract::RIL_SYMBOL);
+        int left, top, right, bottom;
+        if (text && *text && TessPageIteratorBoundingBox(position, tesseract::RIL_SYMBOL, &left, &top, &right, &bottom)) {
+            if (blocks.empty() || TessPageIteratorIsAtBeginningOf(position, tesseract::RIL_TEXTLINE)) blocks.emplace_back();
+            else if (TessPageIteratorIsAtBeginningOf(position, tesseract::RIL_WORD)) blocks.back().chars.push_back({' ', false, {}});
+            char c = (unsigned char)text[0] < 128 && !text[1] ? text[0] : '?';
+            blocks.back().chars.push_back({c, true, {left, top, right, bottom}});
+        }
+        TessDeleteText(text);
+        any = TessResultIteratorNext(symbols, tesseract::RIL_SYMBOL);
+    }
+    if (symbols) TessResultIteratorDelete(symbols);
+    TessBaseAPIEnd(api);
+    TessBaseAPIDelete(api);
+    return blocks;
+}
+
+TPZ_EXPORT void *OCRTrapezeDIB(const TPZ_WinRect *, const void *, const uint8_t *dib, uint8_t, void *, int32_t, int32_t *size) {
+    Page page;
+    if (!dib || !size) return Fail(TPZ_ERROR_INVALID_PARAMETER, (void *)nullptr);
+    if (!DibToPage(dib, page)) return Fail(0x2000005, (void *)nullptr); /* unsupported image type */
+    std::vector<OcrBlock> text = RecognisePage(page);
+    *size = 0;
+    if (text.empty()) return Succeed((void *)nullptr);
+    return Succeed(MakeOcrBlob(text, *size));
 }

@@ -190,8 +190,9 @@ PageDataInfo Content(fz_context *context, fz_page *page) {
     return info;
 }
 
-/* The text of a page in lines, each character with its box, in pixels at a resolution. */
-std::vector<OcrBlock> PageText(fz_context *context, fz_page *page, int dotsPerInch) {
+} // namespace
+
+std::vector<OcrBlock> PdfPageText(fz_context *context, fz_page *page, int dotsPerInch) {
     std::vector<OcrBlock> blocks;
     fz_stext_page *text = fz_new_stext_page_from_page(context, page, nullptr);
     float scale = dotsPerInch / 72.0f;
@@ -212,6 +213,8 @@ std::vector<OcrBlock> PageText(fz_context *context, fz_page *page, int dotsPerIn
     fz_drop_stext_page(context, text);
     return blocks;
 }
+
+namespace {
 
 /* The resolution a page is drawn at: an image page at its image's own resolution unless one is forced. */
 int DotsPerInch(fz_context *context, fz_page *page, bool force) {
@@ -318,7 +321,7 @@ void *PageData(Pdf &pdf, fz_context *context, int32_t pageNum, int32_t flags, vo
                                         (int16_t)pdf_to_int(context, pdf_dict_get_inheritable(context, object, PDF_NAME(Rotate)))};
             result = StubGlobalFromBytes(&size, sizeof size);
         } else if (flags & OcrText) {
-            std::vector<OcrBlock> text = PageText(context, page, AnnotationDotsPerInch);
+            std::vector<OcrBlock> text = PdfPageText(context, page, AnnotationDotsPerInch);
             int32_t size = 0;
             if (!text.empty()) result = MakeOcrBlob(text, size);
             *(intptr_t *)inOut = size;
