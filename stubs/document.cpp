@@ -4,6 +4,7 @@
  */
 #include "document.h"
 #include "trapeze_codes.h"
+#include <algorithm>
 #include <fstream>
 #include <mupdf/fitz.h>
 #include <mupdf/pdf.h>
@@ -58,20 +59,47 @@ bool ReadWithMupdf(const std::string &path, Document &document) {
     if (!context) return false;
     bool ok = true;
     fz_document *file = nullptr;
+    fz_image *image = nullptr;
+    fz_pixmap *pixmap = nullptr, *rgb = nullptr;
     fz_try(context) {
-        fz_register_document_handlers(context);
-        file = fz_open_document(context, path.c_str());
-        int count = fz_count_pages(context, file);
-        bool isPdf = document.type == TypePdf;
-        for (int i = 0; i < count; i++) {
-            fz_page *source = fz_load_page(context, file, i);
-            /* PDF pages are rendered at 150 dpi; an image's page is sized at the image's own resolution. */
-            fz_try(context) { document.pages.push_back(RenderFzPage(context, source, isPdf ? PdfDotsPerInch : 0)); }
-            fz_always(context) { fz_drop_page(context, source); }
-            fz_catch(context) { fz_rethrow(context); }
+        if (document.type == TypePdf) {
+            /* PDF pages are rendered at 150 dpi. */
+            fz_register_document_handlers(context);
+            file = fz_open_document(context, path.c_str());
+            int count = fz_count_pages(context, file);
+            for (int i = 0; i < count; i++) {
+                fz_page *source = fz_load_page(context, file, i);
+                fz_try(context) { document.pages.push_back(RenderFzPage(context, source, PdfDotsPerInch)); }
+                fz_always(context) { fz_drop_page(context, source); }
+                fz_catch(context) { fz_rethrow(context); }
+            }
+        } else {
+            /* An image keeps its pixels and its own resolution. */
+            image = fz_new_image_from_file(context, path.c_str());
+            pixmap = fz_get_pixmap_from_image(context, image, nullptr, nullptr, nullptr, nullptr);
+            rgb = fz_convert_pixmap(context, pixmap, fz_device_rgb(context), nullptr, nullptr, fz_default_color_params, pixmap->alpha);
+            Page page;
+            page.width = rgb->w;
+            page.height = rgb->h;
+            page.xResolution = image->xres > 0 ? image->xres : 96;
+            page.yResolution = image->yres > 0 ? image->yres : page.xResolution;
+            page.rgb.resize((size_t)rgb->w * rgb->h * 3);
+            /* Transparent pixels (premultiplied) are shown over white. */
+            for (int y = 0; y < rgb->h; y++)
+                for (int x = 0; x < rgb->w; x++) {
+                    const unsigned char *sample = rgb->samples + (size_t)y * rgb->stride + (size_t)x * rgb->n;
+                    for (int c = 0; c < 3; c++)
+                        page.rgb[((size_t)y * rgb->w + x) * 3 + c] = rgb->alpha ? (uint8_t)std::min(255, sample[c] + 255 - sample[3]) : sample[c];
+                }
+            document.pages.push_back(std::move(page));
         }
     }
-    fz_always(context) { fz_drop_document(context, file); }
+    fz_always(context) {
+        fz_drop_pixmap(context, rgb);
+        fz_drop_pixmap(context, pixmap);
+        fz_drop_image(context, image);
+        fz_drop_document(context, file);
+    }
     fz_catch(context) { ok = false; }
     fz_drop_context(context);
     return ok && !document.pages.empty();
@@ -106,13 +134,12 @@ bool WriteTiff(const std::string &path, const std::vector<Page> &pages, bool rxf
 } // namespace
 
 Page RenderFzPage(fz_context *context, fz_page *source, int dotsPerInch) {
-    float scale = dotsPerInch ? dotsPerInch / 72.0f : 1.0f;
+    float scale = dotsPerInch / 72.0f;
     fz_pixmap *pixmap = fz_new_pixmap_from_page(context, source, fz_scale(scale, scale), fz_device_rgb(context), 0);
     Page page;
     page.width = pixmap->w;
     page.height = pixmap->h;
-    page.xResolution = dotsPerInch ? dotsPerInch : (pixmap->xres > 0 ? pixmap->xres : 96);
-    page.yResolution = dotsPerInch ? dotsPerInch : (pixmap->yres > 0 ? pixmap->yres : 96);
+    page.xResolution = page.yResolution = dotsPerInch;
     page.rgb.resize((size_t)pixmap->w * pixmap->h * 3);
     for (int y = 0; y < pixmap->h; y++)
         memcpy(&page.rgb[(size_t)y * pixmap->w * 3], pixmap->samples + (size_t)y * pixmap->stride, (size_t)pixmap->w * 3);

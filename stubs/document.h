@@ -31,7 +31,7 @@ struct Document {
 typedef struct fz_context fz_context;
 typedef struct pdf_document pdf_document;
 typedef struct fz_page fz_page;
-/* Renders a page at a resolution (0: an image at its own) into pixels; mupdf errors are thrown. */
+/* Renders a page at a resolution into pixels; mupdf errors are thrown. */
 Page RenderFzPage(fz_context *context, fz_page *page, int dotsPerInch);
 /* Adds a page showing a page's pixels, of a size in points, to a PDF at a position (-1 at the end), with the
    page's OCR text drawn invisibly over it. */

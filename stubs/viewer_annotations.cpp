@@ -240,7 +240,7 @@ int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wPara
         case TPZ_MSG_SetDisplayBackColour: case TPZ_MSG_SetExemptionCodes: case TPZ_MSG_GetExemptionCodes:
         case TPZ_MSG_IsPageRedacted:
             return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-        default: return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
+        default: return HandleTextMessage(viewer, message, wParam, lParam);
         }
     }
     Annotations &annotations = *PageAnnotations(viewer);
@@ -273,7 +273,13 @@ int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wPara
         *(int32_t *)lParam = std::any_of(page.begin(), page.end(), [](const Annotation &a) { return a.xmlType == TPZ_XML_REDACTION; });
         return TPZ_MESSAGE_SUCCEEDED;
     }
-    default: break;
+    case TPZ_MSG_SelectAnnotation: case TPZ_MSG_IsAnnotationSelected: case TPZ_MSG_SetAnnotationDisplayMode:
+    case TPZ_MSG_SetAnnotationProperty: case TPZ_MSG_GetAnnotationText: case TPZ_MSG_GetAnnotationType:
+    case TPZ_MSG_GetAnnotationBoundingRectangle: case TPZ_MSG_GetAnnotationCreationTime: case TPZ_MSG_GetAnnotationModifyTime:
+    case TPZ_MSG_SetGroups: case TPZ_MSG_GetGroups: case TPZ_MSG_GetDisplayBackColour: case TPZ_MSG_SetDisplayBackColour:
+    case TPZ_MSG_SetExemptionCodes: case TPZ_MSG_GetExemptionCodes:
+        break;
+    default: return HandleTextMessage(viewer, message, wParam, lParam);
     }
     /* Messages about one annotation of the current page, numbered from 0. */
     if (!annotation) return TPZ_ERROR_INVALID_PARAMETER;
@@ -333,6 +339,6 @@ int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wPara
         ((TPZ_ExemptionCodes *)lParam)->hCodeDescriptionPairs = nullptr; /* the caller's structure is zeroed */
         GiveCodes(annotation->exemptionCodes, (TPZ_ExemptionCodes *)lParam);
         return TPZ_MESSAGE_SUCCEEDED;
-    default: return TPZ_ERROR_CALL_NOT_IMPLEMENTED;
+    default: return TPZ_ERROR_INVALID_PARAMETER;
     }
 }
