@@ -1,7 +1,5 @@
 namespace SelvaRen.Tests
 {
-	using System.Drawing;
-	using System.Drawing.Imaging;
 	using System.Linq;
 	using Xunit;
 
@@ -10,44 +8,12 @@ namespace SelvaRen.Tests
 	/// </summary>
 	public class OcrBarcodeTests
 	{
-		/// <summary>The 12-module patterns (1 bar, 0 space) of the Code 39 characters the tests draw.</summary>
-		private static readonly System.Collections.Generic.Dictionary<char, string> Code39 = new System.Collections.Generic.Dictionary<char, string>
-		{
-			{ '*', "100101101101" }, { 'A', "110101001011" }, { 'B', "101101001011" }, { '1', "110100101011" }, { '2', "101100101011" }
-		};
-
-		/// <summary>
-		/// A 200 dpi PNG page with a line of words at the top and, when given, a Code 39 barcode below them.
-		/// </summary>
-		private static string Page(string words, string barcode)
-		{
-			string path = TestFiles.NewPath(".png");
-			using (var bitmap = new Bitmap(1200, 500))
-			using (Graphics graphics = Graphics.FromImage(bitmap))
-			using (var font = new Font(FontFamily.GenericSansSerif, 40, GraphicsUnit.Pixel))
-			{
-				graphics.Clear(Color.White);
-				graphics.DrawString(words, font, Brushes.Black, 60, 60);
-				if (barcode != null)
-				{
-					string modules = string.Join("0", ("*" + barcode + "*").Select(c => Code39[c]));
-					for (int i = 0; i < modules.Length; i++)
-					{
-						if (modules[i] == '1') { graphics.FillRectangle(Brushes.Black, 100 + i * 4, 250, 4, 150); }
-					}
-				}
-				bitmap.SetResolution(200, 200);
-				bitmap.Save(path, ImageFormat.Png);
-			}
-			return path;
-		}
-
 		[Fact]
 		public void APageIsRecognisedAndItsWordsAreFoundByTheirPlace()
 		{
 			using (var host = new HostedPlugin())
 			{
-				host.Plugin.Open(Page("HELLO WORLD", null), true, 1);
+				host.Plugin.Open(TestFiles.WordsAndBarcode("HELLO WORLD", null), true, 1);
 				using (OcrText text = host.Plugin.OcrPage(1))
 				{
 					Assert.Equal("HELLO WORLD", text.PlainText);
@@ -70,7 +36,7 @@ namespace SelvaRen.Tests
 		{
 			using (var host = new HostedPlugin())
 			{
-				host.Plugin.Open(Page("SEPARATOR", "AB12"), true, 1);
+				host.Plugin.Open(TestFiles.WordsAndBarcode("SEPARATOR", "AB12"), true, 1);
 				Assert.Equal("AB12", host.Plugin.GetBarcodes(1).Single().Text);
 				Assert.Equal("AB12", host.Plugin.GetBarcodes(1, new WinRect(50, 200, 1000, 450)).Single().Text);
 				Assert.Empty(host.Plugin.GetBarcodes(1, new WinRect(0, 0, 1200, 200)));
@@ -81,7 +47,7 @@ namespace SelvaRen.Tests
 					Assert.True(trapeze.IsJobSeparator(separator));
 					Assert.Equal("AB12", trapeze.GetJobSeparatorBarcodeText(separator));
 				}
-				host.Plugin.Open(Page("PLAIN PAGE", null), true, 1);
+				host.Plugin.Open(TestFiles.WordsAndBarcode("PLAIN PAGE", null), true, 1);
 				using (WinHandle plain = host.Plugin.GetDib())
 				{
 					Assert.False(trapeze.IsJobSeparator(plain));

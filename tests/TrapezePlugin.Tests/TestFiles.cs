@@ -2,7 +2,10 @@ namespace SelvaRen.Tests
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Drawing;
+	using System.Drawing.Imaging;
 	using System.IO;
+	using System.Linq;
 	using System.Text;
 
 	/// <summary>
@@ -80,6 +83,38 @@ namespace SelvaRen.Tests
 			string text = $"%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[{kids}]/Count {pageCount}>>endobj\n{pages}trailer<</Root 1 0 R>>\n%%EOF\n";
 			string path = NewPath(".pdf");
 			File.WriteAllText(path, text);
+			return path;
+		}
+
+		/// <summary>The 12-module patterns (1 bar, 0 space) of the Code 39 characters the tests draw.</summary>
+		private static readonly Dictionary<char, string> Code39 = new Dictionary<char, string>
+		{
+			{ '*', "100101101101" }, { 'A', "110101001011" }, { 'B', "101101001011" }, { '1', "110100101011" }, { '2', "101100101011" }
+		};
+
+		/// <summary>
+		/// A 200 dpi PNG page with a line of words at the top and, when given, a Code 39 barcode below them.
+		/// </summary>
+		internal static string WordsAndBarcode(string words, string barcode)
+		{
+			string path = TestFiles.NewPath(".png");
+			using (var bitmap = new Bitmap(1200, 500))
+			using (Graphics graphics = Graphics.FromImage(bitmap))
+			using (var font = new Font(FontFamily.GenericSansSerif, 40, GraphicsUnit.Pixel))
+			{
+				graphics.Clear(Color.White);
+				graphics.DrawString(words, font, Brushes.Black, 60, 60);
+				if (barcode != null)
+				{
+					string modules = string.Join("0", ("*" + barcode + "*").Select(c => Code39[c]));
+					for (int i = 0; i < modules.Length; i++)
+					{
+						if (modules[i] == '1') { graphics.FillRectangle(Brushes.Black, 100 + i * 4, 250, 4, 150); }
+					}
+				}
+				bitmap.SetResolution(200, 200);
+				bitmap.Save(path, ImageFormat.Png);
+			}
 			return path;
 		}
 	}
