@@ -362,6 +362,8 @@ int32_t RunCommand(Viewer &viewer, int code) {
         /* The command ran; whether the file was saved is told by the notification. */
         return result == TPZ_ERROR_CANCELLED ? result : TPZ_MESSAGE_SUCCEEDED;
     }
+    case TPZ_COMMAND_PRINT:
+    case TPZ_COMMAND_PRINT_PAGES: return PrintViewer(viewer, 0, code == TPZ_COMMAND_PRINT_PAGES);
     case TPZ_COMMAND_SEND_DOCUMENT: {
         /* E-mail is a folder stand-in: the outbox of TRAPEZE_STUB_OUTBOX; with none, sending is unavailable. */
         std::string outbox = Folder("TRAPEZE_STUB_OUTBOX");
@@ -508,6 +510,7 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         *(void **)lParam = PageToDib(CurrentPage(viewer));
         return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_AppendDIB: return AppendDib(viewer, (const AppendDibInfo *)lParam);
+    case TPZ_MSG_DisplayPrintDialog: return PrintViewer(viewer, (uint32_t)wParam, false);
     case TPZ_MSG_SetMessageBarText: {
         viewer.messageBarDisabled = ((int32_t)wParam & 1) != 0;
         viewer.messageBarShown = lParam != 0 && !viewer.messageBarDisabled;

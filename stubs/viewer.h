@@ -61,6 +61,8 @@ bool DialogCancelled();
 
 /* The messages about annotations, exemption codes, stamps and preferences (viewer_annotations.cpp). */
 int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr_t lParam);
+/* Prints the viewer's document as its print dialog, accepted unchanged, would (printing.cpp). */
+int32_t PrintViewer(Viewer &viewer, uint32_t flags, bool currentPage);
 /* The messages about the OCR text and barcodes of the viewer's pages (viewer_text.cpp). */
 int32_t HandleTextMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr_t lParam);
 /* The annotation properties of the current page; false for another property. */
