@@ -42,6 +42,8 @@ struct Viewer {
     std::map<std::string, std::pair<int16_t, int16_t>> toolPopups; /* name -> location, adjustment */
     std::map<std::string, TPZ_Variant> preferences;
     int32_t lastAddedAnnotation = -1;
+    struct { int32_t annotation = -1; TPZ_WinPoint from = {}; TPZ_WinRect rect = {}; bool sizing = false, started = false,
+             cancelled = false; } gesture;   /* the left button held down on an annotation */
     std::string mostRecentCodes;                /* code\0description\0... of the codes set last */
     std::vector<std::string> stamps;
     std::string title;                          /* of a created document */

@@ -13,6 +13,7 @@ namespace {
 
 struct AnnotationNotification { NotificationHeader header; int32_t annotationNum; };
 struct ExemptionCodeActionNotification { NotificationHeader header; int32_t annotationNum; int32_t action; };
+struct ContextMenuNotification { NotificationHeader header; int32_t mouseX, mouseY; uint8_t pane; };
 struct AnnotationPropertyInfo { uint32_t annotationNo; const char *property; const TPZ_Variant *value; };
 struct SystemTime { uint16_t year, month, dayOfWeek, day, hour, minute, second, milliseconds; };
 
@@ -21,6 +22,8 @@ enum { SelectDeselect = 1, SelectExtend = 2 };
 enum { DisplayNormal = 0, DisplayHidden = 2 };
 enum { TypePicture = 4, TypeRectangleText = 6, TypeUnknown = 127 };
 const int32_t Several = -1, FirstStampId = 2000, VariantBool = 0x0B;
+enum { WmMouseMove = 0x200, WmLButtonDown = 0x201, WmLButtonUp = 0x202, WmLButtonDblClk = 0x203, WmRButtonUp = 0x205 };
+const int32_t MkLButton = 1, SizingHandle = 4, ImagePane = 1;
 
 Annotations *PageAnnotations(Viewer &viewer) {
     if (!viewer.document) return nullptr;
@@ -79,6 +82,75 @@ void AddAutoExemptionCodes(Viewer &viewer, int32_t annotationNum) {
     if (annotation && !codes.empty()) SetCodes(viewer, *annotation, codes);
 }
 
+/* The topmost annotation of the current page under a point, or -1. */
+int32_t AnnotationAt(Viewer &viewer, TPZ_WinPoint point) {
+    Annotations &annotations = *PageAnnotations(viewer);
+    for (int32_t i = (int32_t)annotations.size() - 1; i >= 0; i--) {
+        const TPZ_WinRect &r = annotations[i].rect;
+        if (point.x >= r.left && point.x < r.right && point.y >= r.top && point.y < r.bottom) return i;
+    }
+    return -1;
+}
+
+int32_t Notice(Viewer &viewer, int32_t code, int32_t annotationNum) {
+    AnnotationNotification notification = {{}, annotationNum};
+    return (int32_t)Notify(viewer, &notification.header, code);
+}
+
+/* What only a mouse does, from the mouse messages a real window gets (points in page pixels): pressing the left
+   button on an annotation selects it, and moving with it held drags the annotation, or sizes it from its
+   bottom-right corner, once the host agrees; a double click edits it; the right button asks for the context menu. */
+int32_t Mouse(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr_t lParam) {
+    TPZ_WinPoint point = {(int16_t)(lParam & 0xFFFF), (int16_t)((lParam >> 16) & 0xFFFF)};
+    auto &gesture = viewer.gesture;
+    if (message == WmRButtonUp) {
+        ContextMenuNotification notification = {{}, point.x, point.y, ImagePane};
+        if (viewer.values[TPZ_PROP_CODE_ImageContextMenuEnabled]) Notify(viewer, &notification.header, TPN_CONTEXT_MENU);
+        return 0;
+    }
+    if (!viewer.document) return 0;
+    int32_t under = AnnotationAt(viewer, point);
+    Annotation *annotation = Find(viewer, gesture.annotation);
+    switch (message) {
+    case WmLButtonDown:
+        gesture = {};
+        gesture.annotation = under;
+        if (under < 0) return 0;
+        for (Annotation &other : *PageAnnotations(viewer)) other.selected = false;
+        annotation = Find(viewer, under);
+        annotation->selected = true;
+        gesture.from = point;
+        gesture.rect = annotation->rect;
+        gesture.sizing = point.x >= annotation->rect.right - SizingHandle && point.y >= annotation->rect.bottom - SizingHandle;
+        return 0;
+    case WmMouseMove:
+        if (!annotation || !(wParam & MkLButton) || gesture.cancelled) return 0;
+        if (!gesture.started) {
+            gesture.started = true;
+            gesture.cancelled = Notice(viewer, gesture.sizing ? TPN_ANNOTATION_SIZING : TPN_ANNOTATION_BEGIN_DRAG, gesture.annotation) == 1;
+            if (gesture.cancelled) return 0;
+        }
+        if (gesture.sizing) {
+            annotation->rect.right = std::max(point.x, gesture.rect.left + 1);
+            annotation->rect.bottom = std::max(point.y, gesture.rect.top + 1);
+        } else {
+            int32_t dx = point.x - gesture.from.x, dy = point.y - gesture.from.y;
+            annotation->rect = {gesture.rect.left + dx, gesture.rect.top + dy, gesture.rect.right + dx, gesture.rect.bottom + dy};
+        }
+        return 0;
+    case WmLButtonUp: {
+        bool moved = annotation && gesture.started && !gesture.cancelled;
+        int32_t moving = gesture.annotation;
+        gesture = {};
+        if (moved) Changed(viewer, moving);
+        return 0;
+    }
+    default: /* a double click */
+        if (under >= 0 && Notice(viewer, TPN_ANNOTATION_EDITING, under) != 1) Changed(viewer, under);
+        return 0;
+    }
+}
+
 int32_t Insert(Viewer &viewer, int32_t typeCode, const void *info) {
     if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
     Annotation annotation;
@@ -129,6 +201,7 @@ void DeleteGroupOnPage(Viewer &viewer, int32_t pageNum, const std::string &group
 
 int32_t DeleteGroup(Viewer &viewer, int32_t pageNum, const char *group) {
     if (!viewer.document) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    if (viewer.gesture.started && !viewer.gesture.cancelled) return TPZ_ERROR_BUSY; /* an annotation is being dragged */
     int32_t count = (int32_t)viewer.document->pages.size();
     if (!group || pageNum < -1 || pageNum > count) return TPZ_ERROR_INVALID_PARAMETER;
     if (pageNum == -1)
@@ -208,6 +281,8 @@ bool GetAnnotationProperty(Viewer &viewer, int code, uintptr_t lParam) {
 int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr_t lParam) {
     /* Messages that need no document. */
     switch (message) {
+    case WmMouseMove: case WmLButtonDown: case WmLButtonUp: case WmLButtonDblClk: case WmRButtonUp:
+        return Mouse(viewer, message, wParam, lParam);
     case TPZ_MSG_WmCommand: {
         /* A stamp chosen by its id: 0 when it is chosen. */
         intptr_t index = (int16_t)wParam - FirstStampId;

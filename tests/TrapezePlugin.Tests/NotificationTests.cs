@@ -1,7 +1,9 @@
 namespace SelvaRen.Tests
 {
 	using System;
+	using System.Collections.Generic;
 	using System.IO;
+	using System.Reflection;
 	using Xunit;
 
 	/// <summary>
@@ -153,6 +155,54 @@ namespace SelvaRen.Tests
 				cancel = true;
 				Assert.Throws<TrapezeException>(() => host.Plugin.AppendDocument(TestFiles.Tiff((50, 60)), false));
 				Assert.Equal(3, host.Plugin.PageCount);
+			}
+		}
+
+		/// <summary>A mouse message to the viewer's window, as the window system would send it, at a page point.</summary>
+		private static void Mouse(TrapezePlugin plugin, int message, int x, int y, bool leftButton = false)
+		{
+			MethodInfo send = typeof(TrapezePlugin).GetMethod("SendMessage", BindingFlags.NonPublic | BindingFlags.Static, null,
+				new[] { typeof(IntPtr), typeof(int), typeof(int), typeof(int) }, null);
+			send.Invoke(null, new object[] { plugin.HWnd, message, leftButton ? 1 : 0, (y << 16) | x });
+		}
+
+		[Fact]
+		public void MouseGesturesOnAnAnnotationAreToldAndTheHostMayCancelThem()
+		{
+			const int MouseMove = 0x200, LeftDown = 0x201, LeftUp = 0x202, DoubleClick = 0x203, RightUp = 0x205;
+			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((300, 200))))
+			{
+				TrapezePlugin plugin = host.Plugin;
+				plugin.AddAnnotation(new RR_RectangleAnnotation(new WinRect(10, 10, 60, 40), "Notes", "a"));
+				var told = new List<string>();
+				bool cancel = true;
+				plugin.AnnotationBeginDragEvent += (sender, e) => { told.Add("drag"); e.Cancel = cancel; };
+				plugin.AnnotationSizingEvent += (sender, e) => told.Add("size");
+				plugin.AnnotationEditingEvent += (sender, e) => told.Add("edit");
+				plugin.AnnotationChangedEvent += (sender, e) => told.Add("changed");
+				plugin.ContextMenuEvent += (sender, e) => told.Add($"menu {e.MouseX},{e.MouseY} {e.Pane}");
+
+				Mouse(plugin, LeftDown, 20, 20);
+				Mouse(plugin, MouseMove, 30, 25, true);
+				Mouse(plugin, LeftUp, 30, 25);
+				Assert.Equal(new WinRect(10, 10, 60, 40), plugin.GetAnnotationBoundingRectangle(0));
+
+				cancel = false;
+				Mouse(plugin, LeftDown, 20, 20);
+				Mouse(plugin, MouseMove, 30, 25, true);
+				Assert.Throws<TrapezeException>(() => plugin.DeleteAnnotations("PropSrc_Notes"));
+				Mouse(plugin, LeftUp, 30, 25);
+				Assert.Equal(new WinRect(20, 15, 70, 45), plugin.GetAnnotationBoundingRectangle(0));
+
+				Mouse(plugin, LeftDown, 68, 43);
+				Mouse(plugin, MouseMove, 100, 80, true);
+				Mouse(plugin, LeftUp, 100, 80);
+				Assert.Equal(new WinRect(20, 15, 100, 80), plugin.GetAnnotationBoundingRectangle(0));
+
+				Mouse(plugin, DoubleClick, 30, 30);
+				plugin.ImageContextMenuEnabled = true;
+				Mouse(plugin, RightUp, 150, 120);
+				Assert.Equal(new[] { "drag", "drag", "changed", "size", "changed", "edit", "changed", "menu 150,120 Image" }, told);
 			}
 		}
 	}
