@@ -5,6 +5,7 @@
 #include "document.h"
 #include "trapeze_codes.h"
 #include <algorithm>
+#include <climits>
 #include <fstream>
 #include <mupdf/fitz.h>
 #include <mupdf/pdf.h>
@@ -169,14 +170,22 @@ void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, f
             pdf_dict_put(context, font, PDF_NAME(Subtype), PDF_NAME(Type1));
             pdf_dict_put_name(context, font, PDF_NAME(BaseFont), "Helvetica");
             double x = (double)width / page.width, y = (double)height / page.height;
-            for (const OcrBlock &block : page.text)
+            /* Each line is drawn at its box, about as wide as it (a Helvetica glyph is about half an em). */
+            for (const OcrBlock &block : page.text) {
+                TPZ_WinRect box = {INT32_MAX, INT32_MAX, INT32_MIN, INT32_MIN};
+                std::string line;
                 for (const OcrChar &c : block.chars) {
-                    if (!c.hasRect) continue;
-                    std::string glyph = c.c == '(' || c.c == ')' || c.c == '\\' ? std::string("\\") + c.c : std::string(1, c.c);
-                    snprintf(operators, sizeof operators, " BT 3 Tr /F1 %g Tf %g %g Td (", (c.rect.bottom - c.rect.top) * y,
-                             c.rect.left * x, height - c.rect.bottom * y);
-                    content += operators + glyph + ") Tj ET";
+                    line += c.c == '(' || c.c == ')' || c.c == '\\' ? std::string("\\") + c.c : std::string(1, c.c);
+                    if (c.hasRect)
+                        box = {std::min(box.left, c.rect.left), std::min(box.top, c.rect.top), std::max(box.right, c.rect.right),
+                               std::max(box.bottom, c.rect.bottom)};
                 }
+                if (box.right <= box.left || box.bottom <= box.top) continue;
+                double size = (box.bottom - box.top) * y;
+                snprintf(operators, sizeof operators, " BT 3 Tr /F1 %g Tf %g Tz %g %g Td (", size,
+                         100.0 * (box.right - box.left) * x / (0.5 * size * block.chars.size()), box.left * x, height - box.bottom * y);
+                content += operators + line + ") Tj ET";
+            }
         }
         contents = fz_new_buffer_from_copied_data(context, (const unsigned char *)content.data(), content.size());
         object = pdf_add_page(context, pdf, fz_make_rect(0, 0, width, height), page.rotation, resources, contents);

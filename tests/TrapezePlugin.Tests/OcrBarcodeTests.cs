@@ -32,6 +32,28 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
+		public void TheTextOfATiffIsRecognisedKeptWithItAndCarriedIntoItsPdf()
+		{
+			string tiff = TestFiles.NewPath(".tif"), pdf = TestFiles.NewPath(".pdf");
+			using (var host = new HostedPlugin())
+			{
+				host.Plugin.Open(TestFiles.WordsAndBarcode("HELLO WORLD", null), true, 1);
+				host.Plugin.WriteFile(tiff, DocumentTypes.TIFF);
+			}
+			TrapezeFile.UpdateOCR(tiff, false);
+			TrapezeFile.ConvertTIFFToPDF(tiff, pdf);
+			using (var host = new HostedPlugin())
+			{
+				host.Plugin.Open(tiff, true, 1);
+				Assert.Equal("HELLO WORLD", host.Plugin.GetOcrText(1).PlainText);
+			}
+			using (PDFDocument converted = PDFDocument.OpenExisting(pdf, false, null))
+			{
+				Assert.Equal("HELLO WORLD", converted.GetOcrText().Trim());
+			}
+		}
+
+		[Fact]
 		public void ABarcodeIsFoundInItsRectangleAndMarksAJobSeparator()
 		{
 			using (var host = new HostedPlugin())
