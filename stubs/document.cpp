@@ -63,7 +63,7 @@ bool ReadWithMupdf(const std::string &path, Document &document) {
     fz_image *image = nullptr;
     fz_pixmap *pixmap = nullptr, *rgb = nullptr;
     fz_try(context) {
-        if (document.type == TypePdf) {
+        if (document.type == TypePdf || document.type == TypeRrpdf) {
             /* PDF pages are rendered at 150 dpi. */
             fz_register_document_handlers(context);
             file = fz_open_document(context, path.c_str());

@@ -363,7 +363,8 @@ void SaveTo(fz_context *context, pdf_document *document, const std::string &path
 TPZ_EXPORT void *OpenTrapezePDF(const char *path, uint32_t access) {
     if (!path) return Fail(TPZ_ERROR_INVALID_PARAMETER, (void *)nullptr);
     if (!std::ifstream(path)) return Fail(TPZ_ERROR_FILE_NOT_FOUND, (void *)nullptr);
-    if (DocumentTypeOfFile(path) != 9) return Fail(TPZ_ERROR_UNRECOGNISED_FILE_FORMAT, (void *)nullptr);
+    int16_t type = DocumentTypeOfFile(path);
+    if (type != 9 && type != 17) return Fail(TPZ_ERROR_UNRECOGNISED_FILE_FORMAT, (void *)nullptr); /* PDF or RRPDF */
     bool writable = (access & GenericWrite) != 0;
     if (writable && ::access(path, W_OK) != 0) return Fail(5, (void *)nullptr); /* ERROR_ACCESS_DENIED */
     std::string password;

@@ -116,7 +116,7 @@ TPZ_EXPORT BOOL32 PrintTrapezeDocument(void *parent, const char *path, int32_t r
     Viewer *viewer = window ? FindViewer(window) : nullptr;
     if (!viewer) return Fail(1400, 0); /* ERROR_INVALID_WINDOW_HANDLE */
     SendToWindow(parent, WmParentNotify, WmCreate, (intptr_t)window);
-    bool goOn = document.type != 9 /* PDF */ || GoOnWithoutFonts(*viewer, MissingFonts(path));
+    bool goOn = (document.type != 9 && document.type != 17) /* PDF or RRPDF */ || GoOnWithoutFonts(*viewer, MissingFonts(path));
     DestroyTrapezeWindow(window);
     if (!goOn) return Fail(TPZ_ERROR_CANCELLED, 0);
     error = PrintPages(pages);

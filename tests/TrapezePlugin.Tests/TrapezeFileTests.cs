@@ -56,6 +56,11 @@ namespace SelvaRen.Tests
 				Assert.Equal(2, host.Plugin.PageCount);
 			}
 
+			string rrpdf = TestFiles.NewPath(".pdf");
+			Assert.True(TrapezeFile.ConvertPDFtoRRPDFOK(pdf, rrpdf, null, true, (sender, e) => { }));
+			Assert.Equal(DocumentTypes.RRPDF, TrapezeFile.GetDocumentType(rrpdf));
+			Assert.Equal(2, PageCount(rrpdf));
+
 			string cancelled = TestFiles.NewPath(".tif");
 			Assert.False(TrapezeFile.ConvertPDFToTIFFOK(pdf, cancelled, null, (sender, e) => e.CancelOperation()));
 			Assert.False(File.Exists(cancelled));
