@@ -20,5 +20,7 @@ struct SaveCompletedNotification { NotificationHeader header; BOOL32 succeeded; 
 
 /* Sends a message to a Mono window through Mono's dispatch; 0 outside Mono. */
 intptr_t SendToWindow(void *window, int32_t message, intptr_t wParam, intptr_t lParam);
+/* The screen rectangle of a Mono window (Mono's XplatUI); false outside Mono. */
+bool WindowRect(void *window, TPZ_WinRect &rect);
 /* Sends a notification from the viewer's window to its parent while notifications are on; the reply, or 0. */
 intptr_t Notify(Viewer &viewer, NotificationHeader *notification, int32_t code);

@@ -113,6 +113,8 @@ namespace SelvaRen.Tests
 				Assert.Equal(new[] { "s.22", "s.47" }, Codes(plugin.GetExemptionCodes(0)));
 				Assert.Equal(new[] { "s.22", "s.47" }, Codes(plugin.MostRecentExemptionCodes));
 				Assert.Equal(new[] { "s.22" }, Codes(plugin.ShowExemptionCodeMenu(new WinPoint(0, 0), host.Form.Handle)));
+				// The viewer's automatic action starts as the add menu, shown over the control.
+				Assert.Equal(new[] { "s.22" }, Codes(plugin.AutoExemptionCodeAction.GetExemptionCodes(plugin)));
 
 				// A redaction added while the automatic action is on gets the codes the host's handler picks.
 				plugin.NotificationsEnabled = true;
