@@ -5,6 +5,7 @@
  */
 #include "annotations.h"
 #include <algorithm>
+#include <cmath>
 #include <ctime>
 #include <fstream>
 #include <mupdf/fitz.h>
@@ -286,6 +287,14 @@ void DeleteAnnotationSet(AnnotationSet *set) {
 
 int32_t AnnotationSetSize(const AnnotationSet *set) {
     return set->annotations.empty() ? 0 : (int32_t)AnnotationsXml(set->annotations).size();
+}
+
+Annotations ScaledAnnotations(Annotations annotations, double x, double y) {
+    for (Annotation &annotation : annotations) {
+        TPZ_WinRect &r = annotation.rect;
+        r = {(int32_t)lround(r.left * x), (int32_t)lround(r.top * y), (int32_t)lround(r.right * x), (int32_t)lround(r.bottom * y)};
+    }
+    return annotations;
 }
 
 void BurnIn(const Annotations &annotations, std::vector<uint8_t> &rgb, int32_t width, int32_t height, bool redactionsOnly,

@@ -77,6 +77,9 @@ void DeleteAnnotationSet(AnnotationSet *set);
 /* The size the C# side keeps with a handle: the byte count of its XML, 0 when it is empty. */
 int32_t AnnotationSetSize(const AnnotationSet *set);
 
+/* A copy of annotations with their rectangles scaled, for a page drawn at another resolution. */
+Annotations ScaledAnnotations(Annotations annotations, double x, double y);
+
 /* Draws annotations into 24-bit pixels: redactions filled, rectangles with their fill and border. */
 void BurnIn(const Annotations &annotations, std::vector<uint8_t> &rgb, int32_t width, int32_t height, bool redactionsOnly,
             bool includeHidden);

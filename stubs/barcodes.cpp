@@ -31,8 +31,7 @@ std::vector<std::string> FindBarcodes(const Page &page, int32_t flags, TPZ_WinRe
     unsigned char *grey = (unsigned char *)malloc((size_t)width * height);
     for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++) {
-            const uint8_t *rgb = &page.rgb[((size_t)(y + rect.top) * page.width + x + rect.left) * 3];
-            grey[(size_t)y * width + x] = (unsigned char)((rgb[0] * 299 + rgb[1] * 587 + rgb[2] * 114) / 1000);
+            grey[(size_t)y * width + x] = (unsigned char)Grey(&page.rgb[((size_t)(y + rect.top) * page.width + x + rect.left) * 3]);
         }
     zbar_image_scanner_t *scanner = zbar_image_scanner_create();
     zbar_image_scanner_set_config(scanner, ZBAR_NONE, ZBAR_CFG_ENABLE, 0);

@@ -19,7 +19,6 @@ namespace {
 const int16_t TypeBmp = 0, TypeGif = 1, TypeJpeg = 2, TypePng = 5, TypeTiff = 6, TypePdf = 9, TypeRxf = 15, TypeRrpdf = 17;
 /* The marks that tell RXF from TIFF (the Software tag) and RRPDF from PDF (a key of the document information). */
 const char RxfMark[] = "Trapeze RXF", RrpdfMark[] = "/TrapezeRRPDF true";
-const int PdfDotsPerInch = 150;
 
 bool ReadTiff(const std::string &path, Document &document) {
     TIFFSetWarningHandler(nullptr);
@@ -390,7 +389,7 @@ void *PageToDib(const Page &page, int bitCount) {
         const uint8_t *source = &page.rgb[(size_t)y * page.width * 3];
         for (int32_t x = 0; x < page.width; x++) {
             const uint8_t *rgb = source + x * 3;
-            int grey = (rgb[0] * 299 + rgb[1] * 587 + rgb[2] * 114) / 1000;
+            int grey = Grey(rgb);
             if (bitCount == 24) { row[x * 3] = rgb[2]; row[x * 3 + 1] = rgb[1]; row[x * 3 + 2] = rgb[0]; }
             else if (bitCount == 8) row[x] = (uint8_t)grey;
             else if (grey >= 128) row[x / 8] |= (uint8_t)(0x80 >> (x % 8));

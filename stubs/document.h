@@ -9,6 +9,12 @@
 struct OcrChar { char c; bool hasRect; TPZ_WinRect rect; };
 struct OcrBlock { std::vector<OcrChar> chars; };
 
+/* The resolution at which PDF pages are drawn as pixels for the viewer, and in which their annotations are placed. */
+const int PdfDotsPerInch = 150;
+
+/* The grey level of a 24-bit pixel. */
+inline int Grey(const uint8_t *rgb) { return (rgb[0] * 299 + rgb[1] * 587 + rgb[2] * 114) / 1000; }
+
 struct Page {
     int32_t width = 0, height = 0;      /* pixels */
     int32_t xResolution = 0, yResolution = 0; /* dots per inch */

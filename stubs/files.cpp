@@ -63,7 +63,7 @@ bool Progress(ProgressCallback progress, void *parameter, size_t done, size_t co
 void ReduceColours(Page &page, uint8_t colourType) {
     if (colourType != 0 && colourType != 2 && colourType != 4) return;
     for (size_t i = 0; i < page.rgb.size(); i += 3) {
-        int grey = (page.rgb[i] * 299 + page.rgb[i + 1] * 587 + page.rgb[i + 2] * 114) / 1000;
+        int grey = Grey(&page.rgb[i]);
         if (colourType == 0) grey = grey >= 128 ? 255 : 0;
         page.rgb[i] = page.rgb[i + 1] = page.rgb[i + 2] = (uint8_t)grey;
     }
@@ -176,11 +176,7 @@ int ConvertPdf(const PdfToTiffInfo &info) {
                 Page page = RenderFzPage(context, source, dpi);
                 if (keepText && !toRrpdf) page.text = PdfPageText(context, source, dpi);
                 /* Annotations are placed at 150 dpi on PDF pages; an RRPDF has its redactions burnt in. */
-                page.annotations = annotations[n];
-                for (Annotation &annotation : page.annotations) {
-                    TPZ_WinRect &r = annotation.rect;
-                    r = {r.left * dpi / 150, r.top * dpi / 150, r.right * dpi / 150, r.bottom * dpi / 150};
-                }
+                page.annotations = ScaledAnnotations(annotations[n], (double)dpi / PdfDotsPerInch, (double)dpi / PdfDotsPerInch);
                 if (toRrpdf) {
                     BurnIn(page.annotations, page.rgb, page.width, page.height, true, true);
                     page.annotations.clear();

@@ -28,7 +28,6 @@ enum { ContentNone = 0, ContentImages = 1, ContentOther = 2 };
 enum { CompressionNone = 0, CompressionPackBits = 1, CompressionG4 = 2, CompressionLzw = 5, CompressionJpeg = 6,
        CompressionJbig2 = 11, CompressionJpeg2000 = 12 };
 const int32_t PasswordRequired = 86, BadFileData = 0x2000004, GenericWrite = 0x40000000, UnitInch = 2;
-const int AnnotationDotsPerInch = 150; /* the viewer's resolution for PDF pages, in which annotations are placed */
 
 struct PdfOptionInfo {
     int16_t size; uint16_t optionsToChange, flags; uint8_t colourType, resolutionUnit; uint32_t resolution;
@@ -227,7 +226,7 @@ int DotsPerInch(fz_context *context, fz_page *page, bool force) {
         PageDataInfo info = Content(context, page);
         if (info.contentType == ContentImages && info.maxDpi > 0) return info.maxDpi;
     }
-    return resolution ? (int)resolution : AnnotationDotsPerInch;
+    return resolution ? (int)resolution : PdfDotsPerInch;
 }
 
 void *DibOfOptions(const Page &page) {
@@ -300,11 +299,8 @@ void *PageData(Pdf &pdf, fz_context *context, int32_t pageNum, int32_t flags, vo
         Annotations annotations = found->second;
         AnnotationsInfo *info = (AnnotationsInfo *)inOut;
         if ((flags & ForceResolution) && info->xDotsPer1000Inches > 0 && info->yDotsPer1000Inches > 0)
-            for (Annotation &annotation : annotations) {
-                double x = info->xDotsPer1000Inches / (1000.0 * AnnotationDotsPerInch), y = info->yDotsPer1000Inches / (1000.0 * AnnotationDotsPerInch);
-                TPZ_WinRect &r = annotation.rect;
-                r = {(int32_t)lround(r.left * x), (int32_t)lround(r.top * y), (int32_t)lround(r.right * x), (int32_t)lround(r.bottom * y)};
-            }
+            annotations = ScaledAnnotations(annotations, info->xDotsPer1000Inches / (1000.0 * PdfDotsPerInch),
+                                            info->yDotsPer1000Inches / (1000.0 * PdfDotsPerInch));
         AnnotationSet *set = NewAnnotationSet(annotations);
         info->size = AnnotationSetSize(set);
         return Succeed((void *)&set->self);
@@ -321,21 +317,17 @@ void *PageData(Pdf &pdf, fz_context *context, int32_t pageNum, int32_t flags, vo
                                         (int16_t)pdf_to_int(context, pdf_dict_get_inheritable(context, object, PDF_NAME(Rotate)))};
             result = StubGlobalFromBytes(&size, sizeof size);
         } else if (flags & OcrText) {
-            std::vector<OcrBlock> text = PdfPageText(context, page, AnnotationDotsPerInch);
+            std::vector<OcrBlock> text = PdfPageText(context, page, PdfDotsPerInch);
             int32_t size = 0;
             if (!text.empty()) result = MakeOcrBlob(text, size);
             *(intptr_t *)inOut = size;
         } else if (flags & Dib) {
             int dpi = DotsPerInch(context, page, (flags & ForceResolution) != 0);
             Page pixels = RenderFzPage(context, page, dpi);
-            if (!(flags & AllButAnnotations)) {
-                Annotations annotations = pdf.annotations[pageNum];
-                double scale = (double)dpi / AnnotationDotsPerInch;
-                for (Annotation &annotation : annotations) {
-                    TPZ_WinRect &r = annotation.rect;
-                    r = {(int32_t)lround(r.left * scale), (int32_t)lround(r.top * scale), (int32_t)lround(r.right * scale), (int32_t)lround(r.bottom * scale)};
-                }
-                BurnIn(annotations, pixels.rgb, pixels.width, pixels.height, false, false);
+            auto found = pdf.annotations.find(pageNum);
+            if (!(flags & AllButAnnotations) && found != pdf.annotations.end()) {
+                double scale = (double)dpi / PdfDotsPerInch;
+                BurnIn(ScaledAnnotations(found->second, scale, scale), pixels.rgb, pixels.width, pixels.height, false, false);
             }
             ((PageDataResolution *)inOut)->resolution = {dpi, 1, dpi, 1, UnitInch};
             result = DibOfOptions(pixels);

@@ -77,10 +77,10 @@ bool GoOnWithoutFonts(Viewer &viewer, const std::vector<std::string> &fonts) {
 } // namespace
 
 int32_t PrintPages(const std::vector<Page> &pages) {
-    const char *printer = getenv("TRAPEZE_STUB_PRINTER");
-    if (!printer || !*printer) return ErrorInvalidPrinterName;
+    std::string printer = Folder("TRAPEZE_STUB_PRINTER");
+    if (printer.empty()) return ErrorInvalidPrinterName;
     std::string path;
-    for (int job = 1; path.empty() || std::ifstream(path); job++) path = std::string(printer) + "/job-" + std::to_string(job) + ".pdf";
+    for (int job = 1; path.empty() || std::ifstream(path); job++) path = printer + "/job-" + std::to_string(job) + ".pdf";
     return WriteDocument(path, 9 /* PDF */, pages);
 }
 
@@ -100,8 +100,7 @@ int32_t PrintViewer(Viewer &viewer, uint32_t flags, bool currentPage) {
 /* Prints a file, through a print viewer window made as a child of the parent, which is told of it first. */
 TPZ_EXPORT BOOL32 PrintTrapezeDocument(void *parent, const char *path, int32_t rangeCount, const PageRange *ranges) {
     if (!path || (rangeCount > 0 && !ranges)) return Fail(TPZ_ERROR_INVALID_PARAMETER, 0);
-    const char *printer = getenv("TRAPEZE_STUB_PRINTER");
-    if (!printer || !*printer) return Fail(ErrorInvalidPrinterName, 0);
+    if (Folder("TRAPEZE_STUB_PRINTER").empty()) return Fail(ErrorInvalidPrinterName, 0);
     Document document;
     int error = ReadDocument(path, document);
     if (error) return Fail(error, 0);

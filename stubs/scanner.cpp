@@ -45,12 +45,6 @@ enum { DoNotScan = 0x1, UseCallbackScanning = 0x200, NoBarcodes = 0x1000 };
 enum { DelegateDetectsJobSeparators = 0x2, DelegateDetectsBarcodes = 0x4 };
 const int ErrorNotReady = 21;
 
-extern "C" int32_t GetPrivateProfileString(const char16_t *, const char16_t *, const char16_t *, char16_t *, int32_t,
-                                           const char16_t *);
-extern "C" int32_t WritePrivateProfileString(const char16_t *, const char16_t *, const char16_t *, const char16_t *);
-
-std::u16string Wide(const std::string &text) { return std::u16string(text.begin(), text.end()); }
-
 /* The image files of the scanner's folder, in name order. */
 std::vector<std::string> Sheets(const std::string &folder) {
     std::vector<std::string> sheets;
@@ -84,16 +78,16 @@ TPZ_EXPORT BOOL32 SaveRestoreTrapezeScan(BOOL32 save, uintptr_t root, const char
         return Succeed(1);
     }
     if ((uint32_t)root != UseIniFile) return save ? Fail(TPZ_ERROR_CALL_NOT_IMPLEMENTED, 0) : Succeed(1);
-    std::u16string file = Wide(path);
+    std::u16string file = Widen(path);
     for (const Setting &setting : Settings) {
-        std::u16string name = Wide(setting.name);
+        std::u16string name = Widen(setting.name);
         if (save) {
-            std::u16string value = Wide(std::to_string(config->*setting.field));
+            std::u16string value = Widen(std::to_string(config->*setting.field));
             if (!WritePrivateProfileString(Section, name.c_str(), value.c_str(), file.c_str())) return 0;
         } else {
             char16_t value[16];
             if (GetPrivateProfileString(Section, name.c_str(), u"", value, 16, file.c_str()) > 0)
-                config->*setting.field = (int16_t)atoi(std::string(value, value + std::char_traits<char16_t>::length(value)).c_str());
+                config->*setting.field = (int16_t)atoi(Narrow(value).c_str());
         }
     }
     return Succeed(1);
@@ -122,8 +116,8 @@ TPZ_EXPORT BOOL32 ReleaseTrapezeScanConfig(ScannerConfig *config) {
    written into the pages file. The termination code: 0, or 1223 when cancelled. */
 TPZ_EXPORT int32_t ScanTrapezePages(void *, ScannerConfig *config, uint32_t flags, const char *pagesFilePath) {
     if (!config) return Fail(TPZ_ERROR_INVALID_PARAMETER, -1);
-    const char *folder = getenv("TRAPEZE_STUB_SCANNER");
-    if (!folder || !*folder) return Fail(ErrorNotReady, -1); /* no scanner */
+    std::string folder = Folder("TRAPEZE_STUB_SCANNER");
+    if (folder.empty()) return Fail(ErrorNotReady, -1); /* no scanner */
     if (flags & DoNotScan) return Succeed(0);
     bool callback = (flags & UseCallbackScanning) && config->pageScanned;
     if (!callback && !pagesFilePath) return Fail(TPZ_ERROR_INVALID_PARAMETER, -1);

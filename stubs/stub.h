@@ -6,6 +6,7 @@
 #pragma once
 #include <cerrno>
 #include <cstdint>
+#include <cstdlib>
 #include <cstring>
 #include <string>
 #include <vector>
@@ -23,6 +24,21 @@ inline std::string Lower(std::string text) {
     for (char &c : text) c = (char)((c >= 'A' && c <= 'Z') ? c - 'A' + 'a' : c);
     return text;
 }
+
+/* A folder that a setting (an environment variable) names, or "" when the device or store is absent. */
+inline std::string Folder(const char *setting) {
+    const char *folder = getenv(setting);
+    return folder && *folder ? std::string(folder) : std::string();
+}
+
+/* UTF-8 text as the UTF-16 of the wide Win32 functions, and back (win32.cpp). */
+std::u16string Widen(const std::string &text);
+std::string Narrow(const char16_t *text);
+/* The INI file functions of kernel32 (win32.cpp). */
+TPZ_EXPORT int32_t GetPrivateProfileString(const char16_t *section, const char16_t *key, const char16_t *defaultValue,
+                                           char16_t *buffer, int32_t size, const char16_t *fileName);
+TPZ_EXPORT int32_t WritePrivateProfileString(const char16_t *section, const char16_t *key, const char16_t *value,
+                                             const char16_t *fileName);
 
 /* The Win32 RECT and POINT layouts. */
 struct TPZ_WinRect { int32_t left, top, right, bottom; };

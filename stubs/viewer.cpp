@@ -18,13 +18,6 @@ std::map<void *, Viewer *> viewers;
 std::string iniFilePath;
 std::string preferencesRoot;
 
-extern "C" int32_t GetPrivateProfileString(const char16_t *, const char16_t *, const char16_t *, char16_t *, int32_t,
-                                           const char16_t *);
-extern "C" int32_t WritePrivateProfileString(const char16_t *, const char16_t *, const char16_t *, const char16_t *);
-
-/* ASCII text as the UTF-16 the INI functions take. */
-std::u16string Wide(const std::string &text) { return std::u16string(text.begin(), text.end()); }
-
 std::string PreferencesSection() { return preferencesRoot.empty() ? "Preferences" : preferencesRoot; }
 
 struct PropertyInfo { int kind; bool describesDocument; };
@@ -56,12 +49,6 @@ struct AppendDibInfo { int16_t size; uint16_t flags; void *dib; void *ocrText; i
 const int16_t UnitCentimetre = 0, UnitInch = 1;
 
 const int16_t TypeTiff = 6, TypeRxf = 15;
-
-/* A folder that a setting names, or "" when the device or store is absent. */
-std::string Folder(const char *setting) {
-    const char *folder = getenv(setting);
-    return folder && *folder ? std::string(folder) : std::string();
-}
 
 std::string Extension(int16_t type) {
     switch (type) {
@@ -538,11 +525,11 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         if (found != viewer.preferences.end()) { *(TPZ_Variant *)lParam = found->second; return TPZ_MESSAGE_SUCCEEDED; }
         /* One written earlier is read back from the INI file. */
         char16_t text[64];
-        if (iniFilePath.empty() || !GetPrivateProfileString(Wide(PreferencesSection()).c_str(), Wide((const char *)wParam).c_str(),
-                                                           u"", text, 64, Wide(iniFilePath).c_str()))
+        if (iniFilePath.empty() || !GetPrivateProfileString(Widen(PreferencesSection()).c_str(), Widen((const char *)wParam).c_str(),
+                                                           u"", text, 64, Widen(iniFilePath).c_str()))
             return TPZ_ERROR_FILE_NOT_FOUND;
         TPZ_Variant *value = (TPZ_Variant *)lParam;
-        std::string written(text, text + std::char_traits<char16_t>::length(text));
+        std::string written = Narrow(text);
         value->vt = (uint16_t)atoi(written.c_str());
         value->value = atoll(written.substr(written.find(',') + 1).c_str());
         return TPZ_MESSAGE_SUCCEEDED;
@@ -552,8 +539,8 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         if (iniFilePath.empty()) return TPZ_MESSAGE_SUCCEEDED;
         for (const auto &preference : viewer.preferences) {
             std::string value = std::to_string(preference.second.vt) + "," + std::to_string(preference.second.value);
-            if (!WritePrivateProfileString(Wide(PreferencesSection()).c_str(), Wide(preference.first).c_str(),
-                                           Wide(value).c_str(), Wide(iniFilePath).c_str()))
+            if (!WritePrivateProfileString(Widen(PreferencesSection()).c_str(), Widen(preference.first).c_str(),
+                                           Widen(value).c_str(), Widen(iniFilePath).c_str()))
                 return errno;
         }
         return TPZ_MESSAGE_SUCCEEDED;

@@ -122,8 +122,6 @@ TPZ_EXPORT void StubMemcpy(void *destination, const void *source, int32_t length
 
 /* ---------------------------------------------------------------- kernel32: INI files (UTF-16 strings) */
 
-namespace {
-
 std::string Narrow(const char16_t *text) {
     std::string result;
     if (!text) return result;
@@ -151,6 +149,8 @@ std::u16string Widen(const std::string &text) {
     }
     return result;
 }
+
+namespace {
 
 std::string Trim(const std::string &text) {
     size_t first = text.find_first_not_of(" \t\r\n");
