@@ -400,7 +400,7 @@ namespace SelvaRen {
             if (filePath == null)
                 throw new ArgumentNullException("filePath", "Please provide the name of a PDF file to append a page from.");
             if (!System.IO.File.Exists(filePath))
-                throw new ArgumentException("filePath", "Please provide the name of an existing PDF file to append a page from.");
+                throw new ArgumentException("Please provide the name of an existing PDF file to append a page from.", "filePath");
             // Appending is only allowed on documents made by CreateNew; documents opened with
             // OpenExisting always fail here.
             if (!createdWithTrapeze)
@@ -423,7 +423,7 @@ namespace SelvaRen {
                 throw new ArgumentNullException("filePath", "Please provide the name of a PDF file to append.");
             MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: Appending pages from file \"{0}\"", filePath), libCallDepth);
             if (!System.IO.File.Exists(filePath))
-                throw new ArgumentException("filePath", "Please provide the name of an existing PDF file to append.");
+                throw new ArgumentException("Please provide the name of an existing PDF file to append.", "filePath");
             if (!createdWithTrapeze)
                 throw new TrapezeException("Cannot append to PDF document, can only append when created using CreateNew");
             // The source file is opened only to count its pages, with shared read so it can stay
@@ -833,6 +833,7 @@ namespace SelvaRen {
                 // The previous page's file is removed first, so Read never sees stale content if
                 // the write fails part way.
                 if(System.IO.File.Exists(filename)) System.IO.File.Delete(filename);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
                 System.IO.File.WriteAllText(filename, xmlOfAnnotations);
 
                 // newAnnotations is handed to SetAnnotations and is not disposed in this loop.

@@ -595,11 +595,12 @@ namespace SelvaRen
         internal int Tell(PageChangingNotification notification)
         {
             // The flag is set before handlers run, so CurrentPageNum returns -1 inside a
-            // PageChanging handler. If the change is cancelled, the flag stays set until a
-            // page-changed notification arrives.
+            // PageChanging handler. If the change is cancelled, no page-changed notification
+            // follows, so the flag is cleared here.
             _pageChanging = true;
             var notificationArgs = new PageChangingEventArgs(notification);
             if (PageChangingEvent != null) { PageChangingEvent(this, notificationArgs); }
+            if (notificationArgs.Cancel) { _pageChanging = false; }
             // 1 tells the viewer to cancel the page change, and 0 lets it proceed.
             return notificationArgs.Cancel ? 1 : 0;
         }

@@ -137,6 +137,7 @@ namespace SelvaRen.Annotations
 
             // Each entry is parsed on its own, so the element stack starts with <Annotation> as
             // the outermost open element.
+            _groups = new List<string>();
             using (var reader = XmlReader.Create(new StringReader(xml), settings))
             {
                 while (reader.Read())
@@ -231,7 +232,7 @@ namespace SelvaRen.Annotations
             {
                 case XmlNodeType.Element:
                     // Groups are reset per <Groups> element; an entry without one keeps the
-                    // previous entry's list.
+                    // empty list that ReadAnnotation starts it with.
                     _groups = new List<string>();
 
                     if (!reader.IsEmptyElement)

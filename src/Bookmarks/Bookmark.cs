@@ -5,7 +5,7 @@ namespace SelvaRen.Bookmarks
 	/// <summary>
 	/// A bookmark of a document: a name and description that lead to a page.
 	/// </summary>
-	internal class Bookmark : IBookmark
+	public class Bookmark : IBookmark
 	{
 		internal Bookmark(DocumentBookmarks owner, int bookmarkNum, int pageNum, int libCallDepth)
 		{
@@ -32,7 +32,7 @@ namespace SelvaRen.Bookmarks
 	/// <summary>
 	/// A folder of bookmarks, with the bookmarks and folders in it.
 	/// </summary>
-	internal class BookmarkFolder : IBookmark
+	public class BookmarkFolder : IBookmark
 	{
 		internal BookmarkFolder(DocumentBookmarks owner, int bookmarkNum, int libCallDepth)
 		{

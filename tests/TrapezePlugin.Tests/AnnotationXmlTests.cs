@@ -72,6 +72,17 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
+		public void AnAnnotationWithoutGroupsHasNoneOfThePreviousOnes()
+		{
+			string ungrouped = @"<Annotation><Type1 X=""1"" Y=""2"" Width=""3"" Height=""4"" BackColor=""#FF0000""></Type1></Annotation>";
+			var annotations = new AnnotationXmlHelper().ReadAnnotations(Wrap(@"<Type1 X=""10"" Y=""20"" Width=""30"" Height=""40"" BackColor=""#FF0000""></Type1>")
+				.Replace("</Annotations>", ungrouped + "</Annotations>")).ToList();
+
+			Assert.IsType<RectangleRedaction>(annotations[0]);
+			Assert.Empty(Assert.IsType<UnknownAnnotation>(annotations[1]).RawAnnotation.Groups);
+		}
+
+		[Fact]
 		public void EmptyXmlGivesNoAnnotations()
 		{
 			Assert.Empty(new AnnotationXmlHelper().ReadAnnotations(""));

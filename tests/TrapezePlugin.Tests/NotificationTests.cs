@@ -38,7 +38,7 @@ namespace SelvaRen.Tests
 
 				cancel = true;
 				Assert.False(plugin.Execute(Command.GetCommand(39), false));
-				Assert.Equal(-1, plugin.CurrentPageNum);
+				Assert.Equal(3, plugin.CurrentPageNum);
 				Assert.Equal((1, 3), (changedFrom, changedTo));
 			}
 		}

@@ -98,6 +98,24 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
+		public void FinalizingRedactionsKeepsUngroupedAndGroupedAnnotations()
+		{
+			using (PDFDocument pdf = PDFDocument.OpenExisting(TestFiles.Pdf(1), true, null))
+			using (var annotations = new PageAnnotations())
+			{
+				annotations.Add(new RR_RectangleAnnotation(new WinRect(10, 10, 60, 40), "Notes", "a"));
+				annotations.SetGroups(annotations.Add(new RR_RectangleAnnotation(new WinRect(70, 10, 120, 40), "Notes", "b")), new System.Collections.Generic.List<string> { "Draft" });
+				pdf.SetAnnotations(1, annotations);
+				pdf.FinalizeRedactions();
+				using (PageAnnotations read = pdf.GetAnnotations(1))
+				{
+					Assert.Equal(2, read.Count);
+					Assert.Equal(new[] { "Draft" }, read.GetGroups(1));
+				}
+			}
+		}
+
+		[Fact]
 		public void PathsPagesAndAppendingAreChecked()
 		{
 			Assert.Throws<ArgumentNullException>(() => PDFDocument.CreateNew(null));
@@ -113,6 +131,9 @@ namespace SelvaRen.Tests
 				Assert.Throws<ArgumentOutOfRangeException>(() => pdf.QualityOfPage(0));
 				Assert.Throws<ArgumentOutOfRangeException>(() => pdf.GetOcrText(2));
 				Assert.Throws<TrapezeException>(() => pdf.AppendPDF(existing));
+				ArgumentException missingSource = Assert.Throws<ArgumentException>(() => pdf.AppendPageFromPDF(TestFiles.NewPath(".pdf"), 1));
+				Assert.Equal("filePath", missingSource.ParamName);
+				Assert.StartsWith("Please provide", missingSource.Message);
 			}
 			using (PDFDocument pdf = PDFDocument.OpenExisting(existing, false, null))
 			{
