@@ -3,7 +3,7 @@
  * TrapezeAnnotations handles and burning them into pixels. Part of the plain stand-in in stubs/, not the real
  * engine. XML is read with mupdf's parser.
  */
-#include "annotations.h"
+#include "document.h"
 #include <algorithm>
 #include <cmath>
 #include <ctime>
@@ -58,7 +58,9 @@ std::string AnnotationXml(const Annotation &annotation) {
         << "\" Height=\"" << r.bottom - r.top << "\" BackColor=\"#" << Hex(annotation.backColour) << "\"";
     if (annotation.displayBackColour != -1) xml << " DisplayBackColor=\"#" << Hex(annotation.displayBackColour) << "\"";
     if (annotation.borderWidth) xml << " BorderColor=\"#" << Hex(annotation.borderColour) << "\" BorderWidth=\"" << annotation.borderWidth << "\"";
-    if (!annotation.text.empty()) xml << " Text=\"" << Escape(annotation.text) << "\"";
+    if (!annotation.text.empty())
+        xml << " Text=\"" << Escape(annotation.text) << "\" FontName=\"" << Escape(annotation.fontName) << "\" FontSize=\""
+            << annotation.fontSize << "\" FontStyle=\"" << annotation.fontStyle << "\" FontColor=\"#" << Hex(annotation.fontColour) << "\"";
     if (!annotation.picture.empty()) xml << " Picture=\"" << Escape(annotation.picture) << "\"";
     if (!annotation.exemptionCodes.empty()) xml << " ExemptionCodes=\"" << Escape(PackCodes(annotation.exemptionCodes)) << "\"";
     if (!annotation.created.empty()) xml << " Created=\"" << annotation.created << "\"";
@@ -106,6 +108,10 @@ bool ReadAnnotation(fz_xml *element, Annotation &annotation) {
             annotation.borderColour = ColourAttribute(child, "BorderColor", 0);
             annotation.borderWidth = IntAttribute(child, "BorderWidth", 0);
             annotation.text = StringAttribute(child, "Text");
+            annotation.fontName = StringAttribute(child, "FontName");
+            annotation.fontSize = IntAttribute(child, "FontSize", 10);
+            annotation.fontStyle = IntAttribute(child, "FontStyle", 0);
+            annotation.fontColour = ColourAttribute(child, "FontColor", 0);
             annotation.picture = StringAttribute(child, "Picture");
             annotation.exemptionCodes = StringAttribute(child, "ExemptionCodes");
             std::replace(annotation.exemptionCodes.begin(), annotation.exemptionCodes.end(), '|', '\0');
@@ -188,6 +194,10 @@ bool AnnotationFromInfo(int32_t typeCode, const void *info, Annotation &annotati
         annotation.borderColour = rectangle->borderColour;
         annotation.borderWidth = rectangle->borderStyle ? rectangle->borderWidth : 0;
         annotation.text = rectangle->text ? rectangle->text : "";
+        annotation.fontName = rectangle->fontName ? rectangle->fontName : "";
+        annotation.fontSize = rectangle->fontSize;
+        annotation.fontStyle = rectangle->fontStyle;
+        annotation.fontColour = rectangle->fontColour;
         return true;
     }
     case TPZ_INSERT_PICTURE: {
@@ -297,29 +307,123 @@ Annotations ScaledAnnotations(Annotations annotations, double x, double y) {
     return annotations;
 }
 
-void BurnIn(const Annotations &annotations, std::vector<uint8_t> &rgb, int32_t width, int32_t height, bool redactionsOnly,
-            bool includeHidden) {
-    auto fill = [&](TPZ_WinRect r, int32_t colour) {
-        r = {std::max(r.left, 0), std::max(r.top, 0), std::min(r.right, width), std::min(r.bottom, height)};
-        for (int32_t y = r.top; y < r.bottom; y++)
-            for (int32_t x = r.left; x < r.right; x++) {
-                uint8_t *pixel = &rgb[((size_t)y * width + x) * 3];
-                pixel[0] = (uint8_t)(colour & 0xFF);
-                pixel[1] = (uint8_t)((colour >> 8) & 0xFF);
-                pixel[2] = (uint8_t)((colour >> 16) & 0xFF);
-            }
-    };
-    for (const Annotation &annotation : annotations) {
-        if ((annotation.hidden || annotation.displayMode == 2) && !includeHidden) continue;
-        bool redaction = annotation.xmlType == TPZ_XML_REDACTION;
-        if (redactionsOnly && !redaction) continue;
-        const TPZ_WinRect &r = annotation.rect;
-        if (redaction || annotation.backColour != -1) fill(r, redaction && annotation.backColour == -1 ? 0 : annotation.backColour);
-        for (int32_t b = 0; b < annotation.borderWidth; b++) {
-            fill({r.left + b, r.top + b, r.right - b, r.top + b + 1}, annotation.borderColour);
-            fill({r.left + b, r.bottom - b - 1, r.right - b, r.bottom - b}, annotation.borderColour);
-            fill({r.left + b, r.top + b, r.left + b + 1, r.bottom - b}, annotation.borderColour);
-            fill({r.right - b - 1, r.top + b, r.right - b, r.bottom - b}, annotation.borderColour);
-        }
+namespace {
+
+/* The styles of a rectangle's text (RectangleAnnotationFontStyle). */
+enum { FontBold = 0x1, FontItalic = 0x2, FontStrikeout = 0x4, FontUnderline = 0x8, FontCentre = 0x20, FontVCentre = 0x40,
+       FontRight = 0x80 };
+
+/* The base-14 font of mupdf for a font family and style: Courier for fixed fonts, Times for serif ones, Helvetica
+   otherwise. */
+std::string Base14Font(const std::string &family, int32_t style) {
+    std::string name = Lower(family);
+    bool bold = style & FontBold, italic = style & FontItalic;
+    if (name.find("courier") != std::string::npos || name.find("mono") != std::string::npos)
+        return std::string("Courier") + (bold || italic ? "-" : "") + (bold ? "Bold" : "") + (italic ? "Oblique" : "");
+    if (name.find("times") != std::string::npos || (name.find("serif") != std::string::npos && name.find("sans") == std::string::npos))
+        return bold ? (italic ? "Times-BoldItalic" : "Times-Bold") : (italic ? "Times-Italic" : "Times-Roman");
+    return std::string("Helvetica") + (bold || italic ? "-" : "") + (bold ? "Bold" : "") + (italic ? "Oblique" : "");
+}
+
+/* A colour of the library (0x00BBGGRR) as mupdf's RGB; no colour (-1) is black. */
+void Rgb(int32_t colour, float rgb[3]) {
+    if (colour == -1) colour = 0;
+    for (int c = 0; c < 3; c++) rgb[c] = ((colour >> (8 * c)) & 0xFF) / 255.0f;
+}
+
+void FillRect(fz_context *context, fz_device *device, fz_matrix ctm, fz_rect rect, int32_t colour) {
+    float rgb[3];
+    Rgb(colour, rgb);
+    fz_path *path = fz_new_path(context);
+    fz_try(context) {
+        fz_rectto(context, path, rect.x0, rect.y0, rect.x1, rect.y1);
+        fz_fill_path(context, device, path, 0, ctm, fz_device_rgb(context), rgb, 1, fz_default_color_params);
     }
+    fz_always(context) { fz_drop_path(context, path); }
+    fz_catch(context) { fz_rethrow(context); }
+}
+
+/* Draws a rectangle's text in its font, size (points at the page's resolution), style and colour. */
+void DrawText(fz_context *context, fz_device *device, fz_matrix ctm, const Annotation &annotation, int32_t dotsPerInch) {
+    const TPZ_WinRect &r = annotation.rect;
+    int32_t style = annotation.fontStyle;
+    float size = annotation.fontSize * dotsPerInch / 72.0f, rgb[3];
+    Rgb(annotation.fontColour, rgb);
+    fz_font *font = fz_new_base14_font(context, Base14Font(annotation.fontName, style).c_str());
+    fz_text *text = nullptr;
+    fz_try(context) {
+        fz_matrix trm = fz_make_matrix(size, 0, 0, -size, 0, 0);
+        float width = fz_measure_string(context, font, trm, annotation.text.c_str(), 0, 0, FZ_BIDI_LTR, FZ_LANG_UNSET).e;
+        float ascent = size * fz_font_ascender(context, font);
+        trm.e = style & (FontCentre | FontRight) ? (style & FontRight ? r.right - width : (r.left + r.right - width) / 2) : r.left;
+        trm.f = style & (FontCentre | FontVCentre) ? (r.top + r.bottom + ascent * 0.7f) / 2 : r.top + ascent;
+        text = fz_new_text(context);
+        fz_show_string(context, text, font, trm, annotation.text.c_str(), 0, 0, FZ_BIDI_LTR, FZ_LANG_UNSET);
+        fz_fill_text(context, device, text, ctm, fz_device_rgb(context), rgb, 1, fz_default_color_params);
+        float line = std::max(1.0f, size / 15);
+        if (style & FontUnderline) FillRect(context, device, ctm, {trm.e, trm.f + line, trm.e + width, trm.f + 2 * line}, annotation.fontColour);
+        if (style & FontStrikeout)
+            FillRect(context, device, ctm, {trm.e, trm.f - ascent / 3, trm.e + width, trm.f - ascent / 3 + line}, annotation.fontColour);
+    }
+    fz_always(context) {
+        fz_drop_text(context, text);
+        fz_drop_font(context, font);
+    }
+    fz_catch(context) { fz_rethrow(context); }
+}
+
+/* Draws a picture file into its rectangle; one that cannot be read is left out. */
+void DrawPicture(fz_context *context, fz_device *device, fz_matrix ctm, const Annotation &annotation) {
+    const TPZ_WinRect &r = annotation.rect;
+    fz_image *image = nullptr;
+    fz_try(context) {
+        image = fz_new_image_from_file(context, annotation.picture.c_str());
+        fz_fill_image(context, device, image, fz_concat(fz_make_matrix(r.right - r.left, 0, 0, r.bottom - r.top, r.left, r.top), ctm),
+                      1, fz_default_color_params);
+    }
+    fz_always(context) { fz_drop_image(context, image); }
+    fz_catch(context) {}
+}
+
+} // namespace
+
+void BurnIn(const Annotations &annotations, Page &page, bool redactionsOnly, bool includeHidden, int16_t rotation) {
+    fz_context *context = fz_new_context(nullptr, nullptr, FZ_STORE_DEFAULT);
+    if (!context) return;
+    /* From the page the annotations were placed on to the page turned clockwise by the rotation. */
+    float w = (float)page.width, h = (float)page.height;
+    fz_matrix ctm = rotation == 90 ? fz_make_matrix(0, 1, -1, 0, w, 0) : rotation == 180 ? fz_make_matrix(-1, 0, 0, -1, w, h)
+                  : rotation == 270 ? fz_make_matrix(0, -1, 1, 0, 0, h) : fz_identity;
+    fz_pixmap *pixmap = nullptr;
+    fz_device *device = nullptr;
+    fz_try(context) {
+        pixmap = fz_new_pixmap_with_data(context, fz_device_rgb(context), page.width, page.height, nullptr, 0, page.width * 3, page.rgb.data());
+        device = fz_new_draw_device(context, fz_identity, pixmap);
+        for (const Annotation &annotation : annotations) {
+            if ((annotation.hidden || annotation.displayMode == 2) && !includeHidden) continue;
+            bool redaction = annotation.xmlType == TPZ_XML_REDACTION;
+            if (redactionsOnly && !redaction) continue;
+            const TPZ_WinRect &r = annotation.rect;
+            float b = (float)annotation.borderWidth;
+            if (redaction || annotation.backColour != -1)
+                FillRect(context, device, ctm, {(float)r.left, (float)r.top, (float)r.right, (float)r.bottom},
+                         redaction && annotation.backColour == -1 ? 0 : annotation.backColour);
+            if (!annotation.picture.empty()) DrawPicture(context, device, ctm, annotation);
+            if (b > 0) {
+                FillRect(context, device, ctm, {(float)r.left, (float)r.top, (float)r.right, r.top + b}, annotation.borderColour);
+                FillRect(context, device, ctm, {(float)r.left, r.bottom - b, (float)r.right, (float)r.bottom}, annotation.borderColour);
+                FillRect(context, device, ctm, {(float)r.left, (float)r.top, r.left + b, (float)r.bottom}, annotation.borderColour);
+                FillRect(context, device, ctm, {r.right - b, (float)r.top, (float)r.right, (float)r.bottom}, annotation.borderColour);
+            }
+            if (annotation.xmlType == TPZ_XML_RECTANGLE && !annotation.text.empty())
+                DrawText(context, device, ctm, annotation, page.yResolution > 0 ? page.yResolution : 96);
+        }
+        fz_close_device(context, device);
+    }
+    fz_always(context) {
+        fz_drop_device(context, device);
+        fz_drop_pixmap(context, pixmap);
+    }
+    fz_catch(context) {}
+    fz_drop_context(context);
 }

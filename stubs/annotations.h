@@ -15,6 +15,8 @@ struct Annotation {
     TPZ_WinRect rect = {};
     int32_t backColour = 0, displayBackColour = -1, borderColour = 0, borderWidth = 0;
     std::string text, picture;
+    std::string fontName;                       /* the text's font, size (points), style and colour */
+    int32_t fontSize = 10, fontStyle = 0, fontColour = 0;
     std::vector<std::string> groups;
     std::string exemptionCodes;                 /* code\0description\0... */
     std::string created, modified;              /* "YYYY-MM-DD hh:mm:ss" UTC, or "" for none */
@@ -79,7 +81,3 @@ int32_t AnnotationSetSize(const AnnotationSet *set);
 
 /* A copy of annotations with their rectangles scaled, for a page drawn at another resolution. */
 Annotations ScaledAnnotations(Annotations annotations, double x, double y);
-
-/* Draws annotations into 24-bit pixels: redactions filled, rectangles with their fill and border. */
-void BurnIn(const Annotations &annotations, std::vector<uint8_t> &rgb, int32_t width, int32_t height, bool redactionsOnly,
-            bool includeHidden);

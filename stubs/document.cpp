@@ -19,6 +19,108 @@ namespace {
 const int16_t TypeBmp = 0, TypeGif = 1, TypeJpeg = 2, TypePng = 5, TypeTiff = 6, TypePdf = 9, TypeRxf = 15, TypeRrpdf = 17;
 /* The marks that tell RXF from TIFF (the Software tag) and RRPDF from PDF (a key of the document information). */
 const char RxfMark[] = "Trapeze RXF", RrpdfMark[] = "/TrapezeRRPDF true";
+/* The CompressionMethod codes that image pages of PDFs are written with; any other is written as Flate. */
+const uint8_t CompressionNone = 0, CompressionJpeg6 = 6, CompressionJpeg7 = 7;
+
+/* A rectangle of a page of a size, turned clockwise with the page by a rotation. */
+TPZ_WinRect Turn(const TPZ_WinRect &r, int32_t width, int32_t height, int rotation) {
+    switch (rotation) {
+    case 90: return {height - r.bottom, r.left, height - r.top, r.right};
+    case 180: return {width - r.right, height - r.bottom, width - r.left, height - r.top};
+    case 270: return {r.top, width - r.right, r.bottom, width - r.left};
+    default: return r;
+    }
+}
+
+/* A page as it is turned by its rotation, its annotations and text boxes turned with it. */
+Page Turned(const Page &page) {
+    if (page.rotation == 0) return page;
+    Page turned = page;
+    turned.rotation = 0;
+    if (page.rotation != 180) {
+        std::swap(turned.width, turned.height);
+        std::swap(turned.xResolution, turned.yResolution);
+    }
+    for (int32_t y = 0; y < page.height; y++)
+        for (int32_t x = 0; x < page.width; x++) {
+            TPZ_WinRect at = Turn({x, y, x + 1, y + 1}, page.width, page.height, page.rotation);
+            memcpy(&turned.rgb[((size_t)at.top * turned.width + at.left) * 3], &page.rgb[((size_t)y * page.width + x) * 3], 3);
+        }
+    for (Annotation &annotation : turned.annotations) annotation.rect = Turn(annotation.rect, page.width, page.height, page.rotation);
+    for (OcrBlock &block : turned.text)
+        for (OcrChar &c : block.chars) c.rect = Turn(c.rect, page.width, page.height, page.rotation);
+    return turned;
+}
+
+/* Pixels (1 or 3 samples each) as a JPEG file's bytes. */
+std::string JpegBytes(const uint8_t *samples, int32_t width, int32_t height, int components, int32_t xResolution, int32_t yResolution) {
+    unsigned char *bytes = nullptr;
+    unsigned long size = 0;
+    jpeg_compress_struct compress;
+    jpeg_error_mgr errors;
+    compress.err = jpeg_std_error(&errors);
+    jpeg_create_compress(&compress);
+    jpeg_mem_dest(&compress, &bytes, &size);
+    compress.image_width = width;
+    compress.image_height = height;
+    compress.input_components = components;
+    compress.in_color_space = components == 1 ? JCS_GRAYSCALE : JCS_RGB;
+    jpeg_set_defaults(&compress);
+    compress.density_unit = 1;
+    compress.X_density = (UINT16)xResolution;
+    compress.Y_density = (UINT16)yResolution;
+    jpeg_start_compress(&compress, TRUE);
+    while (compress.next_scanline < compress.image_height) {
+        JSAMPROW row = (JSAMPROW)&samples[(size_t)compress.next_scanline * width * components];
+        jpeg_write_scanlines(&compress, &row, 1);
+    }
+    jpeg_finish_compress(&compress);
+    jpeg_destroy_compress(&compress);
+    std::string jpeg((const char *)bytes, size);
+    free(bytes);
+    return jpeg;
+}
+
+/* The image XObject of a page's pixels, grey when they all are, compressed by the method set for that colour
+   type: none, JPEG (DCT) or, for any other method, Flate. */
+pdf_obj *AddPageImage(fz_context *context, pdf_document *pdf, const Page &page) {
+    size_t count = (size_t)page.width * page.height;
+    bool grey = true;
+    for (size_t i = 0; i < count && grey; i++) grey = page.rgb[i * 3] == page.rgb[i * 3 + 1] && page.rgb[i * 3] == page.rgb[i * 3 + 2];
+    std::string samples;
+    if (grey) for (size_t i = 0; i < count; i++) samples += (char)page.rgb[i * 3];
+    else samples.assign((const char *)page.rgb.data(), count * 3);
+    uint8_t method = PdfImageCompression(grey);
+    const char *filter = method == CompressionNone ? nullptr : method == CompressionJpeg6 || method == CompressionJpeg7 ? "DCTDecode" : "FlateDecode";
+    pdf_obj *image = pdf_new_dict(context, pdf, 7), *added = nullptr;
+    fz_buffer *buffer = nullptr;
+    fz_try(context) {
+        if (filter && !strcmp(filter, "DCTDecode")) {
+            std::string jpeg = JpegBytes((const uint8_t *)samples.data(), page.width, page.height, grey ? 1 : 3, page.xResolution, page.yResolution);
+            buffer = fz_new_buffer_from_copied_data(context, (const unsigned char *)jpeg.data(), jpeg.size());
+        } else if (filter) {
+            size_t size = 0;
+            unsigned char *deflated = fz_new_deflated_data(context, &size, (const unsigned char *)samples.data(), samples.size(), FZ_DEFLATE_DEFAULT);
+            buffer = fz_new_buffer_from_data(context, deflated, size);
+        } else {
+            buffer = fz_new_buffer_from_copied_data(context, (const unsigned char *)samples.data(), samples.size());
+        }
+        pdf_dict_put(context, image, PDF_NAME(Type), PDF_NAME(XObject));
+        pdf_dict_put(context, image, PDF_NAME(Subtype), PDF_NAME(Image));
+        pdf_dict_put_int(context, image, PDF_NAME(Width), page.width);
+        pdf_dict_put_int(context, image, PDF_NAME(Height), page.height);
+        pdf_dict_put(context, image, PDF_NAME(ColorSpace), grey ? PDF_NAME(DeviceGray) : PDF_NAME(DeviceRGB));
+        pdf_dict_put_int(context, image, PDF_NAME(BitsPerComponent), 8);
+        if (filter) pdf_dict_put_name(context, image, PDF_NAME(Filter), filter);
+        added = pdf_add_stream(context, pdf, buffer, image, filter != nullptr);
+    }
+    fz_always(context) {
+        fz_drop_buffer(context, buffer);
+        pdf_drop_obj(context, image);
+    }
+    fz_catch(context) { fz_rethrow(context); }
+    return added;
+}
 
 bool ReadTiff(const std::string &path, Document &document) {
     TIFFSetWarningHandler(nullptr);
@@ -148,17 +250,12 @@ Page RenderFzPage(fz_context *context, fz_page *source, int dotsPerInch) {
 }
 
 void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, float width, float height, int at) {
-    fz_pixmap *pixmap = fz_new_pixmap(context, fz_device_rgb(context), page.width, page.height, nullptr, 0);
-    fz_image *image = nullptr;
     pdf_obj *resources = nullptr, *object = nullptr;
     fz_buffer *contents = nullptr;
     fz_try(context) {
-        for (int32_t y = 0; y < page.height; y++)
-            memcpy(pixmap->samples + (size_t)y * pixmap->stride, &page.rgb[(size_t)y * page.width * 3], (size_t)page.width * 3);
-        image = fz_new_image_from_pixmap(context, pixmap, nullptr);
         resources = pdf_new_dict(context, pdf, 1);
         pdf_obj *xobjects = pdf_dict_put_dict(context, resources, PDF_NAME(XObject), 1);
-        pdf_dict_puts_drop(context, xobjects, "Im0", pdf_add_image(context, pdf, image));
+        pdf_dict_puts_drop(context, xobjects, "Im0", AddPageImage(context, pdf, page));
         char operators[160];
         snprintf(operators, sizeof operators, "q %g 0 0 %g 0 0 cm /Im0 Do Q", width, height);
         std::string content = operators;
@@ -194,8 +291,6 @@ void AddPdfImagePage(fz_context *context, pdf_document *pdf, const Page &page, f
         pdf_drop_obj(context, object);
         fz_drop_buffer(context, contents);
         pdf_drop_obj(context, resources);
-        fz_drop_image(context, image);
-        fz_drop_pixmap(context, pixmap);
     }
     fz_catch(context) { fz_rethrow(context); }
 }
@@ -236,29 +331,9 @@ bool WriteWithMupdf(const std::string &path, int16_t type, const std::vector<Pag
 }
 
 bool WriteJpeg(const std::string &path, const Page &page) {
-    FILE *file = fopen(path.c_str(), "wb");
-    if (!file) return false;
-    jpeg_compress_struct compress;
-    jpeg_error_mgr errors;
-    compress.err = jpeg_std_error(&errors);
-    jpeg_create_compress(&compress);
-    jpeg_stdio_dest(&compress, file);
-    compress.image_width = page.width;
-    compress.image_height = page.height;
-    compress.input_components = 3;
-    compress.in_color_space = JCS_RGB;
-    jpeg_set_defaults(&compress);
-    compress.density_unit = 1;
-    compress.X_density = (UINT16)page.xResolution;
-    compress.Y_density = (UINT16)page.yResolution;
-    jpeg_start_compress(&compress, TRUE);
-    while (compress.next_scanline < compress.image_height) {
-        JSAMPROW row = (JSAMPROW)&page.rgb[(size_t)compress.next_scanline * page.width * 3];
-        jpeg_write_scanlines(&compress, &row, 1);
-    }
-    jpeg_finish_compress(&compress);
-    jpeg_destroy_compress(&compress);
-    return fclose(file) == 0;
+    std::string jpeg = JpegBytes(page.rgb.data(), page.width, page.height, 3, page.xResolution, page.yResolution);
+    std::ofstream file(path, std::ios::binary);
+    return (bool)file.write(jpeg.data(), jpeg.size());
 }
 
 /* A BMP file is a DIB behind a 14-byte file header. */
@@ -354,8 +429,11 @@ int ReadDocument(const std::string &path, Document &document) {
     return 0;
 }
 
-int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &pages) {
-    if (pages.empty()) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &unturned) {
+    if (unturned.empty()) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
+    /* Pages are written as they are turned. */
+    std::vector<Page> pages;
+    for (const Page &page : unturned) pages.push_back(Turned(page));
     bool multiPage = type == TypeTiff || type == TypeRxf || type == TypePdf || type == TypeRrpdf;
     if (!multiPage && pages.size() > 1) return TPZ_ERROR_CANNOT_SAVE_MULTI_PAGE_DOCUMENT;
     bool ok;

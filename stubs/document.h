@@ -52,7 +52,7 @@ void SaveOcrStore(const std::string &path, const std::vector<Page> &pages);
 
 /* Reads a file into a document; 0 or the error code. */
 int ReadDocument(const std::string &path, Document &document);
-/* Writes pages to a file of a type; 0 or the error code. */
+/* Writes pages, as they are turned, to a file of a type; 0 or the error code. */
 int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &pages);
 /* The document type of a file from its content (RXF and RRPDF by the mark the stand-in writes), or -1. */
 int16_t DocumentTypeOfFile(const std::string &path);
@@ -62,3 +62,11 @@ int16_t DocumentTypeOfExtension(const std::string &path);
 void *PageToDib(const Page &page, int bitCount = 24);
 /* A packed DIB (locked pointer) as a page; false when its format is not read. */
 bool DibToPage(const uint8_t *dib, Page &page);
+
+/* Draws annotations into a page's pixels with mupdf: redactions filled, rectangles with their fill, border and
+   text, pictures from their files. The page is turned clockwise by a rotation from the one the annotations were
+   placed on, and they turn with it. */
+void BurnIn(const Annotations &annotations, Page &page, bool redactionsOnly, bool includeHidden, int16_t rotation = 0);
+
+/* The compression set for the image pages of new PDFs, grey or in colour (pdf.cpp; CompressionMethod codes). */
+uint8_t PdfImageCompression(bool grey);

@@ -137,7 +137,7 @@ int ConvertTiffToPdf(const ConvertTiffToPdfInfo &info) {
         pdf = pdf_create_document(context);
         for (size_t i = 0; i < document.pages.size() && !error; i++) {
             Page &page = document.pages[i];
-            if (burnIn) BurnIn(page.annotations, page.rgb, page.width, page.height, false, false);
+            if (burnIn) BurnIn(page.annotations, page, false, false);
             if (!keepText) page.text.clear();
             AddPdfImagePage(context, pdf, page, page.width * 72.0f / page.xResolution, page.height * 72.0f / page.yResolution, -1);
             if (thumbnails) AddThumbnail(context, pdf, (int)i, page);
@@ -178,7 +178,7 @@ int ConvertPdf(const PdfToTiffInfo &info) {
                 /* Annotations are placed at 150 dpi on PDF pages; an RRPDF has its redactions burnt in. */
                 page.annotations = ScaledAnnotations(annotations[n], (double)dpi / PdfDotsPerInch, (double)dpi / PdfDotsPerInch);
                 if (toRrpdf) {
-                    BurnIn(page.annotations, page.rgb, page.width, page.height, true, true);
+                    BurnIn(page.annotations, page, true, true);
                     page.annotations.clear();
                 }
                 if (info.optionsToChange & PdfColourType) ReduceColours(page, info.colourType);
@@ -307,7 +307,7 @@ TPZ_EXPORT void *GetTrapezeTIFFDib(void *handle, int32_t ifd, int32_t flags) {
     if (!document) return Fail(TPZ_ERROR_INVALID_HANDLE, (void *)nullptr);
     if (ifd < 0 || ifd >= (int32_t)document->pages.size()) return Fail(TPZ_ERROR_INVALID_PARAMETER, (void *)nullptr);
     Page page = document->pages[ifd];
-    if (!(flags & 2)) BurnIn(page.annotations, page.rgb, page.width, page.height, false, false);
+    if (!(flags & 2)) BurnIn(page.annotations, page, false, false);
     return Succeed(PageToDib(page));
 }
 

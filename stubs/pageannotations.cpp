@@ -97,8 +97,8 @@ TPZ_EXPORT void *BurnInTrapezeAnnotationsEx(BurnInInfo *info) {
     if (!set || !info->pDib) return Fail(TPZ_ERROR_INVALID_PARAMETER, (void *)nullptr);
     Page page;
     if (!DibToPage(info->pDib, page)) return Fail(0x2000005, (void *)nullptr); /* unsupported image type */
-    BurnIn(set->annotations, page.rgb, page.width, page.height, (info->flags & BurnRedactionsOnly) != 0,
-           (info->flags & BurnIncludeHidden) != 0);
+    BurnIn(set->annotations, page, (info->flags & BurnRedactionsOnly) != 0, (info->flags & BurnIncludeHidden) != 0,
+           info->rotation);
     int32_t header[10];
     memcpy(header, info->pDib, sizeof header);
     bool bottomUp = header[2] > 0;

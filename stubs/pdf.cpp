@@ -22,7 +22,8 @@ enum {
     AllButAnnotations = 0x2, Dib = 0x4, ThumbnailDib = 0x10, OcrText = 0x20, HasThumbnail = 0x400, ForceResolution = 0x800,
     PageAnnotationsFlag = 0x1000, PageSize = 0x8000, IsValid = 0x10000, PageInfo = 0x20000, ScaleXml = 0x80000
 };
-enum { OptionResolution = 0x1, OptionColourType = 0x2, OptionOpenPassword = 0x100, OptionDither = 0x200 };
+enum { OptionResolution = 0x1, OptionColourType = 0x2, OptionRgb24Compression = 0x10, OptionGrey256Compression = 0x20,
+       OptionOpenPassword = 0x100, OptionDither = 0x200 };
 enum { ColourBlackAndWhite = 0, ColourGrey16 = 2, ColourGrey256 = 4, ColourPalette256 = 5, ColourRgb24 = 6, ColourOther = 8 };
 enum { ContentNone = 0, ContentImages = 1, ContentOther = 2 };
 enum { CompressionNone = 0, CompressionPackBits = 1, CompressionG4 = 2, CompressionLzw = 5, CompressionJpeg = 6,
@@ -46,7 +47,10 @@ struct AnnotationsInfo { int32_t xDotsPer1000Inches, yDotsPer1000Inches; intptr_
 struct CompactInfo { int16_t size, flags; const char *source, *destination; };
 
 /* The options are the engine's, for the whole process. */
-struct Options { uint32_t resolution = 0; uint8_t colourType = ColourRgb24; std::string password; } options;
+struct Options {
+    uint32_t resolution = 0; uint8_t colourType = ColourRgb24, rgbCompression = CompressionNone, greyCompression = CompressionNone;
+    std::string password;
+} options;
 std::mutex optionsLock;
 
 struct Pdf {
@@ -327,7 +331,7 @@ void *PageData(Pdf &pdf, fz_context *context, int32_t pageNum, int32_t flags, vo
             auto found = pdf.annotations.find(pageNum);
             if (!(flags & AllButAnnotations) && found != pdf.annotations.end()) {
                 double scale = (double)dpi / PdfDotsPerInch;
-                BurnIn(ScaledAnnotations(found->second, scale, scale), pixels.rgb, pixels.width, pixels.height, false, false);
+                BurnIn(ScaledAnnotations(found->second, scale, scale), pixels, false, false);
             }
             ((PageDataResolution *)inOut)->resolution = {dpi, 1, dpi, 1, UnitInch};
             result = DibOfOptions(pixels);
@@ -469,11 +473,18 @@ TPZ_EXPORT BOOL32 CompactTrapezePDF(const CompactInfo *info) {
     return error ? Fail(error, 0) : Succeed(1);
 }
 
+uint8_t PdfImageCompression(bool grey) {
+    std::lock_guard<std::mutex> guard(optionsLock);
+    return grey ? options.greyCompression : options.rgbCompression;
+}
+
 TPZ_EXPORT BOOL32 SetTrapezePDFOptions(const PdfOptionInfo *info) {
     if (!info) return Fail(TPZ_ERROR_INVALID_PARAMETER, 0);
     std::lock_guard<std::mutex> guard(optionsLock);
     if (info->optionsToChange & OptionResolution) options.resolution = info->resolution;
     if (info->optionsToChange & OptionColourType) options.colourType = info->colourType;
+    if (info->optionsToChange & OptionRgb24Compression) options.rgbCompression = info->compressionMethod;
+    if (info->optionsToChange & OptionGrey256Compression) options.greyCompression = info->compressionMethod;
     if (info->optionsToChange & OptionOpenPassword) options.password = info->password ? info->password : "";
     return Succeed(1);
 }

@@ -92,7 +92,7 @@ int32_t PrintViewer(Viewer &viewer, uint32_t flags, bool currentPage) {
     std::vector<Page> pages = viewer.document->pages;
     if (currentPage) pages = {pages[viewer.document->currentPage - 1]};
     if (flags & CheckPrintAnnotations)
-        for (Page &page : pages) BurnIn(page.annotations, page.rgb, page.width, page.height, false, false);
+        for (Page &page : pages) BurnIn(page.annotations, page, false, false);
     int32_t error = PrintPages(pages);
     return error ? error : TPZ_MESSAGE_SUCCEEDED;
 }

@@ -10,6 +10,7 @@
 #include <cstdlib>
 #include <dirent.h>
 #include <fstream>
+#include <iterator>
 #include <unistd.h>
 
 namespace {
@@ -39,7 +40,7 @@ const Setting Settings[] = {
     {"FunctionSheetMode", &ScannerConfig::functionSheetMode}, {"OrientationMode", &ScannerConfig::orientationMode},
 };
 const char16_t Section[] = u"Scanner settings";
-const uint32_t UseIniFile = 0x80001000;
+const uint32_t UseIniFile = 0x80001000, CurrentUser = 0x80000001;
 const int16_t Twain = 2;
 enum { DoNotScan = 0x1, UseCallbackScanning = 0x200, NoBarcodes = 0x1000 };
 enum { DelegateDetectsJobSeparators = 0x2, DelegateDetectsBarcodes = 0x4 };
@@ -59,6 +60,21 @@ std::vector<std::string> Sheets(const std::string &folder) {
     return sheets;
 }
 
+/* Restores settings from a key of the current user, where Mono's registry keeps its values:
+   ~/.mono/registry/CurrentUser/<key in lower case>/values.xml, each as <value name="..." type="int">n</value>. */
+void RestoreFromRegistry(const std::string &key, ScannerConfig *config) {
+    std::string folder = Lower(key);
+    std::replace(folder.begin(), folder.end(), '\\', '/');
+    const char *home = getenv("HOME");
+    std::ifstream file(std::string(home ? home : "") + "/.mono/registry/CurrentUser/" + folder + "/values.xml");
+    std::string values((std::istreambuf_iterator<char>(file)), std::istreambuf_iterator<char>());
+    for (const Setting &setting : Settings) {
+        size_t at = values.find("name=\"" + std::string(setting.name) + "\"");
+        if (at != std::string::npos && (at = values.find('>', at)) != std::string::npos)
+            config->*setting.field = (int16_t)atoi(values.c_str() + at + 1);
+    }
+}
+
 void LogScan(const ScannerConfig &config, const std::string &line) {
     if (config.twainLoggingEnabled && config.twainLogFilePath)
         std::ofstream(config.twainLogFilePath, std::ios::app) << line << "\n";
@@ -66,8 +82,8 @@ void LogScan(const ScannerConfig &config, const std::string &line) {
 
 } // namespace
 
-/* Saves a profile's settings into an INI file, or restores them from it (or from the registry, which keeps none);
-   with no key, the defaults. */
+/* Saves a profile's settings into an INI file, or restores them from it or from a key of the current user; with
+   no key, the defaults. */
 TPZ_EXPORT BOOL32 SaveRestoreTrapezeScan(BOOL32 save, uintptr_t root, const char *path, ScannerConfig *config) {
     if (!config) return Fail(TPZ_ERROR_INVALID_PARAMETER, 0);
     if (!path) {
@@ -77,7 +93,11 @@ TPZ_EXPORT BOOL32 SaveRestoreTrapezeScan(BOOL32 save, uintptr_t root, const char
         if (!config->scannerName) config->scannerName = strdup("Folder scanner");
         return Succeed(1);
     }
-    if ((uint32_t)root != UseIniFile) return save ? Fail(TPZ_ERROR_CALL_NOT_IMPLEMENTED, 0) : Succeed(1);
+    if ((uint32_t)root != UseIniFile) {
+        if (save) return Fail(TPZ_ERROR_CALL_NOT_IMPLEMENTED, 0);
+        if ((uint32_t)root == CurrentUser) RestoreFromRegistry(path, config);
+        return Succeed(1);
+    }
     std::u16string file = Widen(path);
     for (const Setting &setting : Settings) {
         std::u16string name = Widen(setting.name);

@@ -54,5 +54,5 @@ void *StubGlobalFree(void *handle);
 void *StubGlobalFromBytes(const void *bytes, size_t size);
 
 /* Menus (win32.cpp): a menu of string items and sub-menus, destroyed with DestroyMenu. */
-struct StubMenuItem { std::string text; int32_t id; void *subMenu; bool separator; };
+struct StubMenuItem { std::string text; int32_t id; void *subMenu; bool separator; bool checked; };
 void *StubCreateMenu(const std::vector<StubMenuItem> &items);

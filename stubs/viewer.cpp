@@ -3,6 +3,7 @@
  * (properties, commands, preferences, the message bar). It is not the real engine and paints nothing.
  */
 #include "notify.h"
+#include "ocr.h"
 #include "trapeze_codes.h"
 #include <cstdlib>
 #include <fstream>
@@ -237,6 +238,8 @@ int32_t AppendDib(Viewer &viewer, const AppendDibInfo *info) {
     bool ok = DibToPage(dib, page);
     StubGlobalUnlock(info->dib);
     if (!ok) return 0x2000005; /* unsupported image type */
+    /* OCR text handed in with the DIB becomes the new page's text. */
+    if (info->ocrText && !ReadOcrBlob(info->ocrText, page.text)) return TPZ_ERROR_INVALID_HANDLE;
     viewer.document->pages.push_back(std::move(page));
     viewer.document->changed = true;
     NotifyPages(viewer, TPN_PAGES_INSERTED, (int32_t)viewer.document->pages.size(), 1);
@@ -398,11 +401,13 @@ int32_t RunCommand(Viewer &viewer, int code) {
             {TPZ_COMMAND_VIEW_THUMBNAILS, TPZ_PROP_CODE_ThumbnailPaneVisible}, {TPZ_COMMAND_VIEW_STATUS_BAR, TPZ_PROP_CODE_StatusBarVisible}};
         /* The annotation tool commands and the tools (ImageTool) they choose. */
         static const std::map<int, int> tools = {{44, 3}, {82, 26}, {89, 7}, {90, 8}, {91, 9}, {92, 10}, {93, 11},
-            {97, 15}, {99, 25}, {100, 17}, {101, 18}};
+            {97, 15}, {99, 25}, {100, 17}, {101, 18}, {102, 19}, {115, 27}, {116, 28}, {117, 29}, {118, 30}, {124, 32},
+            {155, 34}, {168, 35}};
         auto pane = panes.find(code);
-        if (pane != panes.end()) viewer.values[pane->second] = !viewer.values[pane->second];
         auto tool = tools.find(code);
-        if (tool != tools.end()) viewer.values[TPZ_PROP_CODE_CurrentTool] = tool->second;
+        if (pane != panes.end()) viewer.values[pane->second] = !viewer.values[pane->second];
+        else if (tool != tools.end()) viewer.values[TPZ_PROP_CODE_CurrentTool] = tool->second;
+        else return TPZ_ERROR_CALL_NOT_IMPLEMENTED; /* a command the stand-in does not carry out */
         break;
     }
     }
@@ -499,7 +504,9 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
     case TPZ_MSG_AppendDIB: return AppendDib(viewer, (const AppendDibInfo *)lParam);
     case TPZ_MSG_DisplayPrintDialog: return PrintViewer(viewer, (uint32_t)wParam, false);
     case TPZ_MSG_SetMessageBarText: {
-        viewer.messageBarDisabled = ((int32_t)wParam & 1) != 0;
+        /* Disabled by the flag, the bar stays so until it is enabled again: no flag and no text. */
+        if ((int32_t)wParam & 1) viewer.messageBarDisabled = true;
+        else if (!lParam) viewer.messageBarDisabled = false;
         viewer.messageBarShown = lParam != 0 && !viewer.messageBarDisabled;
         /* The host is told of the new status text and may replace it in the buffer. */
         char text[256] = {0};

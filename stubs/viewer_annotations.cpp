@@ -270,7 +270,9 @@ bool GetAnnotationProperty(Viewer &viewer, int code, uintptr_t lParam) {
     case TPZ_PROP_CODE_MostRecentExemptionCodes: GiveCodes(viewer.mostRecentCodes, (TPZ_ExemptionCodes *)lParam); return true;
     case TPZ_PROP_CODE_StampMenu: {
         std::vector<StubMenuItem> items;
-        for (size_t i = 0; i < viewer.stamps.size(); i++) items.push_back({viewer.stamps[i], FirstStampId + (int32_t)i, nullptr, false});
+        for (size_t i = 0; i < viewer.stamps.size(); i++)
+            items.push_back({viewer.stamps[i], FirstStampId + (int32_t)i, nullptr, false,
+                             viewer.stamps[i] == viewer.strings[TPZ_PROP_CODE_CurrentStamp]});
         *(void **)lParam = StubCreateMenu(items);
         return true;
     }
@@ -292,8 +294,8 @@ int32_t HandleAnnotationMessage(Viewer &viewer, int32_t message, uintptr_t wPara
     }
     case TPZ_MSG_ReloadStamps: return LoadStamps(viewer, (const char *)lParam);
     case TPZ_MSG_ShowPreferencesPanes:
-    case TPZ_MSG_AnnotationTypePreferencesDialog: return TPZ_MESSAGE_SUCCEEDED; /* accepted or cancelled, nothing changes */
-    case TPZ_MSG_ShowThumbnailSizePrefDialog: return DialogCancelled() ? TPZ_ERROR_CANCELLED : TPZ_MESSAGE_SUCCEEDED;
+    case TPZ_MSG_AnnotationTypePreferencesDialog:
+    case TPZ_MSG_ShowThumbnailSizePrefDialog:
     case TPZ_MSG_ExemptionCodesDialog: return DialogCancelled() ? TPZ_ERROR_CANCELLED : TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_ShowExemptionCodeMenu: {
         /* The menu offers the most recent codes; choosing the first puts it in the caller's structure. */

@@ -270,7 +270,7 @@ namespace {
 std::mutex menuLock;
 std::map<void *, std::vector<StubMenuItem>> menus;
 const uint32_t MiimState = 0x1, MiimId = 0x2, MiimSubMenu = 0x4, MiimType = 0x10, MiimString = 0x40, MiimFType = 0x100;
-const uint32_t MftSeparator = 0x800;
+const uint32_t MftSeparator = 0x800, MfsChecked = 0x8;
 
 struct MenuItemInfoA {
     uint32_t cbSize, fMask, fType, fState, wID;
@@ -320,7 +320,7 @@ TPZ_EXPORT BOOL32 GetMenuItemInfoA(void *menu, int32_t item, BOOL32 byPosition, 
     else for (const StubMenuItem &candidate : items) if (candidate.id == item) entry = &candidate;
     if (!entry || !info) return Fail(1456, 0); /* ERROR_MENU_ITEM_NOT_FOUND */
     if (info->fMask & (MiimType | MiimFType)) info->fType = entry->separator ? MftSeparator : 0;
-    if (info->fMask & MiimState) info->fState = 0;
+    if (info->fMask & MiimState) info->fState = entry->checked ? MfsChecked : 0;
     if (info->fMask & MiimId) info->wID = (uint32_t)entry->id;
     if (info->fMask & MiimSubMenu) info->hSubMenu = entry->subMenu;
     if (info->fMask & (MiimString | MiimType)) {

@@ -102,10 +102,18 @@ namespace SelvaRen.Tests
 		{
 			using (HostedPlugin host = HostWithNotifications(TestFiles.Tiff((40, 30))))
 			{
-				string told = null;
-				host.Plugin.StatusTextChangingEvent += (sender, e) => { told = e.Text; e.Text = "Replaced"; };
+				string told = null, replaced = null;
+				host.Plugin.StatusTextChangingEvent += (sender, e) => { told = e.Text; e.Text = "Replaced"; replaced = e.Text; };
 				host.Plugin.ShowMessageBar("Scanning");
 				Assert.Equal("Scanning", told);
+				Assert.Equal("Replaced", replaced);
+
+				host.Plugin.EnableMessageBar = false;
+				host.Plugin.ShowMessageBar("While disabled");
+				Assert.Equal("Scanning", told);
+				host.Plugin.EnableMessageBar = true;
+				host.Plugin.ShowMessageBar("Enabled");
+				Assert.Equal("Enabled", told);
 			}
 		}
 

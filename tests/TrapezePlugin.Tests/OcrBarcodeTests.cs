@@ -1,6 +1,7 @@
 namespace SelvaRen.Tests
 {
 	using System.Linq;
+	using System.Reflection;
 	using Xunit;
 
 	/// <summary>
@@ -74,6 +75,25 @@ namespace SelvaRen.Tests
 				{
 					Assert.False(trapeze.IsJobSeparator(plain));
 				}
+			}
+		}
+
+		[Fact]
+		public void AnAppendedImageKeepsTheTextHandedInWithIt()
+		{
+			using (var host = new HostedPlugin())
+			using (PDFDocument pdf = PDFDocument.OpenExisting(TestFiles.Pdf("Given text"), false, null))
+			using (OcrText given = pdf.GetOcrText(1))
+			{
+				host.Plugin.Open(TestFiles.Tiff((100, 100)), false, 1);
+				var blob = (System.IntPtr)typeof(TrapezeOcrText).GetField("hOcrText", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(given.TrapezeOcrText);
+				using (WinHandle dib = host.Plugin.GetDib())
+				{
+					var text = new WinHandle(blob);
+					host.Plugin.AppendDib(dib, text, given.OcrSize);
+					text.Relinquish();
+				}
+				Assert.Equal("Given text", host.Plugin.GetOcrText(2).PlainText);
 			}
 		}
 

@@ -66,7 +66,7 @@ namespace SelvaRen.Tests
 			{
 				host.Plugin.Open(path, false, 1);
 				WinHandle dib = host.Plugin.GetDib();
-				byte before = Pixel(dib, 20, 30);
+				int before = Pixel(dib, 20, 30);
 				WinHandle burnt = annotations.BurnIntoNewImage(dib, AnnotationRotation.None, AnnotationBurnInFlags.RedactionsOnly);
 				Assert.NotEqual(0, before);
 				Assert.Equal(0, Pixel(burnt, 20, 30));
@@ -79,6 +79,40 @@ namespace SelvaRen.Tests
 				Assert.Equal(0, Pixel(dib, 20, 30));
 				burnt.Dispose();
 				dib.Dispose();
+			}
+		}
+
+		[Fact]
+		public void APictureAndATextAreBurntInAndTurnWithThePage()
+		{
+			string picture = TestFiles.NewPath(".png");
+			using (var red = new System.Drawing.Bitmap(8, 8))
+			{
+				using (var graphics = System.Drawing.Graphics.FromImage(red)) { graphics.Clear(System.Drawing.Color.Red); }
+				red.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			var label = new RR_RectangleAnnotation(new WinRect(100, 100, 300, 180), "Notes", "PAID");
+			label.BackColour = TrapezeColour.White;
+			label.SetFont("Times New Roman", 20, RectangleAnnotationFontStyle.Bold, new TrapezeColour(0, 0, 255));
+			using (var host = new HostedPlugin())
+			using (var annotations = new PageAnnotations())
+			{
+				annotations.Add(new RR_PictureAnnotation(new WinRect(10, 10, 60, 40), "Notes", picture, 0));
+				annotations.Add(label);
+				host.Plugin.Open(TestFiles.Tiff((300, 200)), true, 1);
+				using (WinHandle dib = host.Plugin.GetDib())
+				using (WinHandle upright = annotations.BurnIntoNewImage(dib, AnnotationRotation.None, AnnotationBurnInFlags.None))
+				using (WinHandle turned = annotations.BurnIntoNewImage(dib, AnnotationRotation.Right, AnnotationBurnInFlags.None))
+				{
+					Assert.Equal(0xFF0000, Pixel(upright, 20, 20));
+					// Turned right, the picture's corner (10, 10) of a 200 x 300 page lies at (290, 10).
+					Assert.Equal(0xFF0000, Pixel(turned, 270, 20));
+					Assert.NotEqual(0xFF0000, Pixel(turned, 20, 20));
+					int blue = 0;
+					for (int y = 100; y < 180; y++)
+						for (int x = 100; x < 300; x++) { if (Pixel(upright, x, y) == 0x0000FF) blue++; }
+					Assert.InRange(blue, 200, 8000);
+				}
 			}
 		}
 
@@ -100,15 +134,16 @@ namespace SelvaRen.Tests
 			Assert.Throws<TrapezeException>(() => PageAnnotations.Read(AnnotatedTiff(), 0));
 		}
 
-		/// <summary>The blue byte of a pixel of a 24-bit bottom-up DIB.</summary>
-		private static byte Pixel(WinHandle dib, int x, int y)
+		/// <summary>A pixel of a 24-bit bottom-up DIB as 0xRRGGBB.</summary>
+		private static int Pixel(WinHandle dib, int x, int y)
 		{
 			IntPtr header = dib.Lock();
 			try
 			{
 				int width = Marshal.ReadInt32(header, 4), height = Marshal.ReadInt32(header, 8);
 				int stride = (width * 3 + 3) & ~3;
-				return Marshal.ReadByte(header, 40 + stride * (height - 1 - y) + x * 3);
+				int at = 40 + stride * (height - 1 - y) + x * 3;
+				return Marshal.ReadByte(header, at + 2) << 16 | Marshal.ReadByte(header, at + 1) << 8 | Marshal.ReadByte(header, at);
 			}
 			finally
 			{

@@ -49,6 +49,34 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
+		public void AnImagePageIsWrittenWithTheCompressionSetForItsColourType()
+		{
+			string path = TestFiles.NewPath(".pdf");
+			try
+			{
+				PDFDocument.SetCompressionMethod(ColourType.Grey256, CompressionMethod.Jpeg6);
+				using (PDFDocument pdf = PDFDocument.CreateNew(path))
+				using (var host = new HostedPlugin())
+				{
+					host.Plugin.Open(TestFiles.Tiff((300, 200)), true, 1);
+					using (WinHandle dib = host.Plugin.GetDib())
+					{
+						pdf.InsertPage(1, dib, new TiffDocument.ResolutionScale(100, 1, 100, 1, TiffDocument.Units.Inch), AnnotationRotation.None, CompressionMethod.None);
+					}
+					pdf.Save();
+				}
+			}
+			finally
+			{
+				PDFDocument.SetCompressionMethod(ColourType.Grey256, CompressionMethod.None);
+			}
+			using (PDFDocument saved = PDFDocument.OpenExisting(path, false, null))
+			{
+				Assert.Equal(CompressionMethod.Jpeg6, saved.GetPDFPageInfo(1).Compression);
+			}
+		}
+
+		[Fact]
 		public void APageIsDrawnAtTheAskedResolutionAndItsTextHasBoxes()
 		{
 			using (PDFDocument pdf = PDFDocument.OpenExisting(TestFiles.Pdf("Hello World"), false, null))

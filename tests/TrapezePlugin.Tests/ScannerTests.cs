@@ -4,6 +4,7 @@ namespace SelvaRen.Tests
 	using System.Collections.Generic;
 	using System.IO;
 	using System.Linq;
+	using Microsoft.Win32;
 	using Xunit;
 
 	/// <summary>
@@ -43,6 +44,23 @@ namespace SelvaRen.Tests
 			Assert.True(ScannerProfile.Delete(second));
 			Assert.Single(ScannerProfile.GetAll(Trapeze, folder));
 			Assert.Throws<InvalidOperationException>(() => second.Name = "Disposed");
+		}
+
+		[Fact]
+		public void ARegistryProfileMovesIntoAFileWithItsSettings()
+		{
+			string key = @"Software\TrapezePluginTests\Profile " + Guid.NewGuid().ToString("N");
+			using (RegistryKey profileKey = Registry.CurrentUser.CreateSubKey(key)) { profileKey.SetValue("ScannerType", 4); }
+			string code;
+			using (ScannerProfile migrated = ScannerProfile.OpenRegOrFile(Trapeze, key, 9))
+			{
+				Assert.Equal(ScannerDriverTypes.MfdLink, migrated.ScannerDriverType);
+				code = migrated.Code;
+			}
+			Assert.Null(Registry.CurrentUser.OpenSubKey(key));
+			ScannerProfile reopened = ScannerProfile.OpenExisting(Trapeze, code);
+			Assert.Equal(ScannerDriverTypes.MfdLink, reopened.ScannerDriverType);
+			Assert.True(ScannerProfile.Delete(reopened));
 		}
 
 		[Fact]

@@ -2,6 +2,7 @@ namespace SelvaRen.Tests
 {
 	using System;
 	using System.IO;
+	using System.Runtime.InteropServices;
 	using Xunit;
 
 	/// <summary>
@@ -67,6 +68,29 @@ namespace SelvaRen.Tests
 				Assert.Equal(2, plugin.PageCount);
 				plugin.CurrentPageNum = 2;
 				Assert.Equal(20, plugin.PageWidth);
+			}
+		}
+
+		[Fact]
+		public void ATurnedPageIsSavedAsItIsTurned()
+		{
+			using (var host = new HostedPlugin())
+			{
+				TrapezePlugin plugin = host.Plugin;
+				string path = TestFiles.Tiff((60, 40));
+				plugin.Open(path, false, 1);
+				int bottomLeft;
+				using (WinHandle dib = plugin.GetDib()) { bottomLeft = Marshal.ReadByte(dib.Lock(), 40); dib.Unlock(); }
+				Assert.True(plugin.Execute(Command.RotatePageRight, false));
+				Assert.True(plugin.Save());
+				plugin.Open(path, true, 1);
+				Assert.Equal((40, 60), (plugin.PageWidth, plugin.PageHeight));
+				using (WinHandle dib = plugin.GetDib())
+				{
+					// Turned right, the bottom-left pixel comes to the top left: the last row of the bottom-up DIB.
+					Assert.Equal(bottomLeft, Marshal.ReadByte(dib.Lock(), 40 + 40 * 3 * 59));
+					dib.Unlock();
+				}
 			}
 		}
 
