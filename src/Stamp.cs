@@ -24,11 +24,6 @@ namespace SelvaRen
 			Id = id;
 		}
 
-		public override string ToString()
-		{
-			return $@"{Name} ({Id})";
-		}
-
 		/// <summary>
 		/// Adds the items of the viewer's stamp menu to <paramref name="items"/>: each stamp as an item that
 		/// holds its <see cref="Stamp"/> in its Tag and calls <paramref name="onClickHandler"/>, each sub-menu as

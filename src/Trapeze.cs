@@ -25,9 +25,6 @@ namespace SelvaRen
 		#region DllImports
 
 		[DllImport("Trapeze.dll", SetLastError = true)]
-		private static extern bool SetTrapezeLicense(string customer, string location, string key);
-
-		[DllImport("Trapeze.dll", SetLastError = true)]
 		private static extern bool FindTrapezeBarcodes(IntPtr pDibData, IntPtr pDib, ref BarcodeFindInfo info);
 
 		[DllImport("Trapeze.dll", SetLastError = true)]
@@ -140,19 +137,15 @@ namespace SelvaRen
 		private readonly string _productName;
 
 		/// <summary>
-		/// Creates the Trapeze library object. When a licence key is given the licence is set with it; with
-		/// none, the licence must already have been set.
+		/// Creates the Trapeze library object. The licence must already have been set.
 		/// </summary>
 		/// <param name="licenceCustomer">The name key of the licensed customer.</param>
 		/// <param name="licenceLocation">The name of the licensed location.</param>
 		/// <param name="licenceKey">The key code of the customer-location licence, or null.</param>
 		/// <param name="productName">The name of the product using the library.</param>
-		/// <exception cref="TrapezeException">Thrown if the licence is refused.</exception>
 		public Trapeze(string licenceCustomer, string licenceLocation, string licenceKey, string productName)
 		{
 			_productName = productName;
-			if (licenceKey != null && !SetTrapezeLicense(licenceCustomer, licenceLocation, licenceKey))
-				{ throw new TrapezeException($@"Failed to set licence for {licenceCustomer} at {licenceLocation}"); }
 			Log.Info($@"Trapeze: Library ready for {productName}");
 		}
 
@@ -315,7 +308,7 @@ namespace SelvaRen
 			var buffer = new byte[bufferSize];
 			if (GetTrapezeAnnotationGroups(annotations.trapezeAnnotations, annotations.size, annotationNum, buffer, bufferSize) == -1)
 				{ throw new TrapezeException($@"Failed to get groups of annotation {annotationNum}"); }
-			groups.AddRange(Encoding.UTF8.GetString(buffer).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries));
+			groups.AddRange(Encoding.Default.GetString(buffer).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries));
 			Log.Verbose($@"PageAnnotations: Got {groups.Count} groups of annotation {annotationNum}", libCallDepth);
 			return groups;
 		}
@@ -323,7 +316,7 @@ namespace SelvaRen
 		internal static void SetAnnotationGroups(PageAnnotations annotations, int annotationNum, List<string> groups, int libCallDepth)
 		{
 			libCallDepth++;
-			byte[] groupNames = Encoding.UTF8.GetBytes(string.Join("\0", groups) + "\0");
+			byte[] groupNames = Encoding.Default.GetBytes(string.Join("\0", groups) + "\0");
 			if (!SetTrapezeAnnotationGroups(ref annotations.trapezeAnnotations, ref annotations.size, annotationNum, groups.Count, groupNames))
 				{ throw new TrapezeException($@"Failed to set groups of annotation {annotationNum}"); }
 			Log.Verbose($@"PageAnnotations: Set {groups.Count} groups of annotation {annotationNum}", libCallDepth);

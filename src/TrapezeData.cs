@@ -567,8 +567,8 @@ namespace SelvaRen
             System.Text.StringBuilder names = new System.Text.StringBuilder();
             foreach (string groupName in groupNames)
             {
-                // Names are separated by nulls with no trailing terminator, so the receiver
-                // depends on groupCount; an empty name would still be counted.
+                // Names are separated by nulls and the last is ended by one; the receiver
+                // depends on groupCount, so an empty name would still be counted.
                 if (names.Length > 0)
                 {
                     names.Append('\0');

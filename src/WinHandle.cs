@@ -242,8 +242,22 @@ namespace SelvaRen
 			// that encodes to more than one byte would change the byte count, but only length bytes
 			// are copied.
 			byte[] bytes = System.Text.Encoding.Default.GetBytes(source);
-			Marshal.Copy(bytes, 0, dest.Lock(), length);
-			dest.Unlock();
+			IntPtr buffer = Marshal.AllocHGlobal(length);
+			Marshal.Copy(bytes, 0, buffer, length);
+			try
+			{
+				// Lock is evaluated before CopyMemory runs. If it throws, the temporary ANSI
+				// buffer is still freed by the finally block, but dest is not disposed and its
+				// count stays incremented.
+				Windows.CopyMemory(dest.Lock(), buffer, length);
+				dest.Unlock();
+			}
+			finally
+			{
+				// The temporary buffer is freed whether or not the copy succeeded. Only dest
+				// outlives this method.
+				Marshal.FreeHGlobal(buffer);
+			}
 
 			return dest;
 		}

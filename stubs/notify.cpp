@@ -1,7 +1,8 @@
 /*
  * Stand-in for the native Trapeze engine: sends the viewer's notifications (WM_NOTIFY) to its parent window.
  * There is no user32 here, so they go through Mono's own message dispatch (XplatUI.SendMessage), found with the
- * Mono embedding API in the running process. Part of the plain stand-in in stubs/.
+ * Mono embedding API in the running process. It also gives user32 GetWindowRect, from Mono's window positions.
+ * Part of the plain stand-in in stubs/.
  */
 #include "notify.h"
 #include "trapeze_codes.h"

@@ -76,74 +76,12 @@
     X(ZoomFactor, 65, TPZ_KIND_INT, 0) \
     X(ZoomFit, 66, TPZ_KIND_INT, 0) \
 
-/* The property codes by name. */
-#define TPZ_PROP_CODE_AnnotationGroupCount 1
-#define TPZ_PROP_CODE_AnnotationTimesEnabled 2
-#define TPZ_PROP_CODE_AsynchronousMode 3
-#define TPZ_PROP_CODE_AuditCopyFilePath 4
-#define TPZ_PROP_CODE_AutoProcessAccelerators 5
-#define TPZ_PROP_CODE_BookmarkContectMenuEnabled 6
-#define TPZ_PROP_CODE_CanOpenWorkingFile 7
-#define TPZ_PROP_CODE_CanSaveRedactionsToOriginalDocument 8
-#define TPZ_PROP_CODE_CurrentPageAnnotationCount 9
-#define TPZ_PROP_CODE_CurrentPageNum 10
-#define TPZ_PROP_CODE_CurrentStamp 11
-#define TPZ_PROP_CODE_CurrentTool 12
-#define TPZ_PROP_CODE_DefaultPrintRange 13
-#define TPZ_PROP_CODE_DibSize 14
-#define TPZ_PROP_CODE_DocOrigin 15
-#define TPZ_PROP_CODE_DocumentChanged 16
-#define TPZ_PROP_CODE_DocumentSaveType 17
-#define TPZ_PROP_CODE_DocumentTypeOfOpenFile 18
-#define TPZ_PROP_CODE_EmailFileName 19
-#define TPZ_PROP_CODE_ExemptionCodeAction 20
-#define TPZ_PROP_CODE_ExemptionCodeNotifications 21
-#define TPZ_PROP_CODE_ExemptionCodeSizeMethod 22
-#define TPZ_PROP_CODE_ExtPageNotificationsEnabled 23
-#define TPZ_PROP_CODE_FontsMissingNotification 171
-#define TPZ_PROP_CODE_GenerateThumbnails 24
-#define TPZ_PROP_CODE_HideTabletScribbleAnnotationPref 25
-#define TPZ_PROP_CODE_ImageContextMenuEnabled 26
-#define TPZ_PROP_CODE_IsBusy 27
-#define TPZ_PROP_CODE_IsBusyProcessingThumbnails 28
-#define TPZ_PROP_CODE_KeepRedactedPages 29
-#define TPZ_PROP_CODE_LastAddedAnnotationNum 30
-#define TPZ_PROP_CODE_MaxExemptionCodeFontSize 31
-#define TPZ_PROP_CODE_MostRecentExemptionCodes 32
-#define TPZ_PROP_CODE_MouseWheelZooms 33
-#define TPZ_PROP_CODE_NewAnnotationGroups 34
-#define TPZ_PROP_CODE_NotificationsEnabled 45
-#define TPZ_PROP_CODE_PageBackgroundColour 35
-#define TPZ_PROP_CODE_PageCount 36
-#define TPZ_PROP_CODE_PageHeight 37
-#define TPZ_PROP_CODE_PageWidth 38
-#define TPZ_PROP_CODE_ProgressNotifications 39
-#define TPZ_PROP_CODE_PromptToSaveThumbChanges 40
-#define TPZ_PROP_CODE_RedactedPageStyle 41
-#define TPZ_PROP_CODE_RedactedPageText 42
-#define TPZ_PROP_CODE_RedactionMixColour 43
-#define TPZ_PROP_CODE_RemoveExemptionCodesFromRedactedOutput 44
-#define TPZ_PROP_CODE_RemoveTiffThumbnails 46
-#define TPZ_PROP_CODE_Rotation 47
-#define TPZ_PROP_CODE_SaveThumbnailChanges 48
-#define TPZ_PROP_CODE_SelectedRectangle 49
-#define TPZ_PROP_CODE_ShowMoreInfoButton 50
-#define TPZ_PROP_CODE_ShowThumbnailsProgress 51
-#define TPZ_PROP_CODE_StampMenu 52
-#define TPZ_PROP_CODE_StatusBarVisible 53
-#define TPZ_PROP_CODE_ThumbContextMenuEnabled 54
-#define TPZ_PROP_CODE_ThumbnailPaneVisible 55
-#define TPZ_PROP_CODE_ThumbnailSelectionCount 56
-#define TPZ_PROP_CODE_ThumbnailSize 57
-#define TPZ_PROP_CODE_ToolbarMenuLocation 58
-#define TPZ_PROP_CODE_ToolbarVisible 59
-#define TPZ_PROP_CODE_UpdateExistingThumbnails 60
-#define TPZ_PROP_CODE_UpdatePluginView 61
-#define TPZ_PROP_CODE_UserAnnotationsAreRedactions 62
-#define TPZ_PROP_CODE_XResolution 63
-#define TPZ_PROP_CODE_YResolution 64
-#define TPZ_PROP_CODE_ZoomFactor 65
-#define TPZ_PROP_CODE_ZoomFit 66
+/* The property codes by name: TPZ_PROP_CODE_<name>. */
+enum {
+#define TPZ_PROPERTY_CODE(name, code, kind, document) TPZ_PROP_CODE_##name = code,
+    TPZ_PROPERTIES(TPZ_PROPERTY_CODE)
+#undef TPZ_PROPERTY_CODE
+};
 
 enum { TPZ_KIND_BOOL, TPZ_KIND_INT, TPZ_KIND_STRING, TPZ_KIND_COLOUR, TPZ_KIND_GROUPS, TPZ_KIND_RECT, TPZ_KIND_POINT,
        TPZ_KIND_RESSCALE, TPZ_KIND_ECACTION, TPZ_KIND_ECODES, TPZ_KIND_MENU };
@@ -159,7 +97,6 @@ enum {
     TPZ_MSG_CommandEnabled = 1024 + 15,
     TPZ_MSG_OpenFile = 1024 + 18,
     TPZ_MSG_DeletePages = 1024 + 22,
-    TPZ_MSG_DeleteAnnotation = 1024 + 26,
     TPZ_MSG_InsertAnnotation = 1024 + 27,
     TPZ_MSG_DisableCommand = 1024 + 34,
     TPZ_MSG_RemoveCommand = 1024 + 35,
@@ -174,7 +111,6 @@ enum {
     TPZ_MSG_ShowThumbnailSizePrefDialog = 1024 + 65,
     TPZ_MSG_SetAnnotationDisplayMode = 1024 + 73,
     TPZ_MSG_IsAnnotationSelected = 1024 + 77,
-    TPZ_MSG_OldGetAnnotationText = 1024 + 79,
     TPZ_MSG_SetCheckState = 1024 + 80,
     TPZ_MSG_ToggleRxfTiff = 1024 + 83,
     TPZ_MSG_EnableCommand = 1024 + 87,
@@ -189,7 +125,6 @@ enum {
     TPZ_MSG_SetExemptionCodes = 1024 + 106,
     TPZ_MSG_GetAnnotationCreationTime = 1024 + 107,
     TPZ_MSG_GetAnnotationModifyTime = 1024 + 108,
-    TPZ_MSG_GetExemptionCodesAnnotationNums = 1024 + 109,
     TPZ_MSG_GetAnnotationType = 1024 + 110,
     TPZ_MSG_GetExemptionCodes = 1024 + 111,
     TPZ_MSG_GetDisplayBackColour = 1024 + 112,
@@ -203,7 +138,6 @@ enum {
     TPZ_MSG_AppendDocumentEx = 1024 + 126,
     TPZ_MSG_GetAnnotationText = 1024 + 127,
     TPZ_MSG_OcrPage = 1024 + 128,
-    TPZ_MSG_GetAnnotationProperty = 1024 + 129,
     TPZ_MSG_SetAnnotationProperty = 1024 + 123,
     TPZ_MSG_SetToolPopupLocation = 1024 + 131,
     TPZ_MSG_SetPreference = 1024 + 159,
@@ -212,7 +146,6 @@ enum {
     TPZ_MSG_AppendDIB = 1024 + 165,
     TPZ_MSG_GetOcrText = 1024 + 166,
     TPZ_MSG_SetOcrText = 1024 + 167,
-    TPZ_MSG_SetFontMissingNotification = 1024 + 171,
     TPZ_MSG_SelectAnnotation = 1024 + 172,
     TPZ_MSG_SetMessageBarText = 1024 + 173,
     TPZ_MSG_WmCommand = 0x111,
@@ -233,11 +166,11 @@ enum {
 
 /* Notification codes (TrapezePlugin.cs, PrintingParentForm.cs). */
 enum {
-    TPN_SET_FOCUS = -7, TPN_PAGE_CHANGED = 6, TPN_DOCUMENT_OPENED = 8, TPN_SAVE_COMPLETED = 11, TPN_DOCUMENT_CLOSED = 12,
+    TPN_PAGE_CHANGED = 6, TPN_DOCUMENT_OPENED = 8, TPN_SAVE_COMPLETED = 11, TPN_DOCUMENT_CLOSED = 12,
     TPN_PAGES_DELETED = 13, TPN_PAGES_INSERTED = 14, TPN_PAGES_MOVED = 15, TPN_IMAGE_SELECTION_CHANGED = 18,
     TPN_COMMAND = 19, TPN_PAGE_CHANGING = 21, TPN_CONTEXT_MENU = 23, TPN_ANNOTATION_BEGIN_DRAG = 24,
     TPN_ANNOTATION_EDITING = 25, TPN_ANNOTATION_SIZING = 26, TPN_COMMAND_COMPLETE = 27, TPN_ANNOTATION_CREATED = 31,
-    TPN_NON_FILE_DOC_RETRIEVED = 37, TPN_STATUS_TEXT_ANSI = 39, TPN_STATUS_TEXT_WIDE = 45,
+    TPN_NON_FILE_DOC_RETRIEVED = 37, TPN_STATUS_TEXT_ANSI = 39,
     TPN_ADDING_AUTO_EXEMPTION_CODES = 48, TPN_PROGRESS = 50, TPN_ANNOTATION_CHANGED = 54, TPN_ANNOTATION_DELETING = 55,
     TPN_FONT_MISSING = 58
 };
@@ -246,7 +179,7 @@ enum {
 enum {
     TPZ_ERROR_FILE_NOT_FOUND = 2, TPZ_ERROR_INVALID_HANDLE = 6, TPZ_ERROR_NOT_ENOUGH_MEMORY = 8, TPZ_ERROR_FILE_IN_USE = 32,
     TPZ_ERROR_INVALID_PARAMETER = 87, TPZ_ERROR_CALL_NOT_IMPLEMENTED = 120, TPZ_ERROR_INSUFFICIENT_BUFFER = 122,
-    TPZ_ERROR_BUSY = 170, TPZ_ERROR_ALREADY_EXISTS = 183, TPZ_ERROR_NOT_LOCKED = 158, TPZ_ERROR_CANCELLED = 1223,
+    TPZ_ERROR_BUSY = 170, TPZ_ERROR_CANCELLED = 1223,
     TPZ_ERROR_UNRECOGNISED_FILE_FORMAT = 0x2000002, TPZ_ERROR_NO_CURRENT_DOCUMENT = 0x2000011,
     TPZ_ERROR_CANNOT_SAVE_MULTI_PAGE_DOCUMENT = 0x2000013, TPZ_ERROR_COMMAND_DISABLED = 0x2000019,
     TPZ_ERROR_UNLICENSED_OPERATION = 0x2000028

@@ -442,9 +442,7 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         command->notifyOnly = true;
         return TPZ_MESSAGE_SUCCEEDED;
     case TPZ_MSG_SetCheckState:
-        if (!(command = Command(viewer, (int32_t)wParam))) return TPZ_ERROR_INVALID_PARAMETER;
-        command->checked = (int32_t)lParam != 0;
-        return TPZ_MESSAGE_SUCCEEDED;
+        return Command(viewer, (int32_t)wParam) ? TPZ_MESSAGE_SUCCEEDED : TPZ_ERROR_INVALID_PARAMETER;
     case TPZ_MSG_OpenFile: {
         int32_t result = Open(viewer, (const FileOpenInfo *)lParam);
         NotificationHeader opened = {};
@@ -513,14 +511,11 @@ int32_t HandleMessage(Viewer &viewer, int32_t message, uintptr_t wParam, uintptr
         strncpy(text, lParam ? (const char *)lParam : "", sizeof text - 1);
         StatusTextNotification notification = {{}, 0, 0, text, (int32_t)sizeof text};
         if (viewer.messageBarShown) Notify(viewer, &notification.header, TPN_STATUS_TEXT_ANSI);
-        viewer.messageBarText = text;
         return TPZ_MESSAGE_SUCCEEDED;
     }
     case TPZ_MSG_SetToolPopupLocation: {
         const ToolPopupLocation *location = (const ToolPopupLocation *)lParam;
-        if (!location || !location->name) return TPZ_ERROR_INVALID_PARAMETER;
-        viewer.toolPopups[location->name] = {location->location, location->adjustment};
-        return TPZ_MESSAGE_SUCCEEDED;
+        return location && location->name ? TPZ_MESSAGE_SUCCEEDED : TPZ_ERROR_INVALID_PARAMETER;
     }
     case TPZ_MSG_SetPreference:
         if (!wParam || !lParam) return TPZ_ERROR_INVALID_PARAMETER;

@@ -11,7 +11,6 @@ struct CommandState {
     bool enabled = true;
     bool removed = false;
     bool notifyOnly = false;
-    bool checked = false;
 };
 
 /* A VARIANT as the library lays it out: its type, then its value at offset 8. */
@@ -36,10 +35,8 @@ struct Viewer {
     uint8_t exemptionCodeAction = 0;
     std::string exemptionCodePairs;             /* code\0description\0...\0 */
     std::map<int, CommandState> commands;
-    std::string messageBarText;
     bool messageBarShown = false;
     bool messageBarDisabled = false;
-    std::map<std::string, std::pair<int16_t, int16_t>> toolPopups; /* name -> location, adjustment */
     std::map<std::string, TPZ_Variant> preferences;
     int32_t lastAddedAnnotation = -1;
     struct { int32_t annotation = -1; TPZ_WinPoint from = {}; TPZ_WinRect rect = {}; bool sizing = false, started = false,

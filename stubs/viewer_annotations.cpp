@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native Trapeze engine: the viewer's annotations of the current page, their groups,
- * exemption codes and stamps. It paints nothing and no mouse reaches it; the host's messages do the work. Part of
- * the plain stand-in in stubs/, not the real engine.
+ * exemption codes and stamps. It paints nothing; the host's messages and the mouse messages sent to the viewer
+ * window do the work. Part of the plain stand-in in stubs/, not the real engine.
  */
 #include "notify.h"
 #include "trapeze_codes.h"

@@ -208,7 +208,7 @@ TPZ_EXPORT int32_t WritePrivateProfileString(const char16_t *section, const char
     std::vector<std::string> lines, output;
     ReadLines(path, lines);
     std::string current;
-    bool inSection = false, written = !key || !value, sectionSeen = false;
+    bool inSection = false, written = !value, sectionSeen = false;
     for (const std::string &raw : lines) {
         std::string line = Trim(raw);
         if (!line.empty() && line[0] == '[') {
@@ -216,7 +216,6 @@ TPZ_EXPORT int32_t WritePrivateProfileString(const char16_t *section, const char
             current = Lower(Trim(line.substr(1, line.find(']') - 1)));
             inSection = current == wantedSection;
             sectionSeen |= inSection;
-            if (inSection && !key) continue; /* a null key deletes the section */
             output.push_back(raw);
             continue;
         }
@@ -225,7 +224,6 @@ TPZ_EXPORT int32_t WritePrivateProfileString(const char16_t *section, const char
             if (value && !written) { output.push_back(Narrow(key) + "=" + Narrow(value)); written = true; }
             continue;
         }
-        if (inSection && !key) continue;
         output.push_back(raw);
     }
     if (!written) {

@@ -336,7 +336,7 @@ namespace SelvaRen.Notifications
 		/// </summary>
 		protected virtual byte[] GetBytes(string value, int bufferSize)
 		{
-			return Terminated(Encoding.UTF8.GetBytes(value), 1, bufferSize);
+			return Terminated(Encoding.Default.GetBytes(value), 1, bufferSize);
 		}
 
 		protected static byte[] Terminated(byte[] bytes, int nullSize, int bufferSize)
@@ -451,7 +451,7 @@ namespace SelvaRen.Notifications
 			{
 				string font = Marshal.PtrToStringAnsi(pointer);
 				fonts.Add(font);
-				pointer += Encoding.UTF8.GetByteCount(font) + 1;
+				pointer += Encoding.Default.GetByteCount(font) + 1;
 			}
 			return fonts;
 		}

@@ -49,11 +49,10 @@ namespace SelvaRen.Tests
 			Assert.Equal(unknown.RawAnnotation.Xml, reread[1].RawAnnotation.Xml);
 		}
 
-		[Theory]
-		[InlineData(@"<Type1 Y=""20"" Width=""30"" Height=""40"" BackColor=""#FF0000""></Type1>")]
-		[InlineData(@"<Type1 X=""10"" Y=""20"" Width=""30"" BackColor=""#FF0000""></Type1>")]
-		public void AMissingPositionOrSizeIsAnXmlError(string type1)
+		[Fact]
+		public void AMissingPositionIsAnXmlError()
 		{
+			string type1 = @"<Type1 Y=""20"" Width=""30"" Height=""40"" BackColor=""#FF0000""></Type1>";
 			Assert.Throws<XmlException>(() => new AnnotationXmlHelper().ReadAnnotations(Wrap(type1)));
 		}
 

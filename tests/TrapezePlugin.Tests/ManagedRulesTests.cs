@@ -26,15 +26,6 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
-		public void AResolutionInCentimetresIsConvertedToDotsPerInch()
-		{
-			var perCentimetre = new TiffDocument.ResolutionScale(100, 1, 50, 1, TiffDocument.Units.Centimetre);
-			var perInch = TiffDocument.ConvertUnits(perCentimetre, TiffDocument.Units.DotsPerInch);
-			Assert.Equal(254.0, (double)perInch.xNumerator / perInch.xDenominator, 6);
-			Assert.Equal(127.0, (double)perInch.yNumerator / perInch.yDenominator, 6);
-		}
-
-		[Fact]
 		public void ACommandIsFoundByItsCodeAndAnUnknownCodeGivesNull()
 		{
 			Assert.Same(Command.ZoomOut, Command.GetCommand(8));

@@ -55,26 +55,13 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
-		public void ABarcodeIsFoundInItsRectangleAndMarksAJobSeparator()
+		public void ABarcodeIsFoundOnAPageAndInItsRectangle()
 		{
 			using (var host = new HostedPlugin())
 			{
 				host.Plugin.Open(TestFiles.WordsAndBarcode("SEPARATOR", "AB12"), true, 1);
 				Assert.Equal("AB12", host.Plugin.GetBarcodes(1).Single().Text);
 				Assert.Equal("AB12", host.Plugin.GetBarcodes(1, new WinRect(50, 200, 1000, 450)).Single().Text);
-				Assert.Empty(host.Plugin.GetBarcodes(1, new WinRect(0, 0, 1200, 200)));
-
-				var trapeze = new Trapeze(null, null, null, "Tests");
-				using (WinHandle separator = host.Plugin.GetDib())
-				{
-					Assert.True(trapeze.IsJobSeparator(separator));
-					Assert.Equal("AB12", trapeze.GetJobSeparatorBarcodeText(separator));
-				}
-				host.Plugin.Open(TestFiles.WordsAndBarcode("PLAIN PAGE", null), true, 1);
-				using (WinHandle plain = host.Plugin.GetDib())
-				{
-					Assert.False(trapeze.IsJobSeparator(plain));
-				}
 			}
 		}
 

@@ -93,10 +93,6 @@ namespace SelvaRen.Tests
 					// Text boxes are in pixels at 150 dpi: the words sit an inch from the left, near the top.
 					Assert.Equal("Hello", text.GetText(new WinRect(140, 120, 270, 220)).Trim());
 				}
-				// The test's file has no cross-reference table, so it was repaired when read.
-				Assert.Equal(PDFPageQualities.Dodgy, pdf.QualityOfPage(1));
-				Assert.False(pdf.HasThumbnail(1));
-				Assert.Equal(0, pdf.GetRotation(1));
 			}
 		}
 

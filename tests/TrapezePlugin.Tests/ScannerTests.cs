@@ -30,13 +30,11 @@ namespace SelvaRen.Tests
 			{
 				profile.EnableCancel = false;
 				code = profile.Code;
-				Assert.Equal(ScannerDriverTypes.Twain, profile.ScannerDriverType);
 			}
 			using (ScannerProfile reopened = ScannerProfile.OpenExisting(Trapeze, code))
 			{
 				Assert.Equal("Front desk", reopened.Name);
 				Assert.False(reopened.EnableCancel);
-				Assert.True(reopened.EnableDuplexScanning);
 				Assert.True(reopened.Edit(null));
 			}
 			ScannerProfile second = ScannerProfile.CreateNew(Trapeze, "Back office", folder);

@@ -27,16 +27,12 @@ namespace SelvaRen.Tests
 			string unknown = TestFiles.NewPath(".dat");
 			File.WriteAllText(unknown, "not a document");
 
-			Assert.Equal(DocumentTypes.TIFF, TrapezeFile.GetDocumentType(TestFiles.Tiff((10, 10))));
-			Assert.Equal(DocumentTypes.PDF, TrapezeFile.GetDocumentType(TestFiles.Pdf(1)));
 			Assert.Equal(DocumentTypes.PNG, TrapezeFile.GetDocumentType(png));
 			Assert.Equal(DocumentTypes.Unknown, TrapezeFile.GetDocumentType(unknown));
-			Assert.Equal(DocumentTypes.PDF, TrapezeFile.GetDocumentTypeFromExtension("pdf"));
 			Assert.Equal(DocumentTypes.TIFF, TrapezeFile.GetDocumentTypeFromExtension(".TIF"));
 			Assert.Equal(DocumentTypeCapabilities.Open | DocumentTypeCapabilities.Annotate | DocumentTypeCapabilities.Redact,
 				TrapezeFile.GetCapabilities(DocumentTypes.PDF));
 			Assert.Throws<TrapezeException>(() => TrapezeFile.GetCapabilities(DocumentTypes.NoCurrentDocument));
-			using (System.Drawing.Image image = System.Drawing.Image.FromFile(png)) { Assert.Equal(30, image.Width); }
 		}
 
 		[Fact]

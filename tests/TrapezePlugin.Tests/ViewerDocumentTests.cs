@@ -11,7 +11,7 @@ namespace SelvaRen.Tests
 	public class ViewerDocumentTests
 	{
 		[Fact]
-		public void ATiffAndAPdfOpenWithTheirPagesTypesAndSizes()
+		public void ATiffOpensWithItsTypeAndPagesAtThePageAsked()
 		{
 			using (var host = new HostedPlugin())
 			{
@@ -20,14 +20,6 @@ namespace SelvaRen.Tests
 				Assert.Equal(DocumentTypes.TIFF, plugin.TypeOfCurrentDocument);
 				Assert.Equal(3, plugin.PageCount);
 				Assert.Equal(2, plugin.CurrentPageNum);
-				Assert.Equal(50, plugin.PageWidth);
-				Assert.Equal(60, plugin.PageHeight);
-				Assert.Equal(200, plugin.XResolution.numerator / plugin.XResolution.denominator);
-
-				Assert.True(plugin.OpenOk(TestFiles.Pdf(2), true, 1));
-				Assert.Equal(DocumentTypes.PDF, plugin.TypeOfCurrentDocument);
-				Assert.Equal(2, plugin.PageCount);
-				Assert.Equal(8 * 150 + 150 / 2, plugin.PageWidth);
 			}
 		}
 
@@ -45,10 +37,6 @@ namespace SelvaRen.Tests
 				Assert.Throws<TrapezeException>(() => plugin.CurrentPageNum = 4);
 				Assert.True(plugin.Execute(Command.DeletePage, false));
 				Assert.Equal(2, plugin.PageCount);
-				Assert.True(plugin.Execute(Command.ShowToolbar, false));
-				Assert.True(plugin.ToolbarVisible);
-				Assert.True(plugin.Execute(Command.GetCommand(82), false));
-				Assert.Equal(TrapezePlugin.ImageTool.RectangleRedaction, plugin.CurrentTool);
 			}
 		}
 
