@@ -91,11 +91,12 @@ pdf_obj *AddPageImage(fz_context *context, pdf_document *pdf, const Page &page) 
     if (grey) for (size_t i = 0; i < count; i++) samples += (char)page.rgb[i * 3];
     else samples.assign((const char *)page.rgb.data(), count * 3);
     uint8_t method = PdfImageCompression(grey);
-    const char *filter = method == CompressionNone ? nullptr : method == CompressionJpeg6 || method == CompressionJpeg7 ? "DCTDecode" : "FlateDecode";
+    bool jpeg = method == CompressionJpeg6 || method == CompressionJpeg7;
+    const char *filter = jpeg ? "DCTDecode" : method == CompressionNone ? nullptr : "FlateDecode";
     pdf_obj *image = pdf_new_dict(context, pdf, 7), *added = nullptr;
     fz_buffer *buffer = nullptr;
     fz_try(context) {
-        if (filter && !strcmp(filter, "DCTDecode")) {
+        if (jpeg) {
             std::string jpeg = JpegBytes((const uint8_t *)samples.data(), page.width, page.height, grey ? 1 : 3, page.xResolution, page.yResolution);
             buffer = fz_new_buffer_from_copied_data(context, (const unsigned char *)jpeg.data(), jpeg.size());
         } else if (filter) {
@@ -431,9 +432,11 @@ int ReadDocument(const std::string &path, Document &document) {
 
 int WriteDocument(const std::string &path, int16_t type, const std::vector<Page> &unturned) {
     if (unturned.empty()) return TPZ_ERROR_NO_CURRENT_DOCUMENT;
-    /* Pages are written as they are turned. */
-    std::vector<Page> pages;
-    for (const Page &page : unturned) pages.push_back(Turned(page));
+    /* Pages are written as they are turned; only a document with a turned page is copied. */
+    std::vector<Page> turned;
+    if (std::any_of(unturned.begin(), unturned.end(), [](const Page &page) { return page.rotation != 0; }))
+        for (const Page &page : unturned) turned.push_back(Turned(page));
+    const std::vector<Page> &pages = turned.empty() ? unturned : turned;
     bool multiPage = type == TypeTiff || type == TypeRxf || type == TypePdf || type == TypeRrpdf;
     if (!multiPage && pages.size() > 1) return TPZ_ERROR_CANNOT_SAVE_MULTI_PAGE_DOCUMENT;
     bool ok;
