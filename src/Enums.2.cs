@@ -362,7 +362,7 @@ namespace SelvaRen
 		/// </summary>
 		Blob		= 0x00000001,
 		exemptionCodes	= 0x00000002,
-		creationTime = 0x00000003
+		creationTime = 0x00000004
 	}
 
 	/// <summary>
@@ -791,10 +791,11 @@ namespace SelvaRen
 	{
 		/// <summary>
 		/// String is 0, so (type &amp; String) is always 0. Detect a string item by the absence of
-		/// the Bitmap and Separator bits instead.
+		/// the Bitmap, OwnerDraw and Separator bits instead.
 		/// </summary>
 		String		= 0x00000000,
 		Bitmap		= 0x00000004,
+		OwnerDraw	= 0x00000100,
 		Separator	= 0x00000800,
 	}
 

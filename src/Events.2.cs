@@ -13,10 +13,9 @@ namespace SelvaRen {
 		private bool cancel;
 
 		/// <summary>
-		/// A progress notification always carries a usable percentage.
+		/// A progress notification's percentage is read as any other, so above 100 it is unknown.
 		/// </summary>
 		internal ProgressEventArgs(ProgressNotification notification): this(notification.percentComplete) {
-			this.progressKnown = true;
 		}
 
 		internal ProgressEventArgs(short percentComplete): this((int) percentComplete) {

@@ -308,8 +308,8 @@ namespace SelvaRen {
 				StringBuilder sb = new StringBuilder(2000);
 				for (int i = 0; i < this.BlockCount; i++) {
 					string s = GetPlainText(i);
-					// The separator goes only between blocks, never before the first one.
-					if (sb.Length > 0)
+					// The separator goes between blocks, empty ones too, never before the first one.
+					if (i > 0)
 						sb.Append(' ');
 					sb.Append(s);
 				}

@@ -440,8 +440,12 @@ namespace SelvaRen {
             int pageCount = GetTrapezePDFPageCount(input);
             // A count of -1 is how the library reports failure; zero pages is not an error, and in
             // that case the loop below appends nothing.
-            if (pageCount == unsuccessfulExtraction)
-                throw new TrapezeException("Failed to get PDF page count");
+            if (pageCount == unsuccessfulExtraction) {
+                // The exception keeps the error of the count; the source is closed before it is thrown.
+                TrapezeException countFailed = new TrapezeException("Failed to get PDF page count");
+                CloseTrapezePDF(input);
+                throw countFailed;
+            }
             MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: Page count = {0}, closing PDF", pageCount), libCallDepth);
             if (!CloseTrapezePDF(input))
                 throw new TrapezeException("Failed to close PDF");
@@ -836,9 +840,10 @@ namespace SelvaRen {
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
                 System.IO.File.WriteAllText(filename, xmlOfAnnotations);
 
-                // newAnnotations is handed to SetAnnotations and is not disposed in this loop.
-                PageAnnotations newAnnotations = PageAnnotations.Read(filename);
-                SetAnnotations(pageNum, newAnnotations);
+                // SetAnnotations leaves newAnnotations' ownership with it, so it is disposed here.
+                using (PageAnnotations newAnnotations = PageAnnotations.Read(filename)) {
+                    SetAnnotations(pageNum, newAnnotations);
+                }
             }
         }
         /// <summary>

@@ -61,7 +61,7 @@ namespace SelvaRen
       // The struct is copied out of the locked native block, so the handle can be released once
       // this returns.
       PDFPageDataInfo pdfPageDataInfo = MakePageDataInfo(hPageData);
-      Log.Verbose("Trapeze: Got page data successfully", 1);
+      Log.Verbose("Trapeze: Got page data successfully", libCallDepth);
       return pdfPageDataInfo;
     }
 

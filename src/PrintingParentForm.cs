@@ -220,7 +220,10 @@ namespace SelvaRen
         // returned.
         notification.UpdateLParam(message.LParam);
         // The user's chosen action goes back to the library as the message result, with the enum
-        // value becoming the reply code.
+        // value becoming the reply code; fonts that were installed are our own status, and to the
+        // library they mean continue.
+        if (MissingFontAction == Printing.MissingFontOptions.MissingFontsContinueFontsWereInstalled)
+          return (IntPtr)(int)Printing.MissingFontOptions.MissingFontsContinue;
         return (IntPtr)(int)MissingFontAction;
       }
     }

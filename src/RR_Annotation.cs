@@ -302,10 +302,10 @@ namespace SelvaRen {
         private void StoreProperty(string propertyName, string value) {
             // The first value read is kept, and later duplicates are logged and dropped.
             if (properties.ContainsKey(propertyName)) {
-                MIVITIX_Logging.Log.Info(string.Format(
+                MIVITIX_Logging.Log.Info(
                     String.Format(
                         "Annotation has redundant \"{0}\" property: " +
-                        "retaining \"{1}\" and discarding \"{2}\".", propertyName, properties[propertyName], value)),
+                        "retaining \"{1}\" and discarding \"{2}\".", propertyName, properties[propertyName], value),
                     1);
                 return;
             }

@@ -65,10 +65,9 @@ namespace SelvaRen {
                 return;
             }
 
-            if (disposing) {
-                this.tpzExemptionCodes.Dispose();
-                this.annotationInfo.Dispose();
-            }
+            // Both hold unmanaged memory only, so the finalizer frees them too.
+            this.tpzExemptionCodes.Dispose();
+            this.annotationInfo.Dispose();
 
             disposed = true;
         }

@@ -780,8 +780,9 @@ namespace SelvaRen
 			// Always use callback scanning here.
 			this.SetFlag(ScanPagesFlags.UseCallbackScanning);
 
-			// No TIFF image is saved by call-back scanning, so CanAdjustResolution must be turned-off.
-			this.ClearFlag(ScanPagesFlags.CanAdjustResolution);
+			// No TIFF image is saved by call-back scanning, so CanAdjustResolution must be turned-off
+			// for the scan.
+			bool canAdjustResolution = this.ClearFlag(ScanPagesFlags.CanAdjustResolution);
 
 			try
 			{
@@ -799,6 +800,8 @@ namespace SelvaRen
 				// later file-based scan does not call back into this profile.
 				this.ClearFlag(ScanPagesFlags.UseCallbackScanning);
 				this.scannerConfig.ClearCallback();
+				if (canAdjustResolution)
+					this.SetFlag(ScanPagesFlags.CanAdjustResolution);
 			}
 		}
 

@@ -52,7 +52,8 @@ namespace SelvaRen
 				}
 				else
 				{
-					item.Tag = new Stamp(item.Text, menu.GetItemID(index));
+					// A WM_COMMAND carries the command id in its low 16 bits.
+					item.Tag = new Stamp(item.Text, unchecked((short)menu.GetItemID(index)));
 					item.Click += onClickHandler;
 				}
 				items.Add(item);

@@ -305,13 +305,13 @@ namespace SelvaRen
                 }
                 codes.Add(code);
 
-                // The description starts just past the code and its null terminator; this works
-                // because ANSI strings use one byte per character.
-                System.IntPtr pDescription = new System.IntPtr((pNextCode.ToInt64()) + code.Length + 1);
+                // The description starts just past the code's encoded bytes and its null
+                // terminator; a character may take more than one byte.
+                System.IntPtr pDescription = new System.IntPtr((pNextCode.ToInt64()) + System.Text.Encoding.Default.GetByteCount(code) + 1);
                 string description = Marshal.PtrToStringAnsi(pDescription);
                 descriptions.Add(description);
 
-                pNextCode = new System.IntPtr((pDescription.ToInt64()) + description.Length + 1);
+                pNextCode = new System.IntPtr((pDescription.ToInt64()) + System.Text.Encoding.Default.GetByteCount(description) + 1);
             }
         }
 
@@ -535,7 +535,7 @@ namespace SelvaRen
                     // example, "ab\0c\0" gives offsets 0 and 3.
                     string groupName = Marshal.PtrToStringAnsi(this.groupsBuffer + index);
                     groups.Add(groupName);
-                    index += groupName.Length + 1;
+                    index += System.Text.Encoding.Default.GetByteCount(groupName) + 1;
                 }
                 return groups;
             }
@@ -565,14 +565,16 @@ namespace SelvaRen
         {
             this.groupCount = groupNames.Count;
             System.Text.StringBuilder names = new System.Text.StringBuilder();
+            bool firstName = true;
             foreach (string groupName in groupNames)
             {
                 // Names are separated by nulls and the last is ended by one; the receiver
-                // depends on groupCount, so an empty name would still be counted.
-                if (names.Length > 0)
+                // depends on groupCount, so an empty name still takes its place.
+                if (!firstName)
                 {
                     names.Append('\0');
                 }
+                firstName = false;
                 names.Append(groupName);
             }
             byte[] bytes = System.Text.Encoding.Default.GetBytes(names.Append('\0').ToString());
@@ -592,7 +594,7 @@ namespace SelvaRen
     {
         /// <summary>The action to perform.</summary>
         internal readonly ExemptionCodeActions Action;
-        /// <summary>The size of the ExemptionCodeActionInfo structure in bytes.</summary>
+        /// <summary>The size in bytes of the code/description pairs.</summary>
         internal readonly int Size;
         /// <summary>Describes the client code exemption code dialog info.</summary>
         internal WinPointer exemptionCodePairs;

@@ -441,8 +441,10 @@ namespace SelvaRen
         #region Private Static Functions
 
         /// <summary>
-        ///     Progress event used for conversion functions (called each page)
+        ///     Progress event used for conversion functions (called each page), one for each thread,
+        ///     since the native side calls back on the thread that converts
         /// </summary>
+        [field: ThreadStatic]
         private static event ProgressHandler progressEvent;
 
         /// <summary>
@@ -453,8 +455,7 @@ namespace SelvaRen
         {
             Log.Verbose($"Trapeze: Operation {percentComplete}% complete.");
             ProgressEventArgs args = new ProgressEventArgs(percentComplete);
-            // The event is shared by every conversion in progress, so with two running at once
-            // each handler also sees the other's progress.
+            // Only the handlers of this thread's conversion see its progress.
             if (progressEvent != null)
             {
                 progressEvent(null, args);

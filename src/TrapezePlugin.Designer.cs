@@ -407,8 +407,7 @@ namespace SelvaRen
         public bool Save()
         {
             Log.Verbose(@"Trapeze: Saving current document.");
-            Execute(Command.SaveFile, true);
-            if (!_lastSaveCommandSucceeded)
+            if (!Execute(Command.SaveFile, true) || !_lastSaveCommandSucceeded)
             {
                 Log.Info(@"Trapeze: Document not saved: Save command failed.");
                 return false;
@@ -710,9 +709,16 @@ namespace SelvaRen
 
             if (SendMessage(TrapezeMessage.FindBarcodes, pageNum, ref info) != MessageSucceeded)
                 { throw new TrapezeException(@"Failed to get barcodes"); }
-            
-            Log.Info(@"Trapeze: got barcodes successfully");
-            return Trapeze.GetBarcodesFromTpzBarcodes(info.FoundBarcodes);
+            try
+            {
+                Log.Info(@"Trapeze: got barcodes successfully");
+                return Trapeze.GetBarcodesFromTpzBarcodes(info.FoundBarcodes);
+            }
+            finally
+            {
+                if (!Trapeze.DestroyTrapezeBarcodes(info.FoundBarcodes))
+                    { Log.Error(@"Failed to clean up Trapeze barcodes structure", 1); }
+            }
         }
 
         public ICollection<Barcode> GetBarcodes(int pageNum, WinRect rect)

@@ -800,9 +800,8 @@ namespace SelvaRen
 
         private void HandleWindowMessage(ref Message message)
         {
-            // Only WM_NOTIFY is intercepted. It is never passed to the base WndProc, even when
-            // GetNotification rejects it. All other messages go to the normal UserControl
-            // processing.
+            // Only WM_NOTIFY is intercepted; one that is not the viewer's goes on to the normal
+            // UserControl processing, as all other messages do.
             if (message.Msg == WmNotify)
             {
                 HandleNotificationMessage(ref message);
@@ -828,6 +827,10 @@ namespace SelvaRen
                 if (_currentNotification != null)
                 {
                     message.Result = HandleNotificationMessage(_currentNotification, ref message);
+                }
+                else
+                {
+                    base.WndProc(ref message);
                 }
             }
             catch (Exception exception)

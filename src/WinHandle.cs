@@ -226,22 +226,19 @@ namespace SelvaRen
 		public static WinHandle MakeAnsiStringHandle(string source, string purpose, int libCallDepth)
 		{
 			libCallDepth++;
-			// The byte count is the string's char count and no terminator is copied. The buffer is
-			// not zero-filled, so it holds no NUL after the text. For example, "abc" gives a
-			// 3-byte block.
-			int length = source.Length;
-			WinHandle dest = new WinHandle(length, false, purpose, libCallDepth);
+			// Encoding.Default is the system ANSI code page, as for StringToHGlobalAnsi, which under
+			// Mono ends the text at its first NUL and so loses the rest of a multi-string.
+			byte[] bytes = System.Text.Encoding.Default.GetBytes(source);
+			// The block holds every encoded byte and, zero-filled, a NUL after them. For example,
+			// "abc" gives a 4-byte block.
+			int length = bytes.Length;
+			WinHandle dest = new WinHandle(length == 0 ? 0 : length + 1, true, purpose, libCallDepth);
 
 			// An empty source returns a Null handle, since the constructor skipped allocation for
 			// size zero.
 			if (length == 0)
 				return dest;
 
-			// Encoding.Default is the system ANSI code page, as for StringToHGlobalAnsi, which under
-			// Mono ends the text at its first NUL and so loses the rest of a multi-string. A character
-			// that encodes to more than one byte would change the byte count, but only length bytes
-			// are copied.
-			byte[] bytes = System.Text.Encoding.Default.GetBytes(source);
 			IntPtr buffer = Marshal.AllocHGlobal(length);
 			Marshal.Copy(bytes, 0, buffer, length);
 			try

@@ -56,9 +56,8 @@ namespace SelvaRen
 		/// <returns><c>true</c> if the item at the specified index is a string type item, otherwise <c>false</c>.</returns>
 		public bool IsString(int index)
 		{
-			// This returns true when no String bits are set. Because MFT_STRING is 0, that is the
-			// same as a plain text item.
-			return (GetItemType(index) & MenuItemType.String) == 0;
+			// MFT_STRING is 0, so a string item is one with none of the other type bits set.
+			return (GetItemType(index) & (MenuItemType.Bitmap | MenuItemType.Separator | MenuItemType.OwnerDraw)) == 0;
 		}
 
 
@@ -89,7 +88,7 @@ namespace SelvaRen
 		/// </summary>
 		/// <param name="index">The index of the item to get the ID of.</param>
 		/// <returns>The menu item ID for the item at the specified index.</returns>
-		public Int16 GetItemID(int index)
+		public Int32 GetItemID(int index)
 		{
 			return GetItemInfo(MenuItemMembers.ID, index).ID;
 		}
@@ -183,11 +182,7 @@ namespace SelvaRen
 		private MenuItemMembers _members;
 		public readonly MenuItemType ItemType;
 		public readonly MenuItemState state;
-		/// <summary>
-		/// A 16-bit field here does not match the native 32-bit wID, which shifts every field after
-		/// it.
-		/// </summary>
-		public readonly Int16 ID;
+		public readonly Int32 ID;
 		public readonly WinMenuHandle SubMenuHandle;
 		private WinHandle _hbmpChecked;
 		private WinHandle _hbmpUnchecked;
@@ -401,8 +396,8 @@ namespace SelvaRen
 					case BoolFalse: return "false";
 				}
 				return "invalid";
+			case VariantType.I4:
 			case VariantType.Int:
-				// VT_I4 values fall through to base.ToString and so print only the type name.
 				return String.Format("{0} ({1})", lVal, variantType);
 			case VariantType.UInt:
 			case VariantType.UI2:

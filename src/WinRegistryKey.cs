@@ -25,6 +25,8 @@ namespace SelvaRen
 		/// correctly on 64-bit.
 		/// </summary>
 		const UInt32 HkeyLocalMachine = 0x80000002;
+		const UInt32 HkeyClassesRoot = 0x80000000;
+		const UInt32 HkeyUsers = 0x80000003;
 
 
 		/// <summary>
@@ -123,10 +125,12 @@ namespace SelvaRen
 			}
 
 			UIntPtr rootKey = (UIntPtr)HkeyCurrentUser;
-			// Only the HKEY_LOCAL_MACHINE root is recognised. Any other root, such as
-			// HKEY_CLASSES_ROOT, silently maps to HKEY_CURRENT_USER.
 			if (computer == "HKEY_LOCAL_MACHINE")
 				rootKey = (UIntPtr)HkeyLocalMachine;
+			else if (computer == "HKEY_CLASSES_ROOT")
+				rootKey = (UIntPtr)HkeyClassesRoot;
+			else if (computer == "HKEY_USERS")
+				rootKey = (UIntPtr)HkeyUsers;
 
 			OpenRegistryKey(rootKey, keyPath);
 		} // WinRegistryKey constructor.
@@ -163,12 +167,11 @@ namespace SelvaRen
 			// Close the key if it is open...
 			if (_hKey != UIntPtr.Zero)
 			{
-				// RegCloseKey returns its error code directly, yet the value logged is
-				// GetLastWin32Error, which this P/Invoke does not set.
+				// RegCloseKey returns its error code directly.
 				int result = RegCloseKey(_hKey);
 				// Report failures but continue...
 				if (result != ErrorCodes.NotAnError)
-					Windows.LogHResult(Marshal.GetLastWin32Error(), String.Format("Failed to close hKey {0}", _hKey));
+					Windows.LogHResult(result, String.Format("Failed to close hKey {0}", _hKey));
 
 				// Cleared even if the close failed, so repeated Dispose calls never close the key
 				// twice.

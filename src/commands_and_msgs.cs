@@ -211,12 +211,8 @@ public class Command {
   public static readonly Command HollowEllipseAnnotationTool =
     new Command(117, "trapezeHollowEllipseAnnotationToolCommand");
 
-  /// <summary>
-  /// Its name string is not in the trapeze...Command form used elsewhere, so ToString shows that
-  /// text for code 118.
-  /// </summary>
   public static readonly Command EllipseRedactionTool =
-    new Command(118, "RectRedactionTool");
+    new Command(118, "trapezeEllipseRedactionToolCommand");
 
   public static readonly Command ScribbleRedactionTool =
     new Command(124, "trapezeScribbleRedactionToolCommand");

@@ -220,9 +220,7 @@ namespace SelvaRen.Annotations
 
         public static void SetAttribute(XmlWriter writer, string attributeName, double value)
         {
-            // Culture-dependent formatting; in a culture with a decimal comma, the value reads
-            // back differently under GetDouble.
-            writer.WriteAttributeString(attributeName, value.ToString());
+            writer.WriteAttributeString(attributeName, value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static void SetAttribute(XmlWriter writer, string attributeName, double value, double defaultValue)
@@ -383,7 +381,7 @@ namespace SelvaRen.Annotations
 
             float value;
 
-            if (!float.TryParse(rawValue.Trim(), out value))
+            if (!float.TryParse(rawValue.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 return null;
             }
@@ -400,7 +398,7 @@ namespace SelvaRen.Annotations
 
             double value;
 
-            if (!double.TryParse(rawValue.Trim(), out value))
+            if (!double.TryParse(rawValue.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 return null;
             }

@@ -265,19 +265,23 @@ namespace SelvaRen.Annotations
                     // A <Group> outside <Groups> throws instead of adding a tag to the wrong list.
                     CheckParentElement(GroupsNodeName, name);
 
-                    if (!reader.IsEmptyElement)
+                    // An empty <Group/> has no text and no end element, and adds no group.
+                    if (reader.IsEmptyElement)
                     {
-                        // Expect to see a text node next
-                        OpeningNode(name);
+                        return;
                     }
 
-                    // The element's text is consumed here. An empty <Group/> makes the next node
-                    // non-text, and no group is added.
+                    // Expect to see a text node next
+                    OpeningNode(name);
+
+                    // The element's text is consumed here. A <Group></Group> without text adds no
+                    // group, and the node read instead is handled as usual.
                     reader.Read();
 
                     if (reader.NodeType != XmlNodeType.Text)
                     {
                         UnexpectedNodeType(reader.NodeType, reader.Name);
+                        ReadAnnotationNode(reader);
                         return;
                     }
 
@@ -345,9 +349,11 @@ namespace SelvaRen.Annotations
                             return;
                     }
 
-                    if (!reader.IsEmptyElement)
+                    OpeningNode(name);
+                    // A self-closing shape has no end element, so it is closed here.
+                    if (reader.IsEmptyElement)
                     {
-                        OpeningNode(name);
+                        goto case XmlNodeType.EndElement;
                     }
                     break;
 
@@ -391,10 +397,11 @@ namespace SelvaRen.Annotations
                 case XmlNodeType.Element:
                     Log.Warning($"Unknown annotation - node \"{name}\" ({type})");
 
-                    // Could be empty but whatever
-                    if (!reader.IsEmptyElement)
+                    OpeningNode(name);
+                    // A self-closing element has no end element, so it is closed here.
+                    if (reader.IsEmptyElement)
                     {
-                        OpeningNode(name);
+                        goto case XmlNodeType.EndElement;
                     }
                     break;
 

@@ -82,6 +82,42 @@ namespace SelvaRen.Tests
 		}
 
 		[Fact]
+		public void ASelfClosingShapeIsStillAnAnnotation()
+		{
+			var annotations = new AnnotationXmlHelper().ReadAnnotations(Wrap(@"<Type1 X=""10"" Y=""20"" Width=""30"" Height=""40"" BackColor=""#FF0000"" />")).ToList();
+
+			Assert.Equal(new WinRect(10, 20, 40, 60), Assert.IsType<RectangleRedaction>(Assert.Single(annotations)).Region);
+		}
+
+		[Fact]
+		public void NumbersAreWrittenAndReadTheSameWhateverTheCulture()
+		{
+			var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				var written = new System.Text.StringBuilder();
+				using (var writer = XmlWriter.Create(written, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				{
+					writer.WriteStartElement("Scale");
+					AnnotationXmlHelper.SetAttribute(writer, "Ratio", 1.5);
+					writer.WriteEndElement();
+				}
+				Assert.Equal(@"<Scale Ratio=""1.5"" />", written.ToString());
+
+				using (var reader = XmlReader.Create(new System.IO.StringReader(@"<Scale Ratio=""2.25"" />")))
+				{
+					reader.Read();
+					Assert.Equal(2.25, AnnotationXmlHelper.GetDoubleAttribute(reader, "Ratio", 0));
+				}
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
 		public void EmptyXmlGivesNoAnnotations()
 		{
 			Assert.Empty(new AnnotationXmlHelper().ReadAnnotations(""));

@@ -163,6 +163,9 @@ namespace SelvaRen.Tests
 				cancel = true;
 				Assert.Throws<TrapezeException>(() => host.Plugin.AppendDocument(TestFiles.Tiff((50, 60)), false));
 				Assert.Equal(3, host.Plugin.PageCount);
+
+				// A percentage above 100 tells that the progress is unknown.
+				Assert.False(new ProgressEventArgs(new Notifications.ProgressNotification { percentComplete = 101 }).ProgressKnown);
 			}
 		}
 

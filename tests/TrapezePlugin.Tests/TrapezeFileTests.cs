@@ -60,6 +60,20 @@ namespace SelvaRen.Tests
 			string cancelled = TestFiles.NewPath(".tif");
 			Assert.False(TrapezeFile.ConvertPDFToTIFFOK(pdf, cancelled, null, (sender, e) => e.CancelOperation()));
 			Assert.False(File.Exists(cancelled));
+
+			// A conversion that its host cancels on another thread leaves this thread's conversion running.
+			string source = TestFiles.Tiff((200, 100), (100, 200));
+			var otherStarted = new System.Threading.ManualResetEventSlim();
+			var thisDone = new System.Threading.ManualResetEventSlim();
+			bool otherConverted = true;
+			var other = new System.Threading.Thread(() => otherConverted = TrapezeFile.ConvertTIFFToPDFOK(source, TestFiles.NewPath(".pdf"),
+				(sender, e) => { otherStarted.Set(); thisDone.Wait(TimeSpan.FromSeconds(5)); e.CancelOperation(); }));
+			other.Start();
+			otherStarted.Wait();
+			Assert.True(TrapezeFile.ConvertTIFFToPDFOK(source, TestFiles.NewPath(".pdf"), (sender, e) => { }));
+			thisDone.Set();
+			other.Join();
+			Assert.False(otherConverted);
 		}
 
 		[Fact]

@@ -56,6 +56,10 @@ namespace SelvaRen.Tests
 				Assert.Equal(redactionId, host.Plugin.CurrentPageAnnotations[0].RedactionID);
 				Assert.Equal(new WinRect(10, 20, 110, 60), host.Plugin.GetAnnotationBoundingRectangle(0));
 				Assert.False(host.Plugin.PageIsRedacted(2));
+
+				// A redundant redaction ID is dropped and the first one kept.
+				host.Plugin.SetAnnotationGroups(0, new List<string> { "{" + redactionId + "}", "{" + Guid.NewGuid() + "}" });
+				Assert.Equal(redactionId, host.Plugin.CurrentPageAnnotations[0].RedactionID);
 			}
 		}
 
@@ -112,6 +116,9 @@ namespace SelvaRen.Tests
 				plugin.SetExemptionCodes(0, Codes("s.22", "Personal", "s.47", "Commercial"));
 				Assert.Equal(new[] { "s.22", "s.47" }, Codes(plugin.GetExemptionCodes(0)));
 				Assert.Equal(new[] { "s.22", "s.47" }, Codes(plugin.MostRecentExemptionCodes));
+				// Every character is kept, whatever its encoded length.
+				Codes("§ 22", "Persönliche Daten (§)").GetValues(out List<string> codes, out List<string> descriptions);
+				Assert.Equal(("§ 22", "Persönliche Daten (§)"), (codes.Single(), descriptions.Single()));
 				Assert.Equal(new[] { "s.22" }, Codes(plugin.ShowExemptionCodeMenu(new WinPoint(0, 0), host.Form.Handle)));
 				// The viewer's automatic action starts as the add menu, shown over the control.
 				Assert.Equal(new[] { "s.22" }, Codes(plugin.AutoExemptionCodeAction.GetExemptionCodes(plugin)));

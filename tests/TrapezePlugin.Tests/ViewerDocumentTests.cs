@@ -70,6 +70,9 @@ namespace SelvaRen.Tests
 				int bottomLeft;
 				using (WinHandle dib = plugin.GetDib()) { bottomLeft = Marshal.ReadByte(dib.Lock(), 40); dib.Unlock(); }
 				Assert.True(plugin.Execute(Command.RotatePageRight, false));
+				plugin.Enable(Command.SaveFile, false);
+				Assert.False(plugin.Save());
+				plugin.Enable(Command.SaveFile, true);
 				Assert.True(plugin.Save());
 				plugin.Open(path, true, 1);
 				Assert.Equal((40, 60), (plugin.PageWidth, plugin.PageHeight));
