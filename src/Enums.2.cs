@@ -262,20 +262,20 @@ namespace SelvaRen
 	}
 
 	/// <summary>
-	/// Specifies the type of an annotation.
+	/// Specifies the style of a picture annotation.
 	/// </summary>
 	internal enum PictureAnnotationStyle : short
 	{
 		/// <summary>
 		/// Each value is a single bit from 1 to 32, so styles combine with |. For example,
-		/// transparent | fit is 3. The next free bit is 64.
+		/// Transparent | Fit is 3. The next free bit is 64.
 		/// </summary>
-		transparent	= 1,
-		fit			= 2,
-		negative	= 4,
-		blob		= 8,			
-		exemptionCodes	= 16,			
-		creationTime	= 32,
+		Transparent	= 1,
+		Fit			= 2,
+		Negative	= 4,
+		Blob		= 8,			
+		ExemptionCodes	= 16,			
+		CreationTime	= 32,
 	}
 
 	/// <summary>
@@ -356,13 +356,13 @@ namespace SelvaRen
 	internal enum RectangleRedactionFlags: int
 	{
 		/// <summary>
-		/// These values differ from the like-named PictureAnnotationStyle members (blob 8,
-		/// exemptionCodes 16, creationTime 32), so a value of one type cannot be cast to the other
+		/// These values differ from the like-named PictureAnnotationStyle members (Blob 8,
+		/// ExemptionCodes 16, CreationTime 32), so a value of one type cannot be cast to the other
 		/// and keep its meaning.
 		/// </summary>
 		Blob		= 0x00000001,
-		exemptionCodes	= 0x00000002,
-		creationTime = 0x00000004
+		ExemptionCodes	= 0x00000002,
+		CreationTime = 0x00000004
 	}
 
 	/// <summary>

@@ -90,7 +90,7 @@ namespace SelvaRen {
         }
 
         private short size;
-        private short style;
+        private PictureAnnotationStyle style;
         private PictureAnnotationOrientation orientation;
         private WinRect rectangle;
 
@@ -113,17 +113,16 @@ namespace SelvaRen {
             this.orientation = ConvertRotationToOrientation(rotation);
             this.filePath = filePath;
             this.imageNo = imageNo;
-            // Style bits: 0x0001 transparent, 0x0002 fit, 0x0004 negative. For example,
-            // transparent with negative gives 0x0005.
+            // For example, transparent with negative gives Transparent | Negative (0x0005).
             style = 0;
             if (transparent) {
-                style = (short)(style | 0x0001);
+                style |= PictureAnnotationStyle.Transparent;
             }
             if (fit) {
-                style = (short)(style | 0x0002);
+                style |= PictureAnnotationStyle.Fit;
             }
             if (negative) {
-                style = (short)(style | 0x0004);
+                style |= PictureAnnotationStyle.Negative;
             }
         }
 
@@ -137,13 +136,13 @@ namespace SelvaRen {
             this.imageNo = imageNo;
             style = 0;
             if (transparent) {
-                style = (short)(style | 0x0001);
+                style |= PictureAnnotationStyle.Transparent;
             }
             if (fit) {
-                style = (short)(style | 0x0002);
+                style |= PictureAnnotationStyle.Fit;
             }
             if (negative) {
-                style = (short)(style | 0x0004);
+                style |= PictureAnnotationStyle.Negative;
             }
         }
 

@@ -102,7 +102,7 @@ namespace SelvaRen {
             // Passing false means no old block is freed first, which is correct because the memory
             // was just allocated.
             Marshal.StructureToPtr(tpzExemptionCodes, pTrapezeExemptionCodes, false);
-            flags |= RectangleRedactionFlags.exemptionCodes;
+            flags |= RectangleRedactionFlags.ExemptionCodes;
         }
 
         public void Dispose() {

@@ -39,8 +39,8 @@ namespace SelvaRen.Annotations
         /// Every group in order, including ones with no "=" that the dictionaries do not track.
         /// </summary>
         private readonly List<string> _groups = new List<string>();
-        private readonly Dictionary<string, string> _GroupsByTagName = new Dictionary<string, string>();
-        private readonly Dictionary<string, string> _ValuesByTagName = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _groupsByTagName = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _valuesByTagName = new Dictionary<string, string>();
 
         /// <summary>Create a new, empty set of tags</summary>
         public AnnotationTags()
@@ -144,24 +144,24 @@ namespace SelvaRen.Annotations
         private void ClearTag(string tagName)
         {
             // Clear group by the value name
-            if (_ValuesByTagName.ContainsKey(tagName))
+            if (_valuesByTagName.ContainsKey(tagName))
             {
-                _ValuesByTagName.Remove(tagName);
+                _valuesByTagName.Remove(tagName);
             }
 
             // Clear the group by group name
-            if (_GroupsByTagName.ContainsKey(tagName))
+            if (_groupsByTagName.ContainsKey(tagName))
             {
                 // Removes the exact group string recorded for this tag, so an untracked group with
                 // the same name stays.
-                _groups.Remove(_GroupsByTagName[tagName]);
-                _GroupsByTagName.Remove(tagName);
+                _groups.Remove(_groupsByTagName[tagName]);
+                _groupsByTagName.Remove(tagName);
             }
         }
 
         private string GetTagValue(string tagName)
         {
-            return !_ValuesByTagName.ContainsKey(tagName) ? null : _ValuesByTagName[tagName];
+            return !_valuesByTagName.ContainsKey(tagName) ? null : _valuesByTagName[tagName];
         }
 
         /// <summary>
@@ -189,8 +189,8 @@ namespace SelvaRen.Annotations
             ClearTag(tagName);
 
             _groups.Add(group);
-            _GroupsByTagName.Add(tagName, group);
-            _ValuesByTagName.Add(tagName, value);
+            _groupsByTagName.Add(tagName, group);
+            _valuesByTagName.Add(tagName, value);
         }
 
         private static string EscapeTagName(string tagName)
@@ -230,15 +230,15 @@ namespace SelvaRen.Annotations
 
             // When a name repeats, the first value wins and later groups stay in the list without
             // being tracked.
-            if (_ValuesByTagName.ContainsKey(tagName))
+            if (_valuesByTagName.ContainsKey(tagName))
             {
                 Log.Info(
-                    $"Annotation has redundant \"{tagName}\" tag: retaining \"{_ValuesByTagName[tagName]}\" and discarding \"{value}\".");
+                    $"Annotation has redundant \"{tagName}\" tag: retaining \"{_valuesByTagName[tagName]}\" and discarding \"{value}\".");
             }
             else
             {
-                _ValuesByTagName.Add(tagName, value);
-                _GroupsByTagName.Add(tagName, group);
+                _valuesByTagName.Add(tagName, value);
+                _groupsByTagName.Add(tagName, group);
             }
         }
     }
