@@ -26,31 +26,31 @@ namespace SelvaRen
 
 		#region Private native methods
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError=true)]
-		private static extern System.IntPtr LoadTrapezeAnnotations(string filePath, int pageNum, ref int size, ref Warnings warnings);
+		[DllImport("Trapeze.dll", SetLastError=true)]
+		private static extern IntPtr LoadTrapezeAnnotations(string filePath, int pageNum, ref int size, ref Warnings warnings);
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError=true)]
+		[DllImport("Trapeze.dll", SetLastError=true)]
 		private static extern bool SaveTrapezeAnnotations(TrapezeAnnotations annotations,
 																						  int size,
 																						  string filePath,
 																						  AnnotationFormats format);
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError=true)]
+		[DllImport("Trapeze.dll", SetLastError=true)]
 		private static extern int GetTrapezeAnnotationsCount(TrapezeAnnotations annotations, int annotationsSize);
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError=true)]
+		[DllImport("Trapeze.dll", SetLastError=true)]
 		private static extern bool DeleteTrapezeAnnotationGroup(ref TrapezeAnnotations annotations, ref int annotationsSize, string group);
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError = true)]
+		[DllImport("Trapeze.dll", SetLastError = true)]
 		private static extern bool DestroyTrapezeAnnotations(TrapezeAnnotations annotations);
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError=true)]
-		private static extern System.IntPtr GetTrapezeAnnotationData(TrapezeAnnotations annotations,
+		[DllImport("Trapeze.dll", SetLastError=true)]
+		private static extern IntPtr GetTrapezeAnnotationData(TrapezeAnnotations annotations,
 																															   ref int size,
 																															   AnnotationFormats format);
 
-		[System.Runtime.InteropServices.DllImport("Trapeze.dll", SetLastError=true)]
-		private static extern System.IntPtr BurnInTrapezeAnnotationsEx(ref BurnInInfo burnInInfo);
+		[DllImport("Trapeze.dll", SetLastError=true)]
+		private static extern IntPtr BurnInTrapezeAnnotationsEx(ref BurnInInfo burnInInfo);
 
 		private enum Warnings
 		{
@@ -397,8 +397,8 @@ namespace SelvaRen
 			
 			// The native call fills this.size and the warnings as it loads; a zero pointer means
 			// the load failed and leaves the old handle untouched.
-			System.IntPtr pTrapezeAnnotations = LoadTrapezeAnnotations(filePath, pageNum, ref this.size, ref warnings);
-			if (pTrapezeAnnotations == System.IntPtr.Zero)
+			IntPtr pTrapezeAnnotations = LoadTrapezeAnnotations(filePath, pageNum, ref this.size, ref warnings);
+			if (pTrapezeAnnotations == IntPtr.Zero)
 				throw new TrapezeException("Failed to load annotations from file");
 
 			
@@ -524,11 +524,10 @@ namespace SelvaRen
 				// Unlock runs even if building the string throws, so the buffer is never left
 				// locked.
 				hXmlChars.Unlock();
-				pXmlChars = IntPtr.Zero;
 			}
 		}
 		
-		private string MakeString(System.IntPtr pXmlChars, int xmlSize)
+		private string MakeString(IntPtr pXmlChars, int xmlSize)
 		{
 			StringBuilder sb = new StringBuilder(xmlSize);
 			for(int i = 0; i < xmlSize; ++i)
@@ -613,11 +612,11 @@ namespace SelvaRen
 			private AnnotationRotation rotation;
 			public readonly TrapezeAnnotations annotations;
 			public readonly int annotationsSize;
-			private System.IntPtr pDibData;
-			private System.IntPtr pDib;
+			private IntPtr pDibData;
+			private IntPtr pDib;
 			public readonly AnnotationBurnInFlags Flags;
 
-			public BurnInInfo(TrapezeAnnotations annotations, int annotationsSize, System.IntPtr pDibData, System.IntPtr pDib, AnnotationRotation rotation, AnnotationBurnInFlags flags)
+			public BurnInInfo(TrapezeAnnotations annotations, int annotationsSize, IntPtr pDibData, IntPtr pDib, AnnotationRotation rotation, AnnotationBurnInFlags flags)
 			{
 				this = new BurnInInfo();
 				// The structure records its own marshalled size in its first field, so this has to

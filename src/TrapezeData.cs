@@ -65,11 +65,10 @@ namespace SelvaRen
         /// <returns></returns>
         public static TrapezeExemptionCodes FromPointer(System.IntPtr pExemptionCodes)
         {
-            TrapezeExemptionCodes result;
             // We're not responsible for freeing the pointer passed to us, so copy its contents
             // to a new structure.
-            result = ((TrapezeExemptionCodes)
-                System.Runtime.InteropServices.Marshal.PtrToStructure(pExemptionCodes, typeof(TrapezeExemptionCodes)));
+            TrapezeExemptionCodes result = (TrapezeExemptionCodes)
+                Marshal.PtrToStructure(pExemptionCodes, typeof(TrapezeExemptionCodes));
             // Takes ownership of the memory handles (frees them later)
             result.hCodeDescriptionPairs.Accept();
             return result;
@@ -83,7 +82,7 @@ namespace SelvaRen
                 showLine = showLine,
                 hCodeDescriptionPairs = CopyPointerToHandle(pCodeDescriptionPairs, pairsSize,
                     "Exemption code description pairs", libCallDepth + 1),
-                hParentWindow = (System.IntPtr)0
+                hParentWindow = System.IntPtr.Zero
             };
         }
 
@@ -91,8 +90,7 @@ namespace SelvaRen
         private static WinHandle CopyPointerToHandle(System.IntPtr pSource, int pairsSize, string purpose,
             int libCallDepth)
         {
-            System.IntPtr pDest;
-            libCallDepth = libCallDepth + 1;
+            libCallDepth++;
             WinHandle result = new WinHandle(pairsSize, false, purpose, libCallDepth);
             // When the size is zero, the handle is left unlocked and nothing is copied, so pSource
             // is never read.
@@ -101,7 +99,7 @@ namespace SelvaRen
                 // Memory handle will be NULL, no memory to copy.
                 return result;
             }
-            pDest = result.Lock();
+            System.IntPtr pDest = result.Lock();
             try
             {
                 // The lock is taken first so that pDest is a usable address; the finally block
@@ -138,7 +136,7 @@ namespace SelvaRen
             this.showLine = showLine;
 
             // Initialise to NULL.
-            hParentWindow = (System.IntPtr)0;
+            hParentWindow = System.IntPtr.Zero;
             // Example: codes [A,B] with descriptions [x,y] become "A\0x\0B\0y\0\0".
             string multiString = WriteTrapezeData(codes, descriptions);
             hCodeDescriptionPairs = WinHandle.MakeAnsiStringHandle(multiString,
@@ -215,9 +213,6 @@ namespace SelvaRen
             finally
             {
                 hCodeDescriptionPairs.Unlock();
-                // The pointer is cleared because it is no longer valid once the lock has been
-                // released.
-                pPairs = (System.IntPtr)0;
             }
         }
 
@@ -307,11 +302,11 @@ namespace SelvaRen
 
                 // The description starts just past the code's encoded bytes and its null
                 // terminator; a character may take more than one byte.
-                System.IntPtr pDescription = new System.IntPtr((pNextCode.ToInt64()) + System.Text.Encoding.Default.GetByteCount(code) + 1);
+                System.IntPtr pDescription = new System.IntPtr(pNextCode.ToInt64() + System.Text.Encoding.Default.GetByteCount(code) + 1);
                 string description = Marshal.PtrToStringAnsi(pDescription);
                 descriptions.Add(description);
 
-                pNextCode = new System.IntPtr((pDescription.ToInt64()) + System.Text.Encoding.Default.GetByteCount(description) + 1);
+                pNextCode = new System.IntPtr(pDescription.ToInt64() + System.Text.Encoding.Default.GetByteCount(description) + 1);
             }
         }
 
@@ -402,7 +397,7 @@ namespace SelvaRen
         {
             // The size is set before the flags and handles are filled in, but SizeOf depends only
             // on the layout, so the order does not matter.
-            this.size = (short)System.Runtime.InteropServices.Marshal.SizeOf(this);
+            this.size = (short)Marshal.SizeOf(this);
             this.flags = AppendDibFlags.None;
             this.dib = dib;
         }
