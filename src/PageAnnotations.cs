@@ -70,9 +70,9 @@ namespace SelvaRen
 		/// <returns>The page annotations</returns>
 		public static PageAnnotations Read(string filePath)
 		{
-			PageAnnotations pva = new PageAnnotations();
-			pva.Load(filePath);
-			return pva;
+			PageAnnotations pageAnnotations = new PageAnnotations();
+			pageAnnotations.Load(filePath);
+			return pageAnnotations;
 		}
 
 		/// <summary>
@@ -83,9 +83,9 @@ namespace SelvaRen
 		/// <returns>The page annotations</returns>
 		public static PageAnnotations Read(string filePath, int pageNum)
 		{
-			PageAnnotations pva = new PageAnnotations();
-			pva.Load(filePath, pageNum);
-			return pva;
+			PageAnnotations pageAnnotations = new PageAnnotations();
+			pageAnnotations.Load(filePath, pageNum);
+			return pageAnnotations;
 		}
 
 		/// <summary>

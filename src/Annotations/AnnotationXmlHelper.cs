@@ -69,16 +69,16 @@ namespace SelvaRen.Annotations
         {
             // Each entry's raw XML is written as given, so unknown annotations round-trip
             // unchanged and only redactions are regenerated from their fields.
-            var sb = "";
+            var annotationsXml = "";
 
             foreach (var annotation in annotations)
             {
-                sb = $"{sb}  {annotation.RawAnnotation.Xml}\n";
+                annotationsXml = $"{annotationsXml}  {annotation.RawAnnotation.Xml}\n";
             }
 
             return $@"<?xml version=""1.0"" encoding=""utf-8"" ?>
 <Annotations>
-{sb}</Annotations>";
+{annotationsXml}</Annotations>";
         }
 
         /// <summary>
