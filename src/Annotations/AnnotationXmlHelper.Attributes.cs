@@ -303,14 +303,14 @@ namespace SelvaRen.Annotations
                 return defaultValue;
             }
 
-            var formattedValue = GetDateTime(raw);
+            var value = GetDateTime(raw);
 
-            if (!formattedValue.HasValue)
+            if (!value.HasValue)
             {
                 return defaultValue;
             }
 
-            return formattedValue.Value;
+            return value.Value;
         }
 
         public static void SetAttribute(XmlWriter writer, string attributeName, DateTime value)
