@@ -116,7 +116,7 @@ namespace SelvaRen
         private static extern int SendMessage(IntPtr hWindow, int message, int wParam, string lParam);
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern int SendMessage(IntPtr hPluginWindow, int p, int wParam, IntPtr value);
+        private static extern int SendMessage(IntPtr hWindow, int message, int wParam, IntPtr value);
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref GetStringPropertyInfo lParam);
@@ -155,10 +155,10 @@ namespace SelvaRen
         private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref RectangleRedactionInfo redactionInfo);
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref RectangleAnnotationInfo redactionInfo);
+        private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref RectangleAnnotationInfo annotationInfo);
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref PictureAnnotationInfo redactionInfo);
+        private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref PictureAnnotationInfo annotationInfo);
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern int SendMessage(IntPtr hWindow, int message, int wParam, ref GetAnnotationGroupsInfo groupsInfo);
@@ -456,7 +456,7 @@ namespace SelvaRen
 		/// <param name="cancelledByUser"></param>
 		public void SaveAs(string filePath, out bool cancelledByUser)
 		{
-			cancelledByUser = !(SaveAs(filePath));
+			cancelledByUser = !SaveAs(filePath);
 		}
 
 		/// <summary>
@@ -481,8 +481,8 @@ namespace SelvaRen
             if (filePath == null)
                 { throw new ArgumentNullException(nameof(filePath), @"Please provide a path for a copy of the current document to be written."); }
             Log.Verbose($@"Trapeze: Writing current document as {documentType} to ""{filePath}""");
-            var intType = (short)documentType;
-            int result = SendMessage(TrapezeMessage.WriteFileAsType, intType, filePath);
+            var documentTypeCode = (short)documentType;
+            int result = SendMessage(TrapezeMessage.WriteFileAsType, documentTypeCode, filePath);
             switch (result)
             {
                 case MessageSucceeded:
@@ -570,7 +570,7 @@ namespace SelvaRen
 		/// <param name="cancelledByUser"></param>
 		public void Print(PrintDialogFlags flags, out bool cancelledByUser)
 		{
-			cancelledByUser = !(Print(flags));
+			cancelledByUser = !Print(flags);
 		}
 
         public void AppendDocument(string filePath, bool forceCompression)
@@ -755,7 +755,7 @@ namespace SelvaRen
         /// <returns>True if the current page is redacted or false if it is not redacted.</returns>
         public bool PageIsRedacted()
         {
-            return (PageIsRedacted(-1 /* current page */, 1));
+            return PageIsRedacted(-1 /* current page */, 1);
         }
 
         /// <summary>
@@ -850,9 +850,9 @@ namespace SelvaRen
 
         public void ShowTextToolSettings()
         {
-            Log.Verbose(@"Trapeze: Displaying Test Annotation Tool settings");
+            Log.Verbose(@"Trapeze: Displaying Text Annotation Tool settings");
             Execute(Command.TextAnnotationTool, true);
-            Log.Verbose(@"Trapeze: Test Annotation Tool settings closed");
+            Log.Verbose(@"Trapeze: Text Annotation Tool settings closed");
         }
 
         public void Entering()
@@ -1507,8 +1507,8 @@ namespace SelvaRen
 
         public bool BookmarkContextMenuEnabled
         {
-            get { return Get(TrapezeProperty.BookmarkContectMenuEnabled, 1); }
-            set { Set(TrapezeProperty.BookmarkContectMenuEnabled, value, 1); }
+            get { return Get(TrapezeProperty.BookmarkContextMenuEnabled, 1); }
+            set { Set(TrapezeProperty.BookmarkContextMenuEnabled, value, 1); }
         }
 
         public bool NotificationsEnabled
@@ -1833,7 +1833,7 @@ namespace SelvaRen
                 { throw new TrapezeException($@"Failed to get ""{pref}"""); }
             bool boolValue = value.BoolValue;
             Log.Info($@"Trapeze: Got value ""{boolValue}"" for bool preference ""{pref}""", libCallDepth);
-            return value.BoolValue;
+            return boolValue;
         }
 
         internal void WritePrefs(int libCallDepth)

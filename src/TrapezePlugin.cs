@@ -1003,8 +1003,7 @@ namespace SelvaRen
 
         private ExemptionCodeActionInfo GetExemptionCodeAction(int propertyCode)
         {
-            ExemptionCodeActionInfo info;
-            info = new ExemptionCodeActionInfo();
+            ExemptionCodeActionInfo info = new ExemptionCodeActionInfo();
             if (SendMessage(_hPluginWindow, TrapezeMessage.GetProperty.Code, propertyCode, ref info) != MessageSucceeded)
                 { throw new TrapezeException($@"Failed to get exemption code action ({propertyCode})"); }
             // Only the FromSettings action carries code/description pairs. For every other action,
@@ -1166,9 +1165,9 @@ namespace SelvaRen
             // Booleans sent as a message value use -1 for true and 0 for false. This matches the
             // other -1/0 flags in this class, such as the prompt-to-save flag in CloseDocument.
             // The property setter in Set(BoolProperty) sends 1 instead.
-            int value2 = value ? -1 : 0;
+            int messageValue = value ? -1 : 0;
             Log.Verbose($@"Trapeze: Sending {message}, value = {value} (wParam = {wParam})");
-            return SendMessage(_hPluginWindow, message.Code, wParam, value2);
+            return SendMessage(_hPluginWindow, message.Code, wParam, messageValue);
         }
 
         private int SendMessage(TrapezeMessage message, int wParam, ref bool value)
@@ -1177,10 +1176,10 @@ namespace SelvaRen
                 { throw new InvalidOperationException(@"Trapeze plugin not initialised"); }
             // The out value starts non-zero. Any non-zero reply is read as true, so a reply left
             // untouched by the viewer also reads as true.
-            int value2 = 0x37;
+            int reply = 0x37;
             Log.Verbose($@"Trapeze: Sending {message} for bool (wParam = {wParam})");
-            int result = SendMessage(_hPluginWindow, message.Code, wParam, ref value2);
-            value = (value2 != 0);
+            int result = SendMessage(_hPluginWindow, message.Code, wParam, ref reply);
+            value = reply != 0;
             return result;
         }
 
@@ -1229,10 +1228,9 @@ namespace SelvaRen
             if (_hPluginWindow == IntPtr.Zero)
                 { throw new InvalidOperationException(@"Trapeze plugin not initialised"); }
             Log.Verbose($@"Trapeze: Sending {message} for date/time (wParam = {wParam})");
-            SystemTime systemTime;
             // The DateTime is converted to a SystemTime for the native call. The reply is
             // converted back with the requested kind; the annotation time getters pass Utc.
-            systemTime = new SystemTime(dateTime);
+            SystemTime systemTime = new SystemTime(dateTime);
             int result = SendMessage(_hPluginWindow, message.Code, wParam, ref systemTime);
             dateTime = systemTime.GetDateTime(dateTimeKind);
             return result;
@@ -1257,7 +1255,7 @@ namespace SelvaRen
         private int SendMessage(TrapezeMessage message, int wParam, ref ResolutionScale resolutionScale)
         {
             if (_hPluginWindow == IntPtr.Zero)
-                { throw new InvalidOperationException(@"Trapeze plugin not ininialised"); }
+                { throw new InvalidOperationException(@"Trapeze plugin not initialised"); }
             Log.Verbose($@"Trapeze: Sending {message} for resolution/scale (wParam = {wParam})");
             return SendMessage(_hPluginWindow, message.Code, wParam, ref resolutionScale);
         }
@@ -1265,7 +1263,7 @@ namespace SelvaRen
         private int SendMessage(TrapezeMessage message, int wParam, ref TiffDocument.ResolutionScale resolutionScale)
         {
             if (_hPluginWindow == IntPtr.Zero)
-                { throw new InvalidOperationException(@"Trapeze plugin not ininialised"); }
+                { throw new InvalidOperationException(@"Trapeze plugin not initialised"); }
             Log.Verbose($@"Trapeze: Sending {message} for resolution/scale (wParam = {wParam})");
             return SendMessage(_hPluginWindow, message.Code, wParam, ref resolutionScale);
         }
@@ -1640,8 +1638,8 @@ namespace SelvaRen
             Log.Verbose($@"Trapeze: Setting property {property} to ""{value}""", libCallDepth);
             // The boolean property is set with 1 for true, while the bool message wrapper above
             // sends -1.
-            int valueInt = value ? 1 : 0;
-            if (SendMessage(TrapezeMessage.SetProperty, property.Code, valueInt) != MessageSucceeded)
+            int messageValue = value ? 1 : 0;
+            if (SendMessage(TrapezeMessage.SetProperty, property.Code, messageValue) != MessageSucceeded)
                 { throw new TrapezeException($@"Failed to set boolean property {property} to {value}"); }
             Log.Info($@"Trapeze: Set property {property} to ""{value}""", libCallDepth);
         }

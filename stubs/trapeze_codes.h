@@ -13,7 +13,7 @@
     X(AsynchronousMode, 3, TPZ_KIND_BOOL, 0) \
     X(AuditCopyFilePath, 4, TPZ_KIND_STRING, 0) \
     X(AutoProcessAccelerators, 5, TPZ_KIND_BOOL, 0) \
-    X(BookmarkContectMenuEnabled, 6, TPZ_KIND_BOOL, 0) \
+    X(BookmarkContextMenuEnabled, 6, TPZ_KIND_BOOL, 0) \
     X(CanOpenWorkingFile, 7, TPZ_KIND_BOOL, 0) \
     X(CanSaveRedactionsToOriginalDocument, 8, TPZ_KIND_BOOL, 0) \
     X(CurrentPageAnnotationCount, 9, TPZ_KIND_INT, 1) \

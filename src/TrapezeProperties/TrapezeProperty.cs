@@ -113,7 +113,7 @@ namespace SelvaRen.TrapezeProperties
 		internal static readonly BoolProperty AsynchronousMode = new BoolProperty(nameof(AsynchronousMode), 3);
 		internal static readonly StringProperty AuditCopyFilePath = new StringProperty(nameof(AuditCopyFilePath), 4);
 		internal static readonly BoolProperty AutoProcessAccelerators = new BoolProperty(nameof(AutoProcessAccelerators), 5);
-		internal static readonly BoolProperty BookmarkContectMenuEnabled = new BoolProperty(nameof(BookmarkContectMenuEnabled), 6);
+		internal static readonly BoolProperty BookmarkContextMenuEnabled = new BoolProperty(nameof(BookmarkContextMenuEnabled), 6);
 		internal static readonly BoolProperty CanOpenWorkingFile = new BoolProperty(nameof(CanOpenWorkingFile), 7);
 		internal static readonly BoolProperty CanSaveRedactionsToOriginalDocument = new BoolProperty(nameof(CanSaveRedactionsToOriginalDocument), 8);
 		internal static readonly IntProperty CurrentPageAnnotationCount = new IntProperty(nameof(CurrentPageAnnotationCount), 9, 0);
