@@ -54,15 +54,14 @@ public class Command {
 
   public static readonly Command Print = new Command(7, "trapezePrintCommand");
 
-  public static readonly Command ZoomOut = new Command(8, "trapezeZoomOutCommand");
+  public static readonly Command ZoomOut = new Command(zoomOutCode, "trapezeZoomOutCommand");
   /// <summary>
-  /// Kept equal by hand to the code passed to ZoomOut above so it can be used where a constant is
-  /// required, such as a switch case. Changing one without the other makes them disagree silently;
-  /// the same holds for every internal const paired with a field here.
+  /// The code of ZoomOut above, as a constant for where one is required, such as a switch case; the
+  /// same holds for every internal const paired with a field here.
   /// </summary>
   internal const int zoomOutCode = 8;
 
-  public static readonly Command ZoomIn = new Command(10, "trapezeZoomInCommand");
+  public static readonly Command ZoomIn = new Command(zoomInCode, "trapezeZoomInCommand");
   internal const int zoomInCode = 10;
 
   public static readonly Command LocatePageInBookmarks =
@@ -73,7 +72,7 @@ public class Command {
   public static readonly Command SaveFile = new Command(13, "trapezeSaveCommand");
 
   public static readonly Command ShowHelpTopics =
-    new Command(14, "trapezeHelpTopicsCommand");
+    new Command(showHelpTopicsCode, "trapezeHelpTopicsCommand");
   internal const int showHelpTopicsCode = 14;
 
   public static readonly Command ShowToolbar = new Command(15, "trapezeViewToolbarCommand");
@@ -106,19 +105,19 @@ public class Command {
   public static readonly Command DeletePages = new Command(34, "trapezeDeletePagesCommand");
 
   public static readonly Command ToolbarMenu =
-    new Command(35, "trapezeToolbarMenuCommand");
+    new Command(toolbarMenuCode, "trapezeToolbarMenuCommand");
   internal const int toolbarMenuCode = 35;
 
   public static readonly Command PreviousPage =
-    new Command(39, "trapezePrevPageCommand");
+    new Command(previousPageCode, "trapezePrevPageCommand");
   internal const int previousPageCode = 39;
   public static readonly Command NextPage =
-    new Command(40, "trapezeNextPageCommand");
+    new Command(nextPageCode, "trapezeNextPageCommand");
   internal const int nextPageCode = 40;
 
   public static readonly Command DragTool = new Command(44, "trapezeDragToolCommand");
 
-  public static readonly Command ShowAboutBox = new Command(53, "trapezeAboutCommand");
+  public static readonly Command ShowAboutBox = new Command(showAboutBoxCode, "trapezeAboutCommand");
   internal const int showAboutBoxCode = 53;
 
   public static readonly Command ShowBookmarkPane =
@@ -130,15 +129,15 @@ public class Command {
   public static readonly Command ShowStatusBar =
     new Command(56, "trapezeViewStatusBarCommand");
 
-  public static readonly Command Find = new Command(64, "trapezeFindCommand");
+  public static readonly Command Find = new Command(findCode, "trapezeFindCommand");
   internal const int findCode = 64;
-  public static readonly Command FindAgain = new Command(65, "trapezeFindAgainCommand");
+  public static readonly Command FindAgain = new Command(findAgainCode, "trapezeFindAgainCommand");
   internal const int findAgainCode = 65;
 
   public static readonly Command ReplacePage = new Command(69, "trapezeReplaceCommand");
 
   public static readonly Command FindAgainReverse =
-    new Command(71, "trapezeFindAgainReverseCommand");
+    new Command(findAgainReverseCode, "trapezeFindAgainReverseCommand");
   internal const int findAgainReverseCode = 71;
 
   public static readonly Command PrintFunctionSheets =
@@ -187,7 +186,7 @@ public class Command {
     new Command(102, "trapezeTextAnnotationToolCommand");
 
   public static readonly Command PrintPages =
-    new Command(106, "trapezePrintPagesCommand");
+    new Command(printPagesCode, "trapezePrintPagesCommand");
   internal const int printPagesCode = 106;
 
   public static readonly Command ThumbReplacePages =
@@ -218,7 +217,7 @@ public class Command {
     new Command(124, "trapezeScribbleRedactionToolCommand");
 
   public static readonly Command SendSelection =
-    new Command(125, "trapezeSendSelectionCommand");
+    new Command(sendSelectionCode, "trapezeSendSelectionCommand");
   internal const int sendSelectionCode = 125;
   
   // Command to copy pages between locations
@@ -245,16 +244,16 @@ public class Command {
   /// still returns it typed as Command, so callers cast to reach the setter.
   /// </summary>
   public static readonly CustomCommand CustomCommand1 =
-    new CustomCommand(132, "trapezeCustom1Command");
+    new CustomCommand(customCommand1Code, "trapezeCustom1Command");
   internal const int customCommand1Code = 132;
   public static readonly CustomCommand CustomCommand2 =
-    new CustomCommand(133, "trapezeCustom2Command");
+    new CustomCommand(customCommand2Code, "trapezeCustom2Command");
   internal const int customCommand2Code = 133;
   public static readonly CustomCommand CustomCommand3 =
-    new CustomCommand(134, "trapezeCustom3Command");
+    new CustomCommand(customCommand3Code, "trapezeCustom3Command");
   internal const int customCommand3Code = 134;
   public static readonly CustomCommand CustomCommand4 =
-    new CustomCommand(135, "trapezeCustom4Command");
+    new CustomCommand(customCommand4Code, "trapezeCustom4Command");
   internal const int customCommand4Code = 135;
 
   public static readonly Command LocalSaveCopyAs =
@@ -277,16 +276,16 @@ public class Command {
   /// 166.
   /// </summary>
   public static readonly CustomCommand CustomCommand5 =
-    new CustomCommand(163, "trapezeCustom5Command");
+    new CustomCommand(customCommand5Code, "trapezeCustom5Command");
   internal const int customCommand5Code = 163;
   public static readonly CustomCommand CustomCommand6 =
-    new CustomCommand(164, "trapezeCustom6Command");
+    new CustomCommand(customCommand6Code, "trapezeCustom6Command");
   internal const int customCommand6Code = 164;
   public static readonly CustomCommand CustomCommand7 =
-    new CustomCommand(165, "trapezeCustom7Command");
+    new CustomCommand(customCommand7Code, "trapezeCustom7Command");
   internal const int customCommand7Code = 165;
   public static readonly CustomCommand CustomCommand8 =
-    new CustomCommand(166, "trapezeCustom8Command");
+    new CustomCommand(customCommand8Code, "trapezeCustom8Command");
   internal const int customCommand8Code = 166;
 
   public static readonly Command LineMeasurementAnnotationTool =
