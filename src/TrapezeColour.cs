@@ -87,9 +87,9 @@ namespace SelvaRen
             // throwing; r=300 stores 44. Example: r=0x12, g=0x34, b=0x56 encodes to 0x00563412,
             // blue in the high byte.
             encodedColour = (((b & 0xFF) << 8) | (g & 0xFF)) << 8 | (r & 0xFF);
-            if (isTransparent == true)
+            if (isTransparent)
             {
-                encodedColour = encodedColour | TransparencyBit;
+                encodedColour |= TransparencyBit;
             }
         }
 

@@ -101,7 +101,7 @@ namespace SelvaRen
 		/// <returns><c>true</c> if the item is checked, otherwise <c>false</c>.</returns>
 		public bool GetItemChecked(int index)
 		{
-			return (GetItemInfo(MenuItemMembers.State, index).state & MenuItemState.Checked) == MenuItemState.Checked;
+			return (GetItemInfo(MenuItemMembers.State, index).State & MenuItemState.Checked) == MenuItemState.Checked;
 		}
 
 
@@ -181,7 +181,7 @@ namespace SelvaRen
 		private Int32 _size;
 		private MenuItemMembers _members;
 		public readonly MenuItemType ItemType;
-		public readonly MenuItemState state;
+		public readonly MenuItemState State;
 		public readonly Int32 ID;
 		public readonly WinMenuHandle SubMenuHandle;
 		private WinHandle _hbmpChecked;
@@ -300,7 +300,7 @@ namespace SelvaRen
 		{
 			variantType = VariantType.Bool;
 			// The 16-bit boolVal shares offset 8 with lVal, so only its two bytes are written.
-			boolVal = (value) ? BoolTrue : BoolFalse;
+			boolVal = value ? BoolTrue : BoolFalse;
 		}
 
 		/// <summary>
@@ -309,15 +309,15 @@ namespace SelvaRen
 		/// may want to use VT_I4 instead.
 		/// </summary>
 		/// <param name="value">Integer value to encode.</param>
-		/// <param name="VT_14">Whether or not to use VT_I4.</param>
-		public Variant(int value, bool VT_14 = false)
+		/// <param name="useI4">Whether or not to use VT_I4.</param>
+		public Variant(int value, bool useI4 = false)
 		{
 			// Defaults to VT_INT unless the flag asks for VT_I4. Both store the same 32 bits at
 			// offset 8.
 			variantType = VariantType.Int;
-			if (VT_14)
+			if (useI4)
 				variantType = VariantType.I4;
-			lVal = (Int32)value;
+			lVal = value;
 		}
 
 		/// <summary>
