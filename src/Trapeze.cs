@@ -125,7 +125,7 @@ namespace SelvaRen
 		/// <summary>
 		/// Every orientation and every symbology.
 		/// </summary>
-		private const BarcodeFindFlags AllBarcodes =
+		internal const BarcodeFindFlags AllBarcodes =
 			BarcodeFindFlags.Find0 | BarcodeFindFlags.Find90 | BarcodeFindFlags.Find180 | BarcodeFindFlags.Find270 |
 			BarcodeFindFlags.Code39 | BarcodeFindFlags.ExtendedCode39 | BarcodeFindFlags.Code39Checksum |
 			BarcodeFindFlags.Interleaved2Of5 | BarcodeFindFlags.Interleaved2Of5Checksum | BarcodeFindFlags.UPCA |

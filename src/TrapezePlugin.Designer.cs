@@ -697,12 +697,7 @@ namespace SelvaRen
         public ICollection<Barcode> GetBarcodes(int pageNum)
         {
             Log.Verbose($@"Trapeze: getting barcodes on page {pageNum}");
-            var info = new Trapeze.BarcodeFindInfo(
-                Trapeze.BarcodeFindFlags.Find0 | Trapeze.BarcodeFindFlags.Find90 | Trapeze.BarcodeFindFlags.Find180 |
-                Trapeze.BarcodeFindFlags.Find270 | Trapeze.BarcodeFindFlags.Code39 | Trapeze.BarcodeFindFlags.ExtendedCode39 |
-                Trapeze.BarcodeFindFlags.Code39Checksum | Trapeze.BarcodeFindFlags.Interleaved2Of5 |
-                Trapeze.BarcodeFindFlags.Interleaved2Of5Checksum | Trapeze.BarcodeFindFlags.UPCA | Trapeze.BarcodeFindFlags.UPCE |
-                Trapeze.BarcodeFindFlags.EAN8 | Trapeze.BarcodeFindFlags.EAN13 | Trapeze.BarcodeFindFlags.Code128 | Trapeze.BarcodeFindFlags.Codabar)
+            var info = new Trapeze.BarcodeFindInfo(Trapeze.AllBarcodes)
             {
                 PageNum = pageNum
             };
@@ -724,12 +719,7 @@ namespace SelvaRen
         public ICollection<Barcode> GetBarcodes(int pageNum, WinRect rect)
         {
             Log.Verbose($@"Trapeze: getting barcodes on page {pageNum} in {rect}");
-            var info = new Trapeze.BarcodeFindInfo(
-                Trapeze.BarcodeFindFlags.Find0 | Trapeze.BarcodeFindFlags.Find90 | Trapeze.BarcodeFindFlags.Find180 |
-                Trapeze.BarcodeFindFlags.Find270 | Trapeze.BarcodeFindFlags.Code39 | Trapeze.BarcodeFindFlags.ExtendedCode39 |
-                Trapeze.BarcodeFindFlags.Code39Checksum | Trapeze.BarcodeFindFlags.Interleaved2Of5 |
-                Trapeze.BarcodeFindFlags.Interleaved2Of5Checksum | Trapeze.BarcodeFindFlags.UPCA | Trapeze.BarcodeFindFlags.UPCE |
-                Trapeze.BarcodeFindFlags.EAN8 | Trapeze.BarcodeFindFlags.EAN13 | Trapeze.BarcodeFindFlags.Code128 | Trapeze.BarcodeFindFlags.Codabar)
+            var info = new Trapeze.BarcodeFindInfo(Trapeze.AllBarcodes)
             {
                 PageNum = pageNum, 
                 Rect = rect
