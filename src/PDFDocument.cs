@@ -28,14 +28,14 @@ namespace SelvaRen {
         /// <summary>
         /// Trapeze error codes checked by this class.
         /// </summary>
-        private const int NoError = 0;
+        private const int NoError = ErrorCodes.NotAnError;
         /// <summary>
         /// These values are compared with the library's last error code, so they must match the
         /// library's numbering.
         /// </summary>
-        private const int PasswordRequiredError = 86;
-        private const int NotImplementedError = 120;
-        private const int InvalidFormatClassError = 33554434;
+        private const int PasswordRequiredError = ErrorCodes.InvalidPassword;
+        private const int NotImplementedError = ErrorCodes.CallNotImplemented;
+        private const int InvalidFormatClassError = ErrorCodes.UnrecognisedFileFormat;
         private const int PageRenderingFailedError = 33554436;
         private const int LibraryNotInitializedError = 33554437;
 
@@ -264,7 +264,7 @@ namespace SelvaRen {
             /// This is a mask of the three first-level compression flags, used to test whether an
             /// options change includes compression.
             /// </summary>
-            Compressions = 0x0010 | 0x0020 | 0x0040,
+            Compressions = Rgb24Compression | Grey256Compression | BlackAndWhiteCompression,
 
             PdfTextToTIFF = 0x0080,         // setting this property indicates that OCR'ed text is contained in PDF
             OpenPassword = 0x0100,          // set this value if opening PDF documents with author-related security (also needed to save PDF with an open password applied)
@@ -297,7 +297,7 @@ namespace SelvaRen {
             /// This is a mask of the four compression flags in the second set. They only take
             /// effect when Options.UseOptions2 is also set.
             /// </summary>
-            Compressions = 0x00000001 | 0x00000002 | 0x00000004 | 0x00000008,
+            Compressions = Palette2Compression | Grey16Compression | Palette16Compression | Palette256Compression,
 
             CompressionOptions           = 0x00000010,
             TiffBookmarksToPDF           = 0x00000020,

@@ -10,7 +10,7 @@ namespace SelvaRen
 	/// </summary>
 	internal static class Scanning
 	{
-		private const int ErrorCancelled = 1223;
+		private const int ErrorCancelled = ErrorCodes.CancelledByUser;
 
 		[DllImport("Trapeze.dll", SetLastError = true)]
 		private static extern bool EditTrapezeScanConfig(IntPtr hParentWindow, ref ScannerConfig scannerConfig);

@@ -24,14 +24,14 @@ namespace SelvaRen
         internal const int MultipleSelected = -1;
 
         private const int MessageSucceeded = -1;
-        private const int ErrorFileNotFound = 2;
-        private const int ErrorInvalidParameter = 87;
-        private const int ErrorBusy = 170;
+        private const int ErrorFileNotFound = ErrorCodes.FileNotFound;
+        private const int ErrorInvalidParameter = ErrorCodes.InvalidParameter;
+        private const int ErrorBusy = ErrorCodes.Busy;
         private const int ErrorAlreadyExists = 183;
-        private const int ErrorCancelled = 1223;
-        private const int ErrorNoCurrentDocument = 0x2000011;
-        private const int ErrorCannotSaveMultiPageDocument = 0x2000013;
-        private const int ErrorCommandDisabled = 0x2000019;
+        private const int ErrorCancelled = ErrorCodes.CancelledByUser;
+        private const int ErrorNoCurrentDocument = ErrorCodes.NoDocumentOpen;
+        private const int ErrorCannotSaveMultiPageDocument = ErrorCodes.InvalidImageType;
+        private const int ErrorCommandDisabled = ErrorCodes.CallDisabled;
         private const int ErrorUnlicensedOperation = 0x2000028;
 
         private const short PopupLocationLeft = 1;
