@@ -824,12 +824,12 @@ namespace SelvaRen {
                 }
                 if (string.IsNullOrEmpty(xml)) continue;
                 Annotations.AnnotationXmlHelper xmlHelper = new Annotations.AnnotationXmlHelper();
-                var AnnotationsOnPage = xmlHelper.ReadAnnotations(xml);
-                foreach (var annot in AnnotationsOnPage) {
-                    Annotations.RectangleRedaction redaction = (annot) as Annotations.RectangleRedaction;
+                var annotationsOnPage = xmlHelper.ReadAnnotations(xml);
+                foreach (var annotation in annotationsOnPage) {
+                    Annotations.RectangleRedaction redaction = annotation as Annotations.RectangleRedaction;
                     if (redaction != null) redaction.FinalizeRedaction();
                 }
-                string xmlOfAnnotations = xmlHelper.WriteAnnotations(AnnotationsOnPage);
+                string xmlOfAnnotations = xmlHelper.WriteAnnotations(annotationsOnPage);
                 // The rewritten XML makes a round trip through a fixed file in the common
                 // application data folder, because PageAnnotations is built by reading a file. The
                 // same path is reused for every page and overwritten each time.
@@ -887,7 +887,7 @@ namespace SelvaRen {
         /// <param name="resolution">The dots per inch.</param>
         public static void SetResolution(uint resolution) {
             int libCallDepth = 1 + 1;
-            MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: Setting resolution for PDF option"), libCallDepth);
+            MIVITIX_Logging.Log.Verbose("Trapeze: Setting resolution for PDF option", libCallDepth);
             // Only the Resolution bit is set, so the library changes nothing but the resolution.
             // The resolution unit stays zero from the zeroed structure.
             PdfOptionInfo options = new PdfOptionInfo(Options.Resolution, resolution);
@@ -1208,7 +1208,7 @@ namespace SelvaRen {
 			}
             // The library reports the scale text length in the pointer-sized size field, so it is
             // narrowed back to an int here and used as the character count for MakeScale.
-            int charCount = (int)(IntPtr)size.Size;
+            int charCount = (int)size.Size;
 			PdfScale scale = MakeScale(hData, charCount, libCallDepth);
 			MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: Got scale ({0}) successfully", scale), libCallDepth);
 			return scale;
@@ -1252,7 +1252,7 @@ namespace SelvaRen {
 				if (!SetTrapezePDFPageData(trapezePDF, pageNum, hData.Handle, xml.Length))
 					throw new TrapezeException("Failed to set scale of a PDF page.");
 			}
-            MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: Set scale successfully"), libCallDepth);
+            MIVITIX_Logging.Log.Verbose("Trapeze: Set scale successfully", libCallDepth);
 		}
 
 		/// <summary>
@@ -1300,13 +1300,13 @@ namespace SelvaRen {
 			// so the library chooses its own resolution.
 			return GetAnnotations(pageNum, flags, new AnnotationsInfo(), libCallDepth);
 		}
-		private PageAnnotations GetAnnotations(int pageNum, int xdp1000i, int ydp1000i, int libCallDepth) {
+		private PageAnnotations GetAnnotations(int pageNum, int xDotsPer1000Inches, int yDotsPer1000Inches, int libCallDepth) {
 			++libCallDepth;
-			MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: retrieving annotations from PDF page {0} at {1} by {2} dpi", pageNum, xdp1000i / 1000.0, ydp1000i / 1000.0), libCallDepth);
+			MIVITIX_Logging.Log.Verbose(string.Format("Trapeze: retrieving annotations from PDF page {0} at {1} by {2} dpi", pageNum, xDotsPer1000Inches / 1000.0, yDotsPer1000Inches / 1000.0), libCallDepth);
 			// ForceResolution makes the library use the resolution given in info instead of the
 			// page's own, so annotation coordinates match an image rendered at that resolution.
 			PageOptions flags = PageOptions.ForceResolution | PageOptions.Annotations;
-			AnnotationsInfo info = new AnnotationsInfo(xdp1000i, ydp1000i);
+			AnnotationsInfo info = new AnnotationsInfo(xDotsPer1000Inches, yDotsPer1000Inches);
 			return GetAnnotations(pageNum, flags, info, libCallDepth);
 		}
 		private PageAnnotations GetAnnotations(int pageNum, PageOptions flags, AnnotationsInfo info, int libCallDepth) {
@@ -1395,7 +1395,7 @@ namespace SelvaRen {
             // Grey16 is sent to the library as Grey256. The cache then stores Grey256, so every
             // later Grey16 request misses the cache and calls the library again.
             if (colourType == ColourType.Grey16) {
-                MIVITIX_Logging.Log.Warning(string.Format("Trapeze: Colour type Grey16 is invalid, setting colour type to Grey256 instead."), libCallDepth);
+                MIVITIX_Logging.Log.Warning("Trapeze: Colour type Grey16 is invalid, setting colour type to Grey256 instead.", libCallDepth);
                 colourType = ColourType.Grey256;
             }
             PdfOptionInfo options = new PdfOptionInfo(colourType);
