@@ -25,7 +25,7 @@ namespace SelvaRen
         private static extern bool ConvertTrapezeTIFFToPDFEx(ref ConvertTIFFToPDFInfo convertInfo);
 
         [DllImport("Trapeze.dll", SetLastError = true)]
-        private static extern bool ConvertTrapezePDFToTIFFEx(ref PdfToTiffConversionInfo pConversionInfo);
+        private static extern bool ConvertTrapezePDFToTIFFEx(ref PdfToTiffConversionInfo conversionInfo);
 
         [DllImport("Trapeze.dll", SetLastError = true)]
         internal static extern bool ConvertTrapezePDFToTIFF(string sourceFilePath, int pageNo, string destFilePath);
@@ -68,7 +68,7 @@ namespace SelvaRen
                 Log.Verbose($"Trapeze: File is not locked");
                 return false;
             }
-            else if (TrapezeException.LastTrapezeErrorCode == 32)
+            else if (TrapezeException.LastTrapezeErrorCode == ErrorCodes.FileInUse)
             {
                 Log.Verbose($"Trapeze: File is locked");
                 return true;
@@ -334,7 +334,7 @@ namespace SelvaRen
             var pDib = hDib.Lock();
             try
             {
-                var pDibData = Trapeze.GetDibData((IntPtr) pDib, libCallDepth);
+                var pDibData = Trapeze.GetDibData(pDib, libCallDepth);
 
                 // Do it
                 SaveDib(filePath, pDib, pDibData, docType);
@@ -428,7 +428,7 @@ namespace SelvaRen
                 case DocumentTypes.PDF:
                     // OCR is only supported for TIFF; a PDF is rejected here before any native
                     // call.
-                    throw new InvalidOperationException(string.Format("Failed to update OCR for PDF document"));
+                    throw new InvalidOperationException("Failed to update OCR for PDF document");
 
                 default:
                     throw new InvalidOperationException(
@@ -463,7 +463,7 @@ namespace SelvaRen
 
             // A new args object is created for each call, so Cancel only affects the page that is
             // currently being reported.
-            return (!args.Cancel);
+            return !args.Cancel;
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace SelvaRen
 
             // BurnInAnnotations is always set, which also turns on UseOptions2 so that the native
             // side reads the second flag set.
-            var pConversionInfo = new ConvertTIFFToPDFInfo(sourceFilePath, destFilePath, fromOffice)
+            var conversionInfo = new ConvertTIFFToPDFInfo(sourceFilePath, destFilePath, fromOffice)
             {
                 PdfA = toPdfA,
                 BurnInAnnotations = true,
@@ -508,11 +508,11 @@ namespace SelvaRen
 
             if (progressHandler != null)
             {
-                return ConvertTIFFToPDF(pConversionInfo, progressHandler, libCallDepth);
+                return ConvertTIFFToPDF(conversionInfo, progressHandler, libCallDepth);
             }
             else
             {
-                ConvertTIFFToPDF(pConversionInfo, libCallDepth);
+                ConvertTIFFToPDF(conversionInfo, libCallDepth);
                 return true;
             }
         }
@@ -548,7 +548,7 @@ namespace SelvaRen
                 {
                     // 1223 is the Win32 "operation cancelled by user" code, which the native side
                     // sets when the progress callback returns false.
-                    if (TrapezeException.LastTrapezeErrorCode == 1223)
+                    if (TrapezeException.LastTrapezeErrorCode == ErrorCodes.CancelledByUser)
                     {
                         Log.Info("Trapeze file: TIFF to PDF conversion cancelled", libCallDepth);
                         return false;
@@ -597,23 +597,23 @@ namespace SelvaRen
             Log.Verbose($"Trapeze: Converting PDF \"{sourceFilePath}\" to {destType} \"{destFilePath}\"",
                 libCallDepth);
 
-            var pConversionInfo = new PdfToTiffConversionInfo(sourceFilePath, destFilePath, password);
+            var conversionInfo = new PdfToTiffConversionInfo(sourceFilePath, destFilePath, password);
 
             if (toRrpdf)
             {
                 // Switching to RRPDF also sets PdfTextToTIFF in optionsToChange without setting it
                 // in flags, so that option is explicitly written as cleared.
-                pConversionInfo.SetToRrpdf(noPasswordInRrpdf);
+                conversionInfo.SetToRrpdf(noPasswordInRrpdf);
             }
 
             if (progressHandler == null)
             {
-                ConvertFromPdf(pConversionInfo, libCallDepth); // do without signalling
+                ConvertFromPdf(conversionInfo, libCallDepth); // do without signalling
                 return true;
             }
             else
             {
-                return ConvertFromPdf(pConversionInfo, progressHandler, libCallDepth);
+                return ConvertFromPdf(conversionInfo, progressHandler, libCallDepth);
             }
         }
 
@@ -646,19 +646,19 @@ namespace SelvaRen
 
             // The RRPDF path reuses the PDF-to-TIFF structure; SetToRrpdf and ColourType only set
             // mask bits and values inside it.
-            var pConversionInfo = new PdfToTiffConversionInfo(sourceFilePath, destFilePath, password);
-            pConversionInfo.SetToRrpdf(noPasswordInRrpdf);
-            pConversionInfo.ColourType = pdfColour;
+            var conversionInfo = new PdfToTiffConversionInfo(sourceFilePath, destFilePath, password);
+            conversionInfo.SetToRrpdf(noPasswordInRrpdf);
+            conversionInfo.ColourType = pdfColour;
             Log.Verbose($"ConvertFromPdfToRR. option:{options}", libCallDepth);
 
             if (progressHandler == null)
             {
-                ConvertFromPdf(pConversionInfo, libCallDepth); // do without signalling
+                ConvertFromPdf(conversionInfo, libCallDepth); // do without signalling
                 return true;
             }
             else
             {
-                return ConvertFromPdf(pConversionInfo, progressHandler, libCallDepth);
+                return ConvertFromPdf(conversionInfo, progressHandler, libCallDepth);
             }
         }
 
@@ -688,7 +688,7 @@ namespace SelvaRen
                 // Do it
                 if (!ConvertTrapezePDFToTIFFEx(ref conversionInfo))
                 {
-                    if (TrapezeException.LastTrapezeErrorCode == 1223)
+                    if (TrapezeException.LastTrapezeErrorCode == ErrorCodes.CancelledByUser)
                     {
                         Log.Info("Trapeze file: Converting PDF cancelled", libCallDepth);
                         return false;
@@ -714,7 +714,7 @@ namespace SelvaRen
             {
                 // Error 120 is the Win32 "call not implemented" code. For PNG it is taken to mean
                 // the image-conversion helper is not available.
-                if (docType == DocumentTypes.PNG && TrapezeException.LastTrapezeErrorCode == 120)
+                if (docType == DocumentTypes.PNG && TrapezeException.LastTrapezeErrorCode == ErrorCodes.CallNotImplemented)
                 {
                     throw new TrapezeException("Failed to save DIB to PNG file; is Image Magick present and configured?");
                 }
@@ -790,7 +790,7 @@ namespace SelvaRen
                     {
                         // The cast back to TiffToPdfOptions is needed because ~ on a ushort enum
                         // gives an int.
-                        flags &= (TiffToPdfOptions) ~TiffToPdfOptions.OcrText;
+                        flags &= ~TiffToPdfOptions.OcrText;
                     }
                 }
             }
@@ -806,7 +806,7 @@ namespace SelvaRen
                     }
                     else
                     {
-                        flags &= (TiffToPdfOptions) ~TiffToPdfOptions.PdfA;
+                        flags &= ~TiffToPdfOptions.PdfA;
                     }
                 }
             }
