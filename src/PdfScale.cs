@@ -276,8 +276,8 @@ namespace SelvaRen
 
     private bool has2ndScale; // Set if we have a ratio that applies to this scale
     private double length1; // Length in terms of unit1
-    private TiffDocument.Units unit1 = TiffDocument.Units.None; // Unit for ratio lenght1
+    private TiffDocument.Units unit1 = TiffDocument.Units.None; // Unit for ratio length1
     private double length2; // Length in terms of unit2
-    private TiffDocument.Units unit2 = TiffDocument.Units.None; // Unit for ratio lenght2
+    private TiffDocument.Units unit2 = TiffDocument.Units.None; // Unit for ratio length2
   }
 }

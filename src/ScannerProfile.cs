@@ -1112,7 +1112,7 @@ namespace SelvaRen
 			// A missing INI file gives error 2 and returns the default as passed in. That can be
 			// null. A missing key in an existing file instead returns the default trimmed of
 			// trailing blanks, which the warnings above cover.
-			if (error == 2) // ERROR_FILE_NOT_FOUND
+			if (error == ErrorCodes.FileNotFound)
 			{
 				// Use a default.
 				return defaultValue;
@@ -1294,7 +1294,7 @@ namespace SelvaRen
 		/// <summary>
 		/// Default settings for new or unreadable profiles.
 		/// </summary>
-		private const ScanPagesFlags defaultProfileFlags = (ScanPagesFlags)0;
+		private const ScanPagesFlags defaultProfileFlags = 0;
 		/// <summary>
 		/// This name is used whenever the Name key is missing, including right after registry
 		/// migration.

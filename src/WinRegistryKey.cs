@@ -116,20 +116,20 @@ namespace SelvaRen
 			int firstSlash = fullPath.IndexOf('\\');
 			// A name with no backslash is treated as a bare root, so keyPath stays empty and the
 			// root itself is opened.
-			string computer = fullPath;
+			string rootKeyName = fullPath;
 			string keyPath = string.Empty;
 			if (firstSlash >= 0)
 			{
-				computer = fullPath.Substring(0, firstSlash);
+				rootKeyName = fullPath.Substring(0, firstSlash);
 				keyPath = fullPath.Substring(firstSlash + 1);
 			}
 
 			UIntPtr rootKey = (UIntPtr)HkeyCurrentUser;
-			if (computer == "HKEY_LOCAL_MACHINE")
+			if (rootKeyName == "HKEY_LOCAL_MACHINE")
 				rootKey = (UIntPtr)HkeyLocalMachine;
-			else if (computer == "HKEY_CLASSES_ROOT")
+			else if (rootKeyName == "HKEY_CLASSES_ROOT")
 				rootKey = (UIntPtr)HkeyClassesRoot;
-			else if (computer == "HKEY_USERS")
+			else if (rootKeyName == "HKEY_USERS")
 				rootKey = (UIntPtr)HkeyUsers;
 
 			OpenRegistryKey(rootKey, keyPath);
@@ -144,10 +144,10 @@ namespace SelvaRen
 		private void OpenRegistryKey(UIntPtr rootKey, string keyPath)
 		{
 			MIVITIX_Logging.Log.Verbose(string.Format("Windows: RegCreateKeyEx, keyPath = {0}", keyPath), 1);
-			IntPtr dispostion;
+			IntPtr disposition;
 			// RegCreateKeyEx creates the key if it is missing, so merely opening a path can add
 			// keys to the registry. The disposition value is not used.
-			int retVal = RegCreateKeyEx(rootKey, keyPath, 0, null, 0, KeyAllAccess, IntPtr.Zero, out _hKey, out dispostion);
+			int retVal = RegCreateKeyEx(rootKey, keyPath, 0, null, 0, KeyAllAccess, IntPtr.Zero, out _hKey, out disposition);
 
 			// Registry functions return the error code directly instead of setting the last error,
 			// so retVal itself is the code that gets logged.
