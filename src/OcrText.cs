@@ -40,11 +40,11 @@ namespace SelvaRen {
 
 		[DllImport("Trapeze.dll", SetLastError=true)]
 		private static extern int GetTrapezeOCRTextRects(TrapezeOcrText ocrText, int ocrTextSize,
-			int blockNum, int starCharNum, int charCount, IntPtr rectangles);
+			int blockNum, int startCharNum, int charCount, IntPtr rectangles);
 
 		[DllImport("Trapeze.dll", SetLastError=true)]
 		private static extern int GetTrapezeOCRTextRects(TrapezeOcrText ocrText, int ocrTextSize,
-			int blockNum, int starCharNum, int charCount, ref WinRect rectangles);
+			int blockNum, int startCharNum, int charCount, ref WinRect rectangles);
 
 		[DllImport("Trapeze.dll", SetLastError=true)]
 		private static extern bool DestroyTrapezeOCRText(TrapezeOcrText ocrText);
@@ -287,7 +287,7 @@ namespace SelvaRen {
 				int count = GetTrapezeOCRTextText(_ocrText, _ocrSize, blockNum, null, 0);
 				Log.TimingStop("GetTrapezeOCRTextText_CharCount");
 				if (count == -1) {
-					if (TrapezeException.LastTrapezeErrorCode == 2) // ERROR_FILE_NOT_FOUND
+					if (TrapezeException.LastTrapezeErrorCode == ErrorCodes.FileNotFound)
 						throw new ArgumentOutOfRangeException("blockNum", blockNum, string.Format(
 							"Failed to get OCR text count for block {0}; block index must be LESS than the number of blocks",
 							blockNum));
@@ -336,29 +336,29 @@ namespace SelvaRen {
 			return sb.ToString();
 		}
 
-		private WinRect[] GetRectangles(int blockNum, int starCharNum, int charCount) {
+		private WinRect[] GetRectangles(int blockNum, int startCharNum, int charCount) {
 			Log.Verbose("Trapeze: Retrieving rectangle count for OCR text block " + blockNum.ToString(), 1);
 			Log.TimingStart("GetTrapezeOCRTextRects_RectCount");
 			// A null buffer asks only for how many rectangles the range has.
-			int count = GetTrapezeOCRTextRects(_ocrText, _ocrSize, blockNum, starCharNum, charCount, IntPtr.Zero);
+			int count = GetTrapezeOCRTextRects(_ocrText, _ocrSize, blockNum, startCharNum, charCount, IntPtr.Zero);
 			Log.TimingStop("GetTrapezeOCRTextRects_RectCount");
 			if (count == -1)
 				switch (TrapezeException.LastTrapezeErrorCode) {
-					case 2: // ERROR_FILE_NOT_FOUND
+					case ErrorCodes.FileNotFound:
 						throw new ArgumentOutOfRangeException("blockNum", blockNum,
 							string.Format("Failed to get OCR text rectangle count from block {0}; block index must be LESS than the number of blocks",
 							blockNum));
-					case 87: // ERROR_INVALID_PARAMETER
+					case ErrorCodes.InvalidParameter:
 						throw new ArgumentException(
 							string.Format("Failed to get OCR text rectangle count from block {0}; characters {1} to {2} exceeds the block's boundaries",
-							blockNum, starCharNum, starCharNum + charCount - 1));
+							blockNum, startCharNum, startCharNum + charCount - 1));
 					default:
 						throw new TrapezeException("Failed to get rectangle count from OCR text block.");
 				}
-			return GetRectangles(blockNum, starCharNum, charCount, count);
+			return GetRectangles(blockNum, startCharNum, charCount, count);
 		}
 
-		private WinRect[] GetRectangles(int blockNum, int starCharNum, int charCount, int rectangleCount) {
+		private WinRect[] GetRectangles(int blockNum, int startCharNum, int charCount, int rectangleCount) {
 			WinRect[] rects = new WinRect[rectangleCount];
 
 			// Returning early keeps rects[0] from being read on an empty array.
@@ -369,7 +369,7 @@ namespace SelvaRen {
 			Log.TimingStart("GetTrapezeOCRTextRects");
 			// Passing rects[0] by reference hands over the start of the array. The library fills
 			// consecutive entries, so the array must hold rectangleCount items.
-			int rectangleCopied = GetTrapezeOCRTextRects(_ocrText, _ocrSize, blockNum, starCharNum, charCount,
+			int rectangleCopied = GetTrapezeOCRTextRects(_ocrText, _ocrSize, blockNum, startCharNum, charCount,
 				ref rects[0]);
 			Log.TimingStop("GetTrapezeOCRTextRects");
 			if (rectangleCopied == -1)
@@ -408,7 +408,7 @@ namespace SelvaRen {
 		}
 
 		private WinHandle CopyOcrText(byte[] source, int startIndex, int ocrTextSize) {
-			WinHandle hBlob = new WinHandle((long) ocrTextSize, false, "OCR text from buffer", 1);
+			WinHandle hBlob = new WinHandle(ocrTextSize, false, "OCR text from buffer", 1);
 			// For a size of 0, the handle is returned without being locked or copied into.
 			if (ocrTextSize == 0) return hBlob;
 
