@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using MIVITIX_Logging;
 using SelvaRen.Notifications;
+using SelvaRen.TrapezeProperties;
 
 namespace SelvaRen
 {
@@ -127,10 +128,9 @@ namespace SelvaRen
 
     private void SetNotifications()
     {
-      const int theHost_property_NOTIFICATIONS = 45;
       const int plugin_notification_default = 0x0001;       // Default=On
       // Success here is a return value of exactly -1; any other value throws.
-      if (SendMessage(TrapezeMessage.SetProperty, theHost_property_NOTIFICATIONS, plugin_notification_default) != -1)
+      if (SendMessage(TrapezeMessage.SetProperty, TrapezeProperty.NotificationsEnabled.Code, plugin_notification_default) != -1)
       {
         throw new TrapezeException("Failed to activate trapeze notifications.");
       }
@@ -138,9 +138,8 @@ namespace SelvaRen
 
     private void SetFontMissingNotifications()
     {
-      const int theHost_property_FONT_NOTIFY_MISSING_FONTS = 171;
       const int notifications_default = 0x0001;             // Default=On
-      if (SendMessage(TrapezeMessage.SetProperty, theHost_property_FONT_NOTIFY_MISSING_FONTS, notifications_default) != -1)
+      if (SendMessage(TrapezeMessage.SetProperty, TrapezeProperty.FontsMissingNotification.Code, notifications_default) != -1)
       {
         throw new TrapezeException("Failed to activate font missing notifications.");
       }
