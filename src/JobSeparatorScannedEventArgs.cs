@@ -90,7 +90,7 @@ namespace SelvaRen
       {
         // 1223 is the Win32 ERROR_CANCELLED code; 0 lets scanning continue.
         if (cancel)
-          return 1223; // ERROR_CANCELLED
+          return ErrorCodes.CancelledByUser;
         else
           return 0;
       }

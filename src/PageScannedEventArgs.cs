@@ -72,7 +72,7 @@ namespace SelvaRen
       {
         // Setting Cancel makes the scanning system receive 1223 (ERROR_CANCELLED) for this page.
         if (cancel)
-          return 1223; // ERROR_CANCELLED
+          return ErrorCodes.CancelledByUser;
         else
           return 0;
       }

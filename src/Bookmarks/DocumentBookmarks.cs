@@ -268,7 +268,7 @@ namespace SelvaRen.Bookmarks
         /// <exception cref="TrapezeException">Failed to create bookmarks</exception>
         /// <exception cref="InvalidOperationException">Trapeze is missing a bookmark count</exception>
         // ReSharper disable once UnusedMethodReturnValue.Global
-        public IEnumerable<IBookmark> MakeBookmarks() => MakeChildren(-1, 1);
+        public IEnumerable<IBookmark> MakeBookmarks() => MakeChildren(NoParent, 1);
 
         /// <summary>
         ///     To string
@@ -365,7 +365,7 @@ namespace SelvaRen.Bookmarks
 
             // Handles left as zero are skipped; the constructors otherwise store only non-zero
             // handles.
-            if ((_trapezeBookmarks != IntPtr.Zero))
+            if (_trapezeBookmarks != IntPtr.Zero)
             {
                 DestroyBookmarks(_trapezeBookmarks);
             }
@@ -474,7 +474,7 @@ namespace SelvaRen.Bookmarks
                     Log.Verbose("Successfully found empty folder", libCallDepth);
                     return null;
                 default:
-                    Log.Verbose($"Successfuly got item {result}", libCallDepth);
+                    Log.Verbose($"Successfully got item {result}", libCallDepth);
                     return result;
             }
         }
@@ -499,7 +499,7 @@ namespace SelvaRen.Bookmarks
                     Log.Verbose("Successfully found end of bookmarks", libCallDepth);
                     return null;
                 default:
-                    Log.Verbose($"Successfuly got item {result}", libCallDepth);
+                    Log.Verbose($"Successfully got item {result}", libCallDepth);
                     return result;
             }
         }
@@ -564,7 +564,7 @@ namespace SelvaRen.Bookmarks
         {
             libCallDepth++;
             // -1 is the NoParent default, so this test picks the root-level message.
-            Log.Verbose(parentNum == -1
+            Log.Verbose(parentNum == NoParent
                             ? $"Inserting bookmark \"{name}\" for page {pageNum} into bookmarks {trapezeBookmarks} at root level"
                             : $"Inserting bookmark \"{name}\" for page {pageNum} into bookmarks {trapezeBookmarks} under folder {parentNum}",
                         libCallDepth);
@@ -585,7 +585,7 @@ namespace SelvaRen.Bookmarks
                                         int parentNum = NoParent)
         {
             libCallDepth++;
-            Log.Verbose(parentNum == -1
+            Log.Verbose(parentNum == NoParent
                             ? $"Inserting folder \"{name}\" into bookmarks {trapezeBookmarks} at root level"
                             : $"Inserting folder \"{name}\" into bookmarks {trapezeBookmarks} under folder {parentNum}",
                         libCallDepth);
